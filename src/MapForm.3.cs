@@ -137,7 +137,7 @@ namespace UtcPropClock {
                         string nc = ok && ng.Length > 0 ? call : "";
                         if (nc != wwCall || ng != wwGrid) {
                             if (nc != wwCall) { wwHidden = ""; wwKHz = double.NaN; wwShownAt = DateTime.UtcNow;
-                                wwBand = RigValid && BandOfKHz(rigRx) >= 0 ? BandOfKHz(rigRx) : band;
+                                wwBand = RigValid && RbnFeed.BandOfKHz(rigRx) >= 0 ? RbnFeed.BandOfKHz(rigRx) : band;
                                 if (nc.Length > 0) wwBlink.Start(); }
                             wwCall = nc; wwGrid = ng; wwLat = la; wwLon = lo;
                             tipKey = "";

@@ -211,7 +211,7 @@ namespace UtcPropClock
                     BeginInvoke(new MethodInvoker(delegate
                     {
                         try { DeliverZoom(slot, idx, key, v, bmp, bcoarse, esg, W, H, azi, doAur || doEs); }
-                        catch (Exception ex) { DE.Log(ex); }
+                        catch (Exception ex) { ErrLog("Zoom", ex); }
                         finally
                         {
                             if (showEs && esGrid != null && esKey[pi] == LayerKey(1, azi, W, H)) RefreshActiveLayers();

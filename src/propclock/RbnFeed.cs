@@ -146,7 +146,7 @@ internal class RbnFeed {
         }
         return r;
     }
-    static int BandOfKHz(double k) {
+    internal static int BandOfKHz(double k) {
         if(k>=1800&&k<=2000) return 0; if(k>=3500&&k<=4000) return 1; if(k>=5250&&k<=5450) return 2; if(k>=7000&&k<=7300) return 3;
         if(k>=10100&&k<=10150) return 4; if(k>=14000&&k<=14350) return 5; if(k>=18068&&k<=18168) return 6; if(k>=21000&&k<=21450) return 7;
         if(k>=24890&&k<=24990) return 8; if(k>=28000&&k<=29700) return 9; if(k>=50000&&k<=54000) return 10; return -1;

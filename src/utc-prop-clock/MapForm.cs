@@ -190,7 +190,7 @@ public partial class MapForm : Form
         fl.Controls.Add(refresh);
         Button info = new Button { Text = L.T("ⓘ Info"), Width = 56, Height = 26,
             Margin = new Padding(4, 0, 1, 0), FlatStyle = FlatStyle.System };
-        info.Click += delegate { ShowInfo(); };
+        info.Click += delegate { ShowInfo(info); };
         fl.Controls.Add(info);
         Button gear = new Button { Text = "⚙", Width = 30, Height = 26,
             Margin = new Padding(4, 0, 1, 0), FlatStyle = FlatStyle.System,

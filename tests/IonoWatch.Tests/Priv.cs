@@ -1,0 +1,47 @@
+using System;
+using System.Reflection;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace IonoWatch.Tests
+{
+    // Reaches the program's own non-public members, as the program itself calls them.
+    static class Priv
+    {
+        const BindingFlags All = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
+        public static Type T(string name) { return typeof(UtcPropClock.ClockForm).Assembly.GetType("UtcPropClock." + name, true); }
+        static MemberInfo M(Type t, string n)
+        {
+            for (; t != null; t = t.BaseType)
+            {
+                var f = t.GetField(n, All); if (f != null) return f;
+                var p = t.GetProperty(n, All); if (p != null) return p;
+            }
+            throw new MissingMemberException(n);
+        }
+        public static object Get(object o, string n) { return Get(o.GetType(), o, n); }
+        public static object Get(Type t, object o, string n)
+        {
+            var m = M(t, n);
+            return m is FieldInfo ? ((FieldInfo)m).GetValue(o) : ((PropertyInfo)m).GetValue(o);
+        }
+        public static void Set(object o, string n, object v) { Set(o.GetType(), o, n, v); }
+        public static void Set(Type t, object o, string n, object v)
+        {
+            var m = M(t, n);
+            if (m is FieldInfo) ((FieldInfo)m).SetValue(o, v); else ((PropertyInfo)m).SetValue(o, v);
+        }
+        public static object Call(object o, string n, params object[] a) { return Call(o.GetType(), o, n, a); }
+        public static object Call(Type t, object o, string n, params object[] a)
+        {
+            for (var tt = t; tt != null; tt = tt.BaseType)
+                foreach (var mi in tt.GetMethods(All))
+                    if (mi.Name == n && mi.GetParameters().Length == a.Length)
+                        try { return mi.Invoke(o, a); }
+                        catch (TargetInvocationException e) { throw e.InnerException; }
+                        catch (ArgumentException) { }
+            throw new MissingMethodException(n);
+        }
+    }
+}
