@@ -5,3 +5,4 @@ cd "$(dirname "$0")/.."
 dotnet build IonoWatch.csproj -nologo -v q -clp:ErrorsOnly
 gcc -shared -fPIC -O2 -o bin/libwinapi.so stubs/winapi/winapi.c
 cp stubs/winapi/IonoWatch.exe.config bin/IonoWatch.exe.config
+dotnet build stubs/commander/Commander.csproj -nologo -v q -clp:ErrorsOnly
