@@ -33,6 +33,7 @@ namespace IonoWatch.Tests
             if (m is FieldInfo) ((FieldInfo)m).SetValue(o, v); else ((PropertyInfo)m).SetValue(o, v);
         }
         public static object Call(object o, string n, params object[] a) { return Call(o.GetType(), o, n, a); }
+        public static object Static(Type t, string n, params object[] a) { return Call(t, (object)null, n, a); }
         public static object Call(Type t, object o, string n, params object[] a)
         {
             for (var tt = t; tt != null; tt = tt.BaseType)
