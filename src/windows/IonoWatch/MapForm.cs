@@ -290,11 +290,10 @@ public partial class MapForm : Form {
     x.ModelOnly = true;
     var outp = new float[181, 361];
     var bas = new float[181, 361];
-    var pairs = new float[181, 361];   // Messpaare je Zelle für die Glättung
     Parallel.For(0, 181, PO, () => new List<KeyValuePair<Ev, double>>(), (r, st, tmp) => {
       CalcPoint();
       var rowProv = new Prov();
-      for (int c = 0; c < 361; c++) { bas[r, c] = (float)Evaluate(x, 90 - r, -180 + c, rowProv, tmp); pairs[r, c] = rowProv.Pairs; }
+      for (int c = 0; c < 361; c++) bas[r, c] = (float)Evaluate(x, 90 - r, -180 + c, rowProv, tmp);
       return tmp;
     }, tmp => { });
     BuildGlobal(x, bas);   // weltweites Feld: gObsBins, gMeanB, x.GB
@@ -304,11 +303,9 @@ public partial class MapForm : Form {
     for (int r = 0; r < 181; r++)
       for (int c = 0; c < 361; c++)
         outp[r, c] = x.Corr == null ? bas[r, c] : (float)ApplyCorr(bas[r, c], x.Corr[r, c]);
-    var raw = outp; var ssw = Stopwatch.StartNew();
-    outp = Regional(raw, pairs); NoIslands(outp); lastSmoothMs = ssw.ElapsedMilliseconds;
-    if (FarDiagOn) FarDiag(x, raw, outp, bnd, lp);
     stCellsFt8[ix] = stCellsWspr[ix] = stCellsSolar[ix] = stCellsAbs[ix] = 0;
     stSpill[ix] = x.Corr == null ? "--" : x.CorrN + L.T(" Stationen, bandweit ") + x.CorrOff.ToString("+0.0;−0.0;0", L.Ci) + " dB" + (x.StretchNote.Length > 0 ? L.T("; Reichweite ") + x.StretchNote : "");
+    if (FarDiagOn) FarDiag(x, bas, outp, bnd, lp);
     fused[ix] = outp;
     ctxCache[ix] = x;
     fusedVer[ix] = ver;

@@ -1,0 +1,92 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Windows.Forms;
+using UtcPropClock;
+using Xunit;
+
+namespace IonoWatch.Tests
+{
+    // FusedGrid with the parts it joins: worldwide field, hold-out, far-range diagnosis
+    public class FusionTests
+    {
+        static string Dir { get { return Path.GetDirectoryName(Application.ExecutablePath); } }
+
+        static MapForm Open()
+        {
+            File.WriteAllLines(Path.Combine(Dir, "UtcClockMap.ini"), new[] { "Call=DL1ABC", "Locator=JO31le", "CallFromDx=0", "LocFromDx=0" });
+            MapForm.NoDx = true; L.Init(Dir, "de");
+            return new MapForm();
+        }
+
+        static float[,] Fuse(MapForm m, int bnd)
+        {
+            return (float[,])Priv.Call(m, "FusedGrid", bnd, false, null);
+        }
+
+        // P.533 grid (3°): 10 % everywhere, green over Asia
+        static float[,] Model()
+        {
+            var g = new float[61, 121];
+            for (int r = 0; r < 61; r++)
+                for (int c = 0; c < 121; c++)
+                {
+                    double la = 90 - 3 * r, lo = -180 + 3 * c;
+                    g[r, c] = la >= 20 && la <= 60 && lo >= 60 && lo <= 120 ? 90 : 10;
+                }
+            return g;
+        }
+
+        [Fact]
+        public void FusedGridFeedsWorldFieldHoldoutAndFarDiag()
+        {
+            using (MapForm m = Open())
+            {
+                string data = (string)Priv.Get(m, "dataDir");
+                Directory.CreateDirectory(data);
+                foreach (string f in new[] { "fardiag.on", "far-20m-sp.log", "far-15m-sp.log", "calib-regime.tsv" }) File.Delete(Path.Combine(data, f));
+                foreach (float v in Fuse(m, 10)) Assert.Equal(0f, v);      // 6 m: no model, no data
+                Assert.NotNull(((double[][])Priv.Get(m, "hitRate"))[10]);
+                var rel = (float[][,])Priv.Get(m, "rel");
+                rel[5] = Model(); rel[7] = Model();
+                object live = Priv.Get(m, "live");
+                long now = (long)(DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalSeconds;
+                Priv.Set(live, "WsprGlobal", new List<double[]> { new double[] { 5, 40, -100, 35, 140, 10, 5, now } });
+                Priv.Set(live, "WsprGlobalTime", DateTime.UtcNow);
+                Type st = Priv.T("WsprSpot");                              // 20 m: three stations per 5° field, and own spots
+                var spots = (System.Collections.IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(st));
+                for (int la = -40; la <= 60; la += 5)
+                    for (int lo = -120; lo <= 150; lo += 10)
+                        for (int k = 0; k < 4; k++)
+                        {
+                            object sp = Activator.CreateInstance(st);
+                            foreach (var kv in new Dictionary<string, object> { { "Band", 5 }, { "Snr", -5 - la / 10 }, { "PowerDbm", 37 }, { "Lat", la + k + 0.0 },
+                                { "Lon", lo + k + 0.0 }, { "T", DateTime.UtcNow }, { "Call", "T" + k + la + "_" + lo }, { "Near", k == 3 ? "DL1ABC" : "DK" + k } })
+                                Priv.Set(sp, kv.Key, kv.Value);
+                            spots.Add(sp);
+                        }
+                Priv.Set(live, "Wspr", spots);
+                Priv.Set(live, "WsprTime", DateTime.UtcNow);
+
+                Fuse(m, 7);                                // no worldwide paths on 15 m, no fardiag.on
+                File.WriteAllText(Path.Combine(data, "fardiag.on"), "");
+                Fuse(m, 5);
+
+                // worldwide field only where paths were seen; the hold-out learns the weight from 20 m's spots, elsewhere it decays to 0
+                var bins = (int[])Priv.Get(m, "gObsBins"); var meanB = (double[])Priv.Get(m, "gMeanB");
+                Assert.True(bins[5] > 0); Assert.False(double.IsNaN(meanB[5]));
+                Assert.Equal(0, bins[7]);
+                var gw = (double[])Priv.Get(m, "gWeight");
+                Assert.InRange(Math.Abs(gw[5] - 0.25), 0.01, 0.1); Assert.Equal(0.15, gw[7], 6);   // one bounded learning step
+                Assert.NotNull(((double[][])Priv.Get(m, "hitRate"))[5]);
+                Assert.True(((int[])Priv.Get(m, "hitN"))[5] >= 10);
+                Assert.Equal("zeitlich getrennt", ((string[])Priv.Get(m, "holdModeS"))[5]);
+                Assert.Equal("keine (zu wenige Tests)", ((string[])Priv.Get(m, "holdConf"))[7]);
+                // far-range diagnosis only with fardiag.on
+                Assert.False(File.Exists(Path.Combine(data, "far-15m-sp.log")));
+                Assert.Contains("Evidenz-Regionen", File.ReadAllText(Path.Combine(data, "far-20m-sp.log")));
+                File.Delete(Path.Combine(data, "fardiag.on"));
+            }
+        }
+    }
+}
