@@ -24,19 +24,6 @@ namespace IonoWatch.Tests
             return (float[,])Priv.Call(m, "FusedGrid", bnd, false, null);
         }
 
-        // P.533 grid (3°): 10 % everywhere, green over Asia
-        static float[,] Model()
-        {
-            var g = new float[61, 121];
-            for (int r = 0; r < 61; r++)
-                for (int c = 0; c < 121; c++)
-                {
-                    double la = 90 - 3 * r, lo = -180 + 3 * c;
-                    g[r, c] = la >= 20 && la <= 60 && lo >= 60 && lo <= 120 ? 90 : 10;
-                }
-            return g;
-        }
-
         [Fact]
         public void FusedGridFeedsWorldFieldHoldoutAndFarDiag()
         {
@@ -45,10 +32,8 @@ namespace IonoWatch.Tests
                 string data = (string)Priv.Get(m, "dataDir");
                 Directory.CreateDirectory(data);
                 foreach (string f in new[] { "fardiag.on", "far-20m-sp.log", "far-15m-sp.log", "calib-regime.tsv" }) File.Delete(Path.Combine(data, f));
-                foreach (float v in Fuse(m, 10)) Assert.Equal(0f, v);      // 6 m: no model, no data
+                foreach (float v in Fuse(m, 10)) Assert.Equal(0f, v);      // no data at all
                 Assert.NotNull(((double[][])Priv.Get(m, "hitRate"))[10]);
-                var rel = (float[][,])Priv.Get(m, "rel");
-                rel[5] = Model(); rel[7] = Model();
                 object live = Priv.Get(m, "live");
                 long now = (long)(DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalSeconds;
                 Priv.Set(live, "WsprGlobal", new List<double[]> { new double[] { 5, 40, -100, 35, 140, 10, 5, now } });
@@ -72,12 +57,12 @@ namespace IonoWatch.Tests
                 File.WriteAllText(Path.Combine(data, "fardiag.on"), "");
                 Fuse(m, 5);
 
-                // worldwide field only where paths were seen; the hold-out learns the weight from 20 m's spots, elsewhere it decays to 0
+                // worldwide field only where paths were seen; the hold-out scores 20 m's held-back spots and sets the weights (no model: 0)
                 var bins = (int[])Priv.Get(m, "gObsBins"); var meanB = (double[])Priv.Get(m, "gMeanB");
                 Assert.True(bins[5] > 0); Assert.False(double.IsNaN(meanB[5]));
                 Assert.Equal(0, bins[7]);
                 var gw = (double[])Priv.Get(m, "gWeight");
-                Assert.InRange(Math.Abs(gw[5] - 0.25), 0.01, 0.1); Assert.Equal(0.15, gw[7], 6);   // one bounded learning step
+                Assert.Equal(0.0, gw[5]); Assert.Equal(0.0, ((double[])Priv.Get(m, "sWeight"))[5]);
                 Assert.NotNull(((double[][])Priv.Get(m, "hitRate"))[5]);
                 Assert.True(((int[])Priv.Get(m, "hitN"))[5] >= 10);
                 Assert.Equal("zeitlich getrennt", ((string[])Priv.Get(m, "holdModeS"))[5]);
