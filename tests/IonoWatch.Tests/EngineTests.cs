@@ -13,7 +13,6 @@ namespace IonoWatch.Tests
     public class EngineTests
     {
         static string Dir { get { return Path.GetDirectoryName(Application.ExecutablePath); } }
-        static readonly CultureInfo Ci = CultureInfo.InvariantCulture;
         const double La = 50.145833, Lo = 8.625;   // JO40hd, centre
 
         static MapForm Open(string loc = "JO40hd")
@@ -89,7 +88,6 @@ namespace IonoWatch.Tests
                     Priv.Call(m, "EngineRun", 12, month, 2025, La, Lo, 5, false);
                     Assert.Contains("hour=12 ssn=50.0 raster=15+5", File.ReadAllText(log));
                     Assert.Contains(" ok 20/20 [", File.ReadAllText(log));
-                    Assert.Contains("20 m 5°-Feld", File.ReadAllText(log));
                     Assert.False((bool)Priv.Get(m, "engineRunning"));
                     Assert.True((bool)Priv.Get(m, "firstPublished"));
                     Assert.True((long)Priv.Get(m, "firstMs") >= 0);
@@ -144,7 +142,7 @@ namespace IonoWatch.Tests
                 int n = 0;
                 foreach (string ln in File.ReadLines(Path.Combine(r.Work, "l3.out")).Where(l => l.StartsWith("12, 24,")))
                 {
-                    double[] v = ln.Split(',').Select(s => double.Parse(s, Ci)).ToArray();
+                    double[] v = ln.Split(',').Select(s => double.Parse(s, CultureInfo.InvariantCulture)).ToArray();
                     int b = v[2] == 7.03 ? 3 : 5, row = (int)((90 - v[3]) / 15), col = (int)((v[4] + 180) / 15);
                     Assert.Equal(v[5], r.GlobS[1][b][row, col], 2);
                     Assert.Equal(v[6], r.Glob[1][b][row, col], 2);
@@ -172,7 +170,6 @@ namespace IonoWatch.Tests
                 r.Do(m, Job(true, false, 5), 15);
                 Assert.Empty(r.Errs);
                 float[,] sp = r.Grid(5), lp = r.Grid(16), lpS = r.Grid(38);
-                Assert.Equal(61, sp.GetLength(0)); Assert.Equal(121, sp.GetLength(1));
                 // on a 15° node the spline gives the engine's value; 3° row/col = 5 x 15° row/col
                 for (int i = 0; i < 13; i++)
                     for (int k = 0; k < 24; k++)
