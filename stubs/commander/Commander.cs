@@ -5,7 +5,7 @@
 //   TX=14030.000     transmit frequency in kHz
 //   Split=ON         ON or OFF
 // Answers as Commander does: <CmdFreq:10>14,025.000, <CmdTXFreq:10>14,030.000, <CmdSplit:2>ON.
-// Start: mono bin/commander/Commander.exe [state file, default stubs/commander/rig.txt]
+// Start: mono bin/stubs/commander/Commander.exe [state file, default stubs/commander/rig.txt]
 using System;
 using System.Collections.Generic;
 using System.Globalization;

@@ -34,7 +34,7 @@ namespace IonoWatch.Tests
         {
             string state = Path.Combine(Dir, "rig-test.txt");
             File.WriteAllLines(state, new[] { "RX=14025.000", "TX=14030.000", "Split=ON" });
-            string exe = Path.GetFullPath(Path.Combine(Dir, "..", "commander", "Commander.exe"));
+            string exe = Path.GetFullPath(Path.Combine(Dir, "..", "stubs", "commander", "Commander.exe"));
             using (Process cmd = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" \"" + state + "\"") { UseShellExecute = false, RedirectStandardOutput = true }))
             using (MapForm m = NewMap())
             {
