@@ -95,8 +95,9 @@ namespace UtcPropClock
         bool waitFt8, waitRbn; DateTime waitT0; Rectangle waitRect;
         bool projWait; DateTime projWaitT0; int wdRestarts;
         static int WdCount; static long RenderUiMax, VecMax, LastRenderMs;
-        static bool pAzi; static double bcx, bcy, brp; static Rectangle bwr;
-        double rpx; int cxp, cyp; Rectangle wr;
+        // Ansicht je Thread (SetView): UI und Zeichenthreads projizieren unabhängig voneinander
+        [ThreadStatic] static bool pAzi; [ThreadStatic] static double bcx, bcy, brp; [ThreadStatic] static Rectangle bwr;
+        [ThreadStatic] static double rpx; [ThreadStatic] static int cxp, cyp; [ThreadStatic] static Rectangle wr;
         string vecKey, segKey;
         List<PointF[]> vecRings, vecSpokes, vecGrid, vecCoast, vecTerm, vecAur10, vecAur50, vecEs;
         List<KeyValuePair<PointF, string>> ringLab;
