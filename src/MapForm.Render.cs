@@ -308,8 +308,7 @@ namespace UtcPropClock
             return (al << 24) | ((200 * al / 255) << 16) | ((140 * al / 255) << 8) | (230 * al / 255);
         }
 
-        // Es-Ebene aus dem Raster der Ansicht (Zeilen × Spalten, auf W × H gestreckt): orange schraffiert,
-        // wo die Wolke liegt (ab 2 Stationen schwach, ab 3 kräftig)
+        // Es-Ebene aus dem Raster der Ansicht (RenderEsGrid: Deckkraft 0..1 je Bildpunkt, schon schraffiert): orange
         static int[] EsPixels(float[,] esg, int W, int H)
         {
             int rows = esg.GetLength(0), cols = esg.GetLength(1);
@@ -318,8 +317,8 @@ namespace UtcPropClock
                 for (int x = 0; x < W; x++)
                 {
                     float v = esg[(int)((long)y * rows / H), (int)((long)x * cols / W)];
-                    if (!(v >= 2) || (x + y) % 8 >= 3) continue;
-                    int al = v >= 3 ? 200 : 110;
+                    if (!(v > 0)) continue;
+                    int al = (int)(Math.Min(1f, v) * 255);
                     px[y * W + x] = (al << 24) | ((240 * al / 255) << 16) | ((120 * al / 255) << 8);
                 }
             return px;
