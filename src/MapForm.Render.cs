@@ -48,6 +48,7 @@ namespace UtcPropClock
         Bitmap RenderCore(int idx, int W, int H, bool azi, double zoom, double tx, double ty, bool cur, bool coarse, int threads, Func<bool> cancel)
         {
             int ver = dataVersion, slot = idx + (azi ? 0 : 22);
+            if (cur) { rcH = H; rcRows = 0; }   // Fortschritt für Wartebalken und Watchdog
             FCtx ctx;
             float[,] g = FusedGrid(idx % 11, idx >= 11, out ctx);
             if (showEs) g = EsApplied(idx, g);
@@ -96,7 +97,6 @@ namespace UtcPropClock
                 }
                 catch { cb.Dispose(); }
             }
-            if (cur) { rcH = H; rcRows = 0; }
             int[] px = new int[W * H];
             RunRows(H, inter, stop, delegate(int y)
             {
@@ -419,7 +419,7 @@ namespace UtcPropClock
         {
             if (IsDisposed) return;
             int W = canvas.ClientSize.Width, H = canvas.ClientSize.Height, pi = azimuthal ? 0 : 1;
-            bool due = !waiting && !Headless && W >= 50 && H >= 50
+            bool due = !waiting && AnyBitmap() != null && W >= 50 && H >= 50
                 && ((canvas.ShowAur && live.Aurora != null && aurKey[pi] != LayerKey(0, azimuthal, W, H))
                  || (canvas.ShowEs && esGrid != null && esKey[pi] != LayerKey(1, azimuthal, W, H)));
             layWaitLbl.Visible = layWaitBar.Visible = due;
