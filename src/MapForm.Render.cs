@@ -52,7 +52,8 @@ namespace UtcPropClock
             FCtx ctx;
             float[,] g = FusedGrid(idx % 11, idx >= 11, out ctx);
             if (showEs) g = EsApplied(idx, g);
-            bool lp = idx >= 11, inter = threads > 1, cut = false;
+            bool lp = idx >= 11, inter = threads > 1;
+            int done = 0;                       // fertige Zeilen; fehlt eine, gilt das Bild als abgebrochen
             double decl, ssLon; SubSolar(DateTime.UtcNow, out decl, out ssLon);
             double sD = Math.Sin(decl), cD = Math.Cos(decl);
             int na = nightAlpha, bg = SystemColors.Control.ToArgb();
@@ -72,7 +73,7 @@ namespace UtcPropClock
                 int[] cp = new int[W * H];
                 RunRows((H + 3) / 4, inter, stop, delegate(int r)
                 {
-                    if (stop()) { cut = true; return; }
+                    if (stop()) return;
                     SetView(W, H, azi, zoom, tx, ty);
                     for (int x0 = 0; x0 < W; x0 += 4)
                     {
@@ -80,8 +81,10 @@ namespace UtcPropClock
                         for (int y = r * 4; y < Math.Min(H, r * 4 + 4); y++)
                             for (int x = x0; x < Math.Min(W, x0 + 4); x++) cp[y * W + x] = c;
                     }
+                    Interlocked.Increment(ref done);
                 });
-                if (cut || stop()) return null;
+                if (done < (H + 3) / 4 || stop()) return null;
+                done = 0;
                 Bitmap cb = ToBitmap(cp, W, H);
                 double[] view = { zoom, tx, ty };
                 try
@@ -100,12 +103,13 @@ namespace UtcPropClock
             int[] px = new int[W * H];
             RunRows(H, inter, stop, delegate(int y)
             {
-                if (stop()) { cut = true; return; }
+                if (stop()) return;
                 SetView(W, H, azi, zoom, tx, ty);
                 for (int x = 0; x < W; x++) px[y * W + x] = pix(x, y);
+                Interlocked.Increment(ref done);
                 if (cur) Interlocked.Increment(ref rcRows);
             });
-            if (cut || stop()) return null;
+            if (done < H || stop()) return null;
             return ToBitmap(px, W, H);
         }
 
@@ -370,17 +374,17 @@ namespace UtcPropClock
                 {
                     if (kind == 0)
                     {
-                        int[] ap = new int[W * H]; bool cut = false;
+                        int[] ap = new int[W * H]; int done = 0;
                         RunRows(H, false, cancel, delegate(int y)
                         {
-                            if (cancel()) { cut = true; return; }
+                            if (cancel()) return;
                             SetView(W, H, azi, v[0], v[1], v[2]);
                             double la, lo;
                             for (int x = 0; x < W; x++)
                                 if (Unproject(x, y, out la, out lo)) ap[y * W + x] = AurPixel(LiveData.AurAtF(aur, la, lo));
-                            Interlocked.Increment(ref lyRows);
+                            Interlocked.Increment(ref done); Interlocked.Increment(ref lyRows);
                         });
-                        if (!cut) px = ap;
+                        if (done == H) px = ap;
                     }
                     else
                     {
