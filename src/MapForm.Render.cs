@@ -367,6 +367,7 @@ namespace UtcPropClock
                 catch { lock (layerQueue) { layerBusy = false; lyItem = -1; } return; }
                 byte[,] aur = live.Aurora;
                 if (W < 50 || H < 50 || key == (kind == 0 ? aurKey[pi] : esKey[pi]) || (kind == 0 ? aur == null : esGrid == null)) continue;
+                if (kind == 1 && azi != azimuthal) continue;   // RenderEsGrid rechnet in der angezeigten Projektion
                 Func<bool> cancel = delegate { return CalcAbort || IsDisposed || !SameV(ViewOf(azi ? 0 : 22), v); };
                 lyRows = 0; lyH = H; lyItem = item;
                 int[] px = null;
