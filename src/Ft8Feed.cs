@@ -192,7 +192,7 @@ namespace UtcPropClock {
     static int Rb(Stream s) { int x = s.ReadByte(); if (x < 0) throw new EndOfStreamException(L.T("Verbindung geschlossen")); return x; }
 
     void Session() {
-      State = L.T("verbinde …"); tc = new TcpClient(); tc.Connect("mqtt.pskreporter.info", 1883);
+      State = L.T("verbinde …"); tc = new TcpClient(); tc.Connect(Net.Host("mqtt.pskreporter.info"), 1883);
       tc.ReceiveTimeout = 90000;
       var s = tc.GetStream();
       // CONNECT, clean session, version 4

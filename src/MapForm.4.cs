@@ -472,6 +472,7 @@ namespace UtcPropClock
                     string key = l.Substring(0, i).Trim(), v = l.Substring(i + 1).Trim();
                     if (key == "PreloadDelaySec") int.TryParse(v, out PreloadDelaySec);
                     else if (key == "PreloadRefreshMin") int.TryParse(v, out PreloadRefreshMin);
+                    else if (key == "DataServer" && v.Length > 0) Net.UseServer(v);
                 }
             }
             catch { }

@@ -182,6 +182,17 @@ static class WwReader {
 
 // Why data downloads fail.
 public static class Net {
+  // DataServer=host:port (UtcClockMap.ini): every http(s) request goes to http://<DataServer>/<host><path and query>,
+  // the RBN and PSKReporter feeds to its host (stand-ins, stubs/DataServer).
+  static string server;
+  class ToServer : IWebRequestCreate {
+    public WebRequest Create(Uri u) { return WebRequest.CreateDefault(server == null ? u : new Uri("http://" + server + "/" + u.Host + u.PathAndQuery)); }
+  }
+  public static void UseServer(string hostPort) {
+    server = hostPort;
+    WebRequest.RegisterPrefix("http://", new ToServer()); WebRequest.RegisterPrefix("https://", new ToServer());
+  }
+  public static string Host(string host) { return server == null ? host : server.Split(':')[0]; }
   class St { public string Msg; public bool Tls; public DateTime T; }
   static readonly Dictionary<string, St> last = new Dictionary<string, St>();
   public static void Fail(string src, Exception ex) {

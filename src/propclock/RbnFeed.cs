@@ -257,7 +257,7 @@ internal class RbnFeed {
             try {
                 using (var c=new TcpClient()) {
                     client=c;
-                    var ar=c.BeginConnect("telnet.reversebeacon.net",7000,null,null);
+                    var ar=c.BeginConnect(Net.Host("telnet.reversebeacon.net"),7000,null,null);
                     if(!ar.AsyncWaitHandle.WaitOne(10000)) throw new Exception("Timeout");
                     c.EndConnect(ar);
                     c.ReceiveTimeout=180000;
