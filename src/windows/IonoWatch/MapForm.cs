@@ -296,12 +296,16 @@ public partial class MapForm : Form {
       for (int c = 0; c < 361; c++) bas[r, c] = (float)Evaluate(x, 90 - r, -180 + c, rowProv, tmp);
       return tmp;
     }, tmp => { });
+    BuildGlobal(x, bas);   // weltweites Feld: gObsBins, gMeanB, x.GB
+    if (!lp) { var hsw = Stopwatch.StartNew(); Holdout(bnd, x); holdMs[bnd] = hsw.ElapsedMilliseconds; }
+    x.GW = gWeight[bnd]; x.SW = sWeight[bnd];
     x.Corr = x.Model != null ? CorrField(x, ix, bas) : null;
     for (int r = 0; r < 181; r++)
       for (int c = 0; c < 361; c++)
         outp[r, c] = x.Corr == null ? bas[r, c] : (float)ApplyCorr(bas[r, c], x.Corr[r, c]);
     stCellsFt8[ix] = stCellsWspr[ix] = stCellsSolar[ix] = stCellsAbs[ix] = 0;
     stSpill[ix] = x.Corr == null ? "--" : x.CorrN + L.T(" Stationen, bandweit ") + x.CorrOff.ToString("+0.0;−0.0;0", L.Ci) + " dB" + (x.StretchNote.Length > 0 ? L.T("; Reichweite ") + x.StretchNote : "");
+    if (FarDiagOn) FarDiag(x, bas, outp, bnd, lp);
     fused[ix] = outp;
     ctxCache[ix] = x;
     fusedVer[ix] = ver;
