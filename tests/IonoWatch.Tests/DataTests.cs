@@ -53,6 +53,7 @@ namespace IonoWatch.Tests
             { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
             p.BeginOutputReadLine(); p.BeginErrorReadLine();
             Until(() => { try { using (new TcpClient("127.0.0.1", port)) return true; } catch { return false; } });
+            Assert.False(p.HasExited, "stand-in did not start (port " + port + " in use?)");
             return p;
         }
         internal static void Until(Func<bool> ok)
