@@ -177,7 +177,7 @@ namespace UtcPropClock
                 }
                 Wspr = spots; Activity = act; WsprTime = DateTime.UtcNow; WsprState = "ok";
             }
-            catch (Exception ex) { WsprState = L.T("nicht erreichbar (") + ex.Message + ")"; }
+            catch (Exception ex) { WsprState = L.T("nicht erreichbar (") + ex.Message + ")"; Net.Fail("WSPR", ex); }
         }
 
         // worldwide WSPR paths of the last 30 min (1000..20000 km) on a 2° grid

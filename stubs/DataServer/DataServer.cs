@@ -8,6 +8,7 @@
 // Feeds.cs: RBN telnet (port 7000), PSKReporter MQTT (1883), CW Skimmer telnet (7300).
 // The values come from the files in the data folder (stubs/DataServer/data), read again on every request;
 // ages there are minutes before now, so every time stamp is relative to the current time.
+// Without its data file a source is down (HTTP 503, telnet closes, MQTT refuses).
 // Start: mono bin/stubs/DataServer.exe [data folder] [http port]   (defaults: stubs/DataServer/data, 8580)
 using System;
 using System.Collections.Generic;
@@ -59,6 +60,7 @@ static partial class DataServer
                 body = Encoding.UTF8.GetBytes(s);
             }
         }
+        catch (FileNotFoundException ex) { code = 503; body = Encoding.UTF8.GetBytes("source down, no data file: " + Path.GetFileName(ex.FileName)); }
         catch (Exception ex) { code = 500; body = Encoding.UTF8.GetBytes(ex.ToString()); }
         try
         {

@@ -112,10 +112,11 @@ static partial class DataServer
             var body = new byte[len]; for (int got = 0; got < len;) { int x = s.Read(body, got, len - got); if (x <= 0) throw new EndOfStreamException(); got += x; }
             switch (h >> 4)
             {
-                case 1:   // CONNECT: protocol "MQTT" level 4, else refused with code 1
+                case 1:   // CONNECT: protocol "MQTT" level 4, else refused with code 1; without ft8.txt code 3 (unavailable)
                     bool ok = len > 6 && Encoding.ASCII.GetString(body, 2, 4) == "MQTT" && body[6] == 4;
-                    Packet(s, 0x20, new byte[] { 0, (byte)(ok ? 0 : 1) });
-                    if (!ok) return;
+                    int rc = !ok ? 1 : File.Exists(Path.Combine(dataDir, "ft8.txt")) ? 0 : 3;
+                    Packet(s, 0x20, new byte[] { 0, (byte)rc });
+                    if (rc != 0) return;
                     break;
                 case 8:   // SUBSCRIBE: packet id, then topic filters with their QoS; granted QoS 0
                     var ack = new List<byte> { body[0], body[1] };
@@ -157,6 +158,7 @@ static partial class DataServer
                 Thread.Sleep(RepeatMs);
             }
         }
+        catch (FileNotFoundException) { s.Close(); }   // ft8.txt gone: the source goes down
         catch (IOException) { }   // the connection ended
         catch (ObjectDisposedException) { }
     }

@@ -58,7 +58,7 @@ namespace IonoWatch.Tests
         }
         internal static void Until(Func<bool> ok)
         {
-            for (int i = 0; i < 150 && !ok(); i++) { Application.DoEvents(); Thread.Sleep(100); }
+            for (int i = 0; i < 150 && !ok(); i++) Thread.Sleep(100);
         }
         static object Live() { L.Init(Dir, "de"); return Activator.CreateInstance(Priv.T("LiveData"), true); }
         // a clock without its own hourly fetch, so that the test's fetches are the only ones
