@@ -28,7 +28,7 @@ namespace IonoWatch.Tests
             File.WriteAllLines(Path.Combine(data, "ft8.txt"), new[] { "1 20m K1ABC FN42 DL1ABC JO62qm -12", "2 20m DL1ABC JO62qm JA1XYZ PM95 -17",
                 "2 20m DK2XY JO52 VK3ABC QF22 -15", "3 20m PY2ABC GG66 ZS6ABC KG44 -9", "1 40m G4ABC IO91 DL1ABC JO62qm -3" });
             File.WriteAllLines(Path.Combine(data, "wspr.txt"), new[] { "3 14 K1JT FN20 DL1ABC JO62qm -18 37", "4 14 DL1ABC JO62qm VK2ABC QF56 -27 30", "40 14 W3XYZ FM19 DL1ABC JO62qm -5 37" });
-            File.WriteAllLines(Path.Combine(data, "rbn.txt"), new[] { "2 W3LPL-# 14025.0 DL1ABC 18 24", "2 DK9IP-# 14012.5 W1AW 15 22" });
+            File.WriteAllLines(Path.Combine(data, "rbn.txt"), new[] { "skimmer W3LPL-# FM19", "2 W3LPL-# 14025.0 DL1ABC 18 24", "2 DK9IP-# 14012.5 W1AW 15 22" });
             File.WriteAllLines(Path.Combine(data, "skimmer.txt"), new[] { "14025.0 K1ABC 21 26", "7012.3 G4ABC 28 30" });
             File.WriteAllLines(Path.Combine(Dir, "UtcClockMap.ini"), new[] { "Call=DL1ABC", "Locator=JO62qm", "CallFromDx=0", "LocFromDx=0", "DataServer=127.0.0.1:8593" });
             string dd = Path.Combine(Dir, "data"); Directory.CreateDirectory(dd);
@@ -54,9 +54,9 @@ namespace IonoWatch.Tests
                     var ws = Evs(Priv.Get(x, "Wspr")).ToList();
                     Assert.Equal("K1JT–DL1ABC", Who(ws.Single()));
                     Assert.Equal(-4.0, (double)Priv.Get(ws[0], "Cw"), 3);
-                    // RBN: a near skimmer hearing a far station (own RBN spots need the skimmer's place, SkLoc)
+                    // RBN: a near skimmer hearing a far station; own spots from telnet and spots.php, located through call_info
                     Assert.Equal("W1AW–DK9IP", Who(Evs(Priv.Get(x, "Rbn")).Single()));
-                    Assert.Equal(new[] { "FT8 JA1XYZ", "WSPR VK2ABC" }, ((IEnumerable)Priv.Get(x, "OwnList")).Cast<object>().Select(Who).OrderBy(s => s));
+                    Assert.Equal(new[] { "FT8 JA1XYZ", "RBN W3LPL", "WSPR VK2ABC" }, ((IEnumerable)Priv.Get(x, "OwnList")).Cast<object>().Select(Who).OrderBy(s => s));
                     // own skimmer: the stations heard here on this band
                     Assert.Equal("RX K1ABC", Who(((IEnumerable)Priv.Get(x, "RevList")).Cast<object>().Single()));
                     Assert.True((int)Priv.Get(x, "NearRx") >= 1);
@@ -68,7 +68,7 @@ namespace IonoWatch.Tests
                     Assert.Contains("20 m SP: 2 Paare", info);
                     Assert.Contains("20 m SP: 1 Paare", info);
                     Assert.Matches(@"Status: verbunden, \d+ Spots, davon [1-9]\d* mit Bezug zum QTH", info);
-                    Assert.Contains("20 m: 2 eigene Spots in 30 min", info);
+                    Assert.Contains("20 m: 3 eigene Spots in 30 min", info);
                     Assert.Matches(@"Skimmer-Telnet: verbunden, [1-9]\d* Spots", info);
                     // stand-ins stopped: the connections dialog names the sources and why
                     p.Kill(); p.WaitForExit(5000);
