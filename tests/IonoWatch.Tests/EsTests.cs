@@ -60,9 +60,9 @@ namespace IonoWatch.Tests
                 // Schraffur am Mittelpunkt, leer über dem Atlantik
                 float[,] r = (float[,])Es(f, "RenderEsGrid", 900, 520, new double[] { 1, 0, 0 }, false, null, 1, (bool?)false);
                 var wr = (System.Drawing.Rectangle)Priv.Get(f, "wr");
-                int px = wr.X + (int)((14.6 + 180) / 360 * wr.Width), py = wr.Y + (int)((90 - 45.7) / 180 * wr.Height);
+                int px = wr.X + (int)(196.0 / 360 * wr.Width), py = wr.Y + (int)(44.0 / 180 * wr.Height);   // 46° N 16° O
                 float mx = 0, mn = 1;
-                for (int d = 0; d < 7; d++) { mx = Math.Max(mx, r[py, px + d]); mn = Math.Min(mn, r[py, px + d]); }
+                for (int d = -3; d <= 3; d++) { mx = Math.Max(mx, r[py, px + d]); mn = Math.Min(mn, r[py, px + d]); }
                 Assert.True(mx >= 0.45f && mn > 0 && mn < mx, "hatched: lines and a light tint between");
                 Assert.Equal(0f, r[wr.Y + wr.Height / 2 - 20, wr.X + wr.Width / 3]);
             }
