@@ -116,10 +116,10 @@ namespace UtcPropClock
                     if (!Unproject(Math.Min(W - 1, x + st / 2), Math.Min(H - 1, y + st / 2), out la, out lo)) continue;
                     double es = EsAt(g, la, lo);
                     if (es < 3) continue;
-                    float a = (float)(0.45 + 0.35 * Smooth(3, 10, es));
+                    float a = (float)(0.6 + 0.3 * Smooth(3, 10, es));
                     for (int yy = y; yy < Math.Min(H, y + st); yy++)
                         for (int xx = x; xx < Math.Min(W, x + st); xx++)
-                            res[yy, xx] = (xx + yy) % 7 < 2 ? a : a * 0.2f;   // Diagonalen, dazwischen leicht getönt
+                            res[yy, xx] = (xx + yy) % 7 < 2 ? a : a * 0.25f;   // Diagonalen, dazwischen leicht getönt
                 }
             };
             if (threads > 1) RunRows(rows, true, cancel, row);
