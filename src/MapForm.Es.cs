@@ -30,8 +30,8 @@ namespace UtcPropClock
                         if (err != null) { ErrLog("Sporadic-E", err); return; }
                         esGrid = eg; esBand = bg; esFo = esFoNext; esFt8Only = esFt8OnlyNext;
                         esPatches = patches; esTime = DateTime.UtcNow;
-                        EsNote = patches + (patches == 1 ? L.T(" Wolke") : L.T(" Wolken")) + ", " + used + L.T(" von ") + spots
-                            + L.T(" Spots verwendet, ") + Hm(esTime) + "\n" + log.Replace("\r", "").TrimEnd();
+                        EsNote = patches + (patches == 1 ? L.T(" Wolke") : L.T(" Wolken")) + ", " + used + "/" + spots + L.T(" Spots")
+                            + ", " + Hm(esTime) + "\n" + log.Replace("\r", "").TrimEnd();   // verwendet/alle
                         esVersion++;
                         if (showEs) Render(); else UpdateInfo();
                     }));

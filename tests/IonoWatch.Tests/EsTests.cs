@@ -51,7 +51,7 @@ namespace IonoWatch.Tests
                 Es(f, "EsComputeAsync");
                 for (int i = 0; i < 200 && (int)Priv.Get(f, "esVersion") == v0; i++) { Application.DoEvents(); Thread.Sleep(25); }
                 Assert.Equal(1, (int)Priv.Get(f, "esPatches"));
-                Assert.StartsWith("1 Wolke, " + N * N + " von " + N * N + " Spots verwendet", MapForm.EsNote);
+                Assert.StartsWith("1 Wolke, " + N * N + "/" + N * N + " Spots", MapForm.EsNote);
                 Assert.Contains(((List<KeyValuePair<string, int>>)Es(f, "StatusLines")), l => l.Key == "Es=1 Wolke");
                 Assert.True((double)Es(f, "EsAt", Priv.Get(f, "esGrid"), 45.7, 14.6) >= 3);
                 Assert.Equal(10, (int)Es(f, "EsBandAt", 45.7, 14.6));
