@@ -97,12 +97,12 @@ namespace UtcPropClock
             return 1 - 0.25 * Smooth(0, 20, Math.Abs(lat)) * (1 - s);
         }
 
-        // Es-Ebene einer Ansicht v = {Zoom, tx, ty}: Deckkraft 0..1 der orangen Schraffur je Pixel [y, x],
+        // Es-Ebene der angezeigten Projektion in der Ansicht v = {Zoom, tx, ty}: Deckkraft 0..1 der orangen Schraffur je Pixel [y, x],
         // 0 außerhalb der Wolken (ab 3 Stationen); coarse: je 4×4 Pixel ein Punkt; null bei Abbruch
-        float[,] RenderEsGrid(int W, int H, double[] v, bool coarse, Func<bool> cancel, int threads, bool? azi = null)
+        float[,] RenderEsGrid(int W, int H, double[] v, bool coarse, Func<bool> cancel, int threads)
         {
             float[,] g = esGrid;
-            bool az = azi ?? azimuthal;
+            bool az = azimuthal;
             float[,] res = new float[H, W];
             if (g == null) return res;
             int st = coarse ? 4 : 1, rows = (H + st - 1) / st;

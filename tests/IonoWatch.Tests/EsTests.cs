@@ -9,8 +9,9 @@ using Xunit;
 
 namespace IonoWatch.Tests
 {
-    public class EsTests
+    public class EsTests : IDisposable
     {
+        public void Dispose() { MapForm.TestMode = false; }   // the clock does not save in test mode
         static readonly Type MF = typeof(MapForm);
         const int N = 7;
         static string DataDir { get { return Path.Combine(Path.GetDirectoryName(Application.ExecutablePath), "data"); } }
@@ -32,7 +33,7 @@ namespace IonoWatch.Tests
         {
             MapForm.TestMode = true; MapForm.NoDx = true;
             File.WriteAllLines(Path.Combine(Path.GetDirectoryName(Application.ExecutablePath), "UtcClockMap.ini"),
-                new[] { "LocFromDx=0", "Locator=JO40", "Es=1" });
+                new[] { "LocFromDx=0", "Locator=JO40", "Es=1", "Azimuthal=0" });
             L.Init(Path.GetDirectoryName(Application.ExecutablePath), "de");
             return new MapForm(headless);
         }
@@ -58,7 +59,7 @@ namespace IonoWatch.Tests
                 Assert.True((bool)Es(f, "EsFt8OnlyAt", 45.7, 14.6));
                 Assert.Equal(-1, (int)Es(f, "EsBandAt", 20.0, -60.0));
                 // Schraffur am Mittelpunkt, leer über dem Atlantik
-                float[,] r = (float[,])Es(f, "RenderEsGrid", 900, 520, new double[] { 1, 0, 0 }, false, null, 1, (bool?)false);
+                float[,] r = (float[,])Es(f, "RenderEsGrid", 900, 520, new double[] { 1, 0, 0 }, false, null, 1);
                 var wr = (System.Drawing.Rectangle)Priv.Get(f, "wr");
                 int px = wr.X + (int)(196.0 / 360 * wr.Width), py = wr.Y + (int)(44.0 / 180 * wr.Height);   // 46° N 16° O
                 float mx = 0, mn = 1;
