@@ -5,6 +5,8 @@ cd "$(dirname "$0")/.."
 dotnet build IonoWatch.csproj -nologo -v q -clp:ErrorsOnly
 gcc -shared -fPIC -O2 -o bin/libwinapi.so stubs/winapi/winapi.c
 cp stubs/winapi/IonoWatch.exe.config bin/IonoWatch.exe.config
+# the data stand-in (internet sources and spot feeds): bin/stubs/DataServer.exe
+dotnet build stubs/DataServer/DataServer.csproj -nologo -v q -clp:ErrorsOnly
 # ITU-R engine stand-in (stubs/iturhfprop) and what the data stand-in serves in place of GitHub:
 # the engine as ITURHFProp_x64.exe, placeholder DLLs and data files (EnsureEngine/EnsureMonthData)
 dotnet build stubs/iturhfprop/ITURHFProp.csproj -nologo -v q -clp:ErrorsOnly
