@@ -4,8 +4,17 @@ using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
+namespace System.Runtime.CompilerServices { sealed class ModuleInitializerAttribute : Attribute { } }
+
 namespace IonoWatch.Tests
 {
+    static class Offline
+    {
+        // every test's downloads and feeds go to this machine (nothing listens on 8599 unless a test starts it)
+        [System.Runtime.CompilerServices.ModuleInitializer]
+        internal static void Init() { UtcPropClock.Net.UseServer("127.0.0.1:8599"); }
+    }
+
     // Reaches the program's own non-public members, as the program itself calls them.
     static class Priv
     {
