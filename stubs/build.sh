@@ -24,4 +24,3 @@ for m in 01 02 03 04 05 06 07 08 09 10 11 12; do
   done
 done
 dotnet build stubs/commander/Commander.csproj -nologo -v q -clp:ErrorsOnly
-
