@@ -512,10 +512,12 @@ namespace UtcPropClock
             	bool found = false;
             	foreach (System.Diagnostics.Process q in all)
             	{
+                	try {
                 	if (!found)
                     	foreach (string n in DxApps)
                         	if (string.Equals(q.ProcessName, n, StringComparison.OrdinalIgnoreCase))
                             	{ found = true; break; }
+                	} catch (InvalidOperationException) { }	/* Prozess inzwischen beendet: kein DX-Programm */
                 	q.Dispose();
             	}
             	return found;
