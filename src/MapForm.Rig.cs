@@ -26,7 +26,7 @@ namespace UtcPropClock
                 double rx = double.NaN, tx = double.NaN; int sp = -1;
                 try {
                     using (TcpClient tc = new TcpClient()) {
-                        if (!tc.ConnectAsync("127.0.0.1", 52002).Wait(2000)) throw new IOException("Commander: keine Verbindung");
+                        tc.Connect("127.0.0.1", 52002);   // dieser Rechner: angenommen oder sofort abgewiesen
                         tc.ReceiveTimeout = 2000; tc.SendTimeout = 2000;
                         NetworkStream ns = tc.GetStream();
                         rx = RigKHz(RigAsk(ns, "CmdGetFreq"));

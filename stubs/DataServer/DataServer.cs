@@ -65,6 +65,7 @@ static partial class DataServer
         try
         {
             ctx.Response.StatusCode = code;
+            ctx.Response.KeepAlive = false;   // no idle connection is left behind when the stand-in stops
             ctx.Response.ContentLength64 = body.Length;
             ctx.Response.OutputStream.Write(body, 0, body.Length);
             ctx.Response.Close();

@@ -36,7 +36,7 @@ namespace IonoWatch.Tests
                         {
                             var c = h.GetContext(); string s;
                             lock (Pages) Pages.TryGetValue(c.Request.Url.AbsolutePath.TrimStart('/'), out s);
-                            var b = Encoding.UTF8.GetBytes(s ?? ""); c.Response.StatusCode = s == null ? 404 : 200;
+                            var b = Encoding.UTF8.GetBytes(s ?? ""); c.Response.StatusCode = s == null ? 404 : 200; c.Response.KeepAlive = false;
                             c.Response.OutputStream.Write(b, 0, b.Length); c.Response.Close();
                         }
                     }
@@ -102,7 +102,7 @@ namespace IonoWatch.Tests
             }
             finally
             {
-                if (p != null && !p.HasExited) p.Kill();
+                if (p != null) try { p.Kill(); } catch (InvalidOperationException) { }   // already stopped above
                 File.Delete(Path.Combine(Dir, "UtcClockMap.ini"));
                 Directory.Delete(data, true);
             }

@@ -83,7 +83,7 @@ namespace IonoWatch.Tests
             }
             finally
             {
-                if (!p.HasExited) p.Kill();
+                try { p.Kill(); } catch (InvalidOperationException) { }   // already stopped above
                 File.Delete(Path.Combine(Dir, "UtcClockMap.ini"));
                 Directory.Delete(data, true);
             }

@@ -12,7 +12,23 @@ namespace IonoWatch.Tests
     {
         // every test's downloads and feeds go to this machine (nothing listens on 8599 unless a test starts it)
         [System.Runtime.CompilerServices.ModuleInitializer]
-        internal static void Init() { UtcPropClock.Net.UseServer("127.0.0.1:8599"); }
+        internal static void Init()
+        {
+            UtcPropClock.Net.UseServer("127.0.0.1:8599");
+            // the forms of many tests share one process: Mono adds pool threads only slowly while the CPU is busy
+            System.Threading.ThreadPool.SetMinThreads(32, 32);
+            // Mono does not end the test domain while a pool thread still waits for a web request: let the forms' last fetches finish
+            AppDomain.CurrentDomain.DomainUnload += delegate
+            {
+                for (int i = 0; i < 600 && Busy() > 0; i++) System.Threading.Thread.Sleep(50);
+            };
+        }
+        static int Busy()
+        {
+            int w, io, mw, mio;
+            System.Threading.ThreadPool.GetAvailableThreads(out w, out io); System.Threading.ThreadPool.GetMaxThreads(out mw, out mio);
+            return mw - w;
+        }
     }
 
     // Reaches the program's own non-public members, as the program itself calls them.

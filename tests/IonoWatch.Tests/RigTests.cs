@@ -40,7 +40,7 @@ namespace IonoWatch.Tests
             {
                 try
                 {
-                    for (int i = 0; i < 100 && !Listening(); i++) System.Threading.Thread.Sleep(100);
+                    for (int i = 0; i < 100 && !Answers(); i++) System.Threading.Thread.Sleep(100);
                     Priv.Set(m, "band", 3);
                     Poll(m);
                     Assert.True((bool)Priv.Get(m, "RigValid"));
@@ -58,9 +58,19 @@ namespace IonoWatch.Tests
             }
         }
 
-        static bool Listening()
+        // the stand-in is up and has answered once
+        static bool Answers()
         {
-            try { using (new TcpClient("127.0.0.1", 52002)) return true; } catch (SocketException) { return false; }
+            try
+            {
+                using (var c = new TcpClient("127.0.0.1", 52002))
+                {
+                    byte[] q = System.Text.Encoding.ASCII.GetBytes("<command:10>CmdGetFreq<parameters:0>");
+                    c.GetStream().Write(q, 0, q.Length); c.ReceiveTimeout = 5000;
+                    return c.GetStream().Read(new byte[64], 0, 64) > 0;
+                }
+            }
+            catch (Exception e) when (e is SocketException || e is IOException) { return false; }
         }
 
         [Fact]
