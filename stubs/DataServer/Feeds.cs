@@ -48,6 +48,13 @@ static partial class DataServer
     }
     static void Send(NetworkStream s, string t) { var b = Encoding.ASCII.GetBytes(t); s.Write(b, 0, b.Length); }
 
+    // one telnet spot line as RBN and CW Skimmer send it
+    static string Spot(string spotter, string khz, string dx, string mode, string snr, string wpm, string z)
+    {
+        return "DX de " + (spotter + ":").PadRight(11) + double.Parse(khz, Ci).ToString("0.0", Ci).PadLeft(9) + "  " + dx.PadRight(12) + mode +
+            snr.PadLeft(3) + " dB  " + wpm.PadLeft(2) + " WPM  CQ      " + z + "\r\n";
+    }
+
     // rbn.txt: age spotter freq dx snr wpm (lines "skimmer <call> <grid>" are for spots.php)
     static void Rbn(TcpClient c)
     {
@@ -59,8 +66,7 @@ static partial class DataServer
             string z = DateTime.UtcNow.ToString("HHmm", Ci) + "Z";
             foreach (var f in Rows("rbn.txt"))
                 if (f[0] != "skimmer")
-                    Send(s, "DX de " + (f[1] + ":").PadRight(11) + double.Parse(f[2], Ci).ToString("0.0", Ci).PadLeft(9) + "  " + f[3].PadRight(12) + " CW  " +
-                        f[4].PadLeft(3) + " dB  " + (f.Length > 5 ? f[5] : "20").PadLeft(2) + " WPM  CQ      " + z + "\r\n");
+                    Send(s, Spot(f[1], f[2], f[3], " CW  ", f[4], f.Length > 5 ? f[5] : "20", z));
             Thread.Sleep(RepeatMs);
         }
     }
@@ -75,8 +81,7 @@ static partial class DataServer
         {
             string z = DateTime.UtcNow.ToString("HHmm", Ci) + "Z";
             foreach (var f in Rows("skimmer.txt"))
-                Send(s, "DX de " + (call + "-#:").PadRight(11) + double.Parse(f[0], Ci).ToString("0.0", Ci).PadLeft(9) + "  " + f[1].PadRight(12) + " " +
-                    f[2].PadLeft(3) + " dB  " + (f.Length > 3 ? f[3] : "20").PadLeft(2) + " WPM  CQ      " + z + "\r\n");
+                Send(s, Spot(call + "-#", f[0], f[1], " ", f[2], f.Length > 3 ? f[3] : "20", z));
             Thread.Sleep(RepeatMs);
         }
     }

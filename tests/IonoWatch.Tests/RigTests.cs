@@ -65,9 +65,8 @@ namespace IonoWatch.Tests
             {
                 using (var c = new TcpClient("127.0.0.1", 52002))
                 {
-                    byte[] q = System.Text.Encoding.ASCII.GetBytes("<command:10>CmdGetFreq<parameters:0>");
-                    c.GetStream().Write(q, 0, q.Length); c.ReceiveTimeout = 5000;
-                    return c.GetStream().Read(new byte[64], 0, 64) > 0;
+                    c.ReceiveTimeout = 5000;
+                    return Priv.Call(typeof(MapForm), (object)null, "RigAsk", c.GetStream(), "CmdGetFreq") != null;
                 }
             }
             catch (Exception e) when (e is SocketException || e is IOException) { return false; }
