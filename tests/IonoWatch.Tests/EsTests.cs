@@ -63,8 +63,8 @@ namespace IonoWatch.Tests
                 var wr = (System.Drawing.Rectangle)Priv.Get(f, "wr");
                 int px = wr.X + (int)(196.0 / 360 * wr.Width), py = wr.Y + (int)(44.0 / 180 * wr.Height);   // 46° N 16° O
                 float mx = 0, mn = 1;
-                for (int d = -3; d <= 3; d++) { mx = Math.Max(mx, r[py, px + d]); mn = Math.Min(mn, r[py, px + d]); }
-                Assert.True(mx >= 0.45f && mn > 0 && mn < mx, "hatched: lines and a light tint between");
+                for (int d = -7; d <= 7; d++) if (r[py, px + d] > 0) { mx = Math.Max(mx, r[py, px + d]); mn = Math.Min(mn, r[py, px + d]); }
+                Assert.True(r[py, px] > 0 && mx >= 0.45f && mn < mx, "hatched: lines and a light tint between");   // im Winter nur wenige Pixel breit
                 Assert.Equal(0f, r[wr.Y + wr.Height / 2 - 20, wr.X + wr.Width / 3]);
             }
         }
