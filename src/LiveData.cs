@@ -304,9 +304,9 @@ namespace UtcPropClock
                     }
                     else
                     {
-                        // warning: holds from Valid From to Valid To
+                        // warning: holds from Valid From to Valid To (an extended warning: to Now Valid Until)
                         var mf = Regex.Match(msg, @"Valid From: (\d{4} \w{3} \d{1,2}) (\d{2})(\d{2}) UTC");
-                        var mo = Regex.Match(msg, @"Valid To: (\d{4} \w{3} \d{1,2}) (\d{2})(\d{2}) UTC");
+                        var mo = Regex.Match(msg, @"(?:Valid To|Now Valid Until): (\d{4} \w{3} \d{1,2}) (\d{2})(\d{2}) UTC");
                         var ic = CultureInfo.InvariantCulture; var ds = DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal;
                         if (mf.Success && mo.Success)
                         {

@@ -184,6 +184,7 @@ namespace UtcPropClock {
       // b) Rufzeichen/Locator
       if (moved || callm) {
         if (rbn != null) { rbn.Stop(); rbn = new RbnFeed(qLat, qLon, MyCall.Length > 0 ? MyCall : "N0CALL", Path.Combine(dataDir, "cty.dat")); if (MyCall.Length > 0) rbn.Start(); }
+        if (moved && ft8 != null) { ft8.Stop(); ft8 = new Ft8Feed(qLat, qLon, Path.Combine(dataDir, "ft8-buffer.tsv")); ft8.Start(); }
         if (moved) { for (int i = 0; i <= 10; i++) { rel[i] = null; relLp[i] = null; } propTime = DateTime.MinValue; }
         BeginWait(true);
         MaybeRun(true);

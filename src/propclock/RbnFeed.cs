@@ -216,6 +216,7 @@ internal class RbnFeed {
     }
     // eigene Spots aus den RBN-Webdaten nachladen: beim Start ist die Tabelle sonst noch leer.
     void SeedOwn() {
+        SkLoad();
         Func<string,string> jg = url => { try { using (var wc = new WebClient()) { wc.Headers.Add("User-Agent","IonoWatch/1.0"); return wc.DownloadString(url); } } catch (WebException ex) { if (ex.Response == null) throw; using (var rd = new StreamReader(ex.Response.GetResponseStream())) return rd.ReadToEnd(); } };
         ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
         var baseUrl="https://beta.reversebeacon.net/spots.php?cdx="+myCall+"&ma=3600&s=0&r=400";
@@ -224,7 +225,6 @@ internal class RbnFeed {
         if(js.Contains("\"error\"")&&vm.Success) { verH=vm.Groups[1].Value; js=jg(baseUrl+"&h="+verH); }
         var db=cty; if(db==null) return;
         int n=0;
-        SkLoad();
         // Skimmer-Standorte gleich aus der Antwort uebernehmen (call_info)
         try { SkFromCallInfo(js); } catch {}
         foreach(Match m in Regex.Matches(js,"\\[\"([A-Z0-9/\\-#]+)\",\"([\\d.]+)\",\"([A-Z0-9/]+)\",(-?\\d+),\\d+,\"[^\"]*\",-?\\d+,\\d+,\\d+,(\\d+),(\\d+)\\]")) {

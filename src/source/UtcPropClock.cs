@@ -18,7 +18,7 @@ namespace UtcPropClock
 		private int maxLen = 1;
 		private static readonly HashSet<string> Suffix = new HashSet<string>{"P","M","MM","AM","QRP","A","B","LH","R","T"};
 		private static readonly double[,] UsArea = {{40,-98},{42.5,-71.8},{41.5,-74.5},{40.3,-77},{33.5,-83},{32,-96},{37,-120},{42,-114},{41,-83},{41.5,-88}};
-		private static readonly double[,] VeArea = {{50,-97},{45.5,-63.5},{47,-72},{45,-79},{50,-97},{52,-106},{53,-114},{50,-123},{46,-66},{47,-60}};
+		private static readonly double[,] VeArea = {{50,-97},{45.5,-63.5},{47,-72},{45,-79},{50,-97},{52,-106},{53,-114},{50,-123},{62.5,-114.4},{46,-66}};
 
 		public static Cty Load(string path)
 		{
@@ -96,7 +96,7 @@ namespace UtcPropClock
 		public readonly List<DateTime> SnrT = new List<DateTime>();
 		public double Median15(DateTime now){
 			var v=new List<int>();
-			for (int i=0;i<Snrs.Count;i++) if ((now-SnrT[i]).TotalMinutes<=15) v.Add(Snrs[i]);
+			for (int i=0;i<Snrs.Count;i++) if (i<SnrT.Count && (now-SnrT[i]).TotalMinutes<=15) v.Add(Snrs[i]);
 			if(v.Count==0)v.AddRange(Snrs);
 			v.Sort(); int n=v.Count; if(n==0)return double.NaN;
 			return n%2==1? v[n/2] : 0.5*(v[n/2-1]+v[n/2]);

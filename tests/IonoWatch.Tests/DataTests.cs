@@ -175,6 +175,10 @@ namespace IonoWatch.Tests
                 Assert.Equal(5.0, (double)Priv.Get(ld, "KpAlert"));
                 Assert.Equal("Warnung K6 (gewertet 5)", Priv.Get(ld, "KpAlertNote"));
                 Assert.Equal(5.0, (double)Priv.Get(ld, "Kp"));
+                // an extended warning holds until "Now Valid Until"
+                w["services.swpc.noaa.gov/products/alerts.json"] = "[" + msg("EXTENDED WARNING: Geomagnetic K-index of 7 expected\\r\\nExtension to Serial Number: 1\\r\\nValid From: " + t(now.AddHours(-9)) + "\\r\\nNow Valid Until: " + t(now.AddHours(2))) + "]";
+                Priv.Call(ld, "FetchKpX");
+                Assert.Equal("Warnung K7 (gewertet 6)", Priv.Get(ld, "KpAlertNote"));
             }
         }
 

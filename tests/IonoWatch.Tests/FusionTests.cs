@@ -73,5 +73,31 @@ namespace IonoWatch.Tests
                 File.Delete(Path.Combine(data, "fardiag.on"));
             }
         }
+
+        [Fact]
+        public void ReversePathSpotsAreCheckedAgainstOwnSpotsOfTheirContinent()
+        {
+            using (MapForm m = Open())
+            {
+                object rbn = Activator.CreateInstance(Priv.T("RbnFeed"), 50.5, 7.0, "DL1ABC", Path.Combine(Dir, "cty.dat"));
+                Priv.Set(rbn, "cty", Priv.Static(Priv.T("Cty"), "Load", Path.Combine(Dir, "..", "..", "stubs", "DataServer", "data", "cty.dat")));
+                Priv.Set(m, "rbn", rbn);
+                object x = Activator.CreateInstance(Priv.T("MapForm+FCtx"), true);
+                Priv.Set(x, "Bnd", 5); Priv.Set(x, "Now", DateTime.UtcNow);
+                Func<string, double, double, object> ev = (sta, la, lo) =>
+                {
+                    object e = Activator.CreateInstance(Priv.T("MapForm+Ev"), true);
+                    foreach (var kv in new Dictionary<string, object> { { "Lat", la }, { "Lon", lo }, { "Cw", 16.0 }, { "T", DateTime.UtcNow }, { "Who", sta.Split('|')[0] }, { "Sta", sta } })
+                        Priv.Set(e, kv.Key, kv.Value);
+                    return e;
+                };
+                ((System.Collections.IList)Priv.Get(x, "OwnList")).Add(ev("FT8 JA1XYZ", 35.7, 139.7));     // own FT8 spot heard in Japan
+                ((System.Collections.IList)Priv.Get(x, "RevList")).Add(ev("RX JA2ABC|AS", 35.0, 137.0));    // the skimmer hears Japan alike
+                var bas = new float[181, 361];
+                for (int r = 0; r < 181; r++) for (int c = 0; c < 361; c++) bas[r, c] = 50f;
+                Priv.Call(m, "CorrField", x, 5, bas);
+                Assert.Matches(@"^AS\t1\t[-\d.]+\t1$", ((List<string>)Priv.Get(x, "RevStats"))[0]);   // used: the own spot agrees
+            }
+        }
     }
 }

@@ -127,6 +127,12 @@ namespace IonoWatch.Tests
                 snrs.Add(20); ts.Add(now);
                 Assert.Equal(13.0, Priv.Call(w3, "Median15", now));
                 Assert.Equal(14.0, Priv.Call(w3, "Median15", now.AddMinutes(30)));
+                // the stored skimmer positions count even when the RBN web data cannot be had (nothing answers here)
+                File.WriteAllText(Path.Combine(dir, "skimmer-locs.tsv"), "OH0TEST\t60.2\t19.9\n");
+                Priv.Set(Priv.T("RbnFeed"), null, "skLoaded", false);
+                Priv.Call(rb, "SeedOnce");
+                object[] a = { "OH0TEST-#", 0.0, 0.0 };
+                Assert.True((bool)Priv.Static(Priv.T("RbnFeed"), "SkLoc", a));
             }
             finally { Directory.Delete(dir, true); }
         }
@@ -173,6 +179,7 @@ namespace IonoWatch.Tests
             Assert.Equal("K6 37 -120 NA", at("AA6XYZ"));
             Assert.Equal("K0 40 -98 NA", at("N0ABC"));
             Assert.Equal("VE3 45 -79 NA", at("VE3ABC"));
+            Assert.Equal("VE9 46 -66 NA", at("VE9ABC"));          // New Brunswick
             Assert.Equal("KL 61.4 -148.87 NA", at("KL7XX"));      // Alaska is its own entity, not a call area
             Assert.Equal("K 37.53 -91.67 NA", at("K1ABC/P"));     // portable: the entity, no call area
             Assert.Equal("DL 51 10 EU", at("DL/K1ABC"));

@@ -61,7 +61,7 @@ public partial class MapForm : Form {
     if (x.RevList.Count > 0) {
       Func<Ev, string> cont = e => {
         var c = rbn != null && rbn.CtyDb != null
-          ? rbn.CtyDb.Find(e.Sta.StartsWith("RX ") ? e.Sta.Substring(3).Split('|')[0] : e.Sta.Replace("RBN ", "").Split('-')[0]) : null;
+          ? rbn.CtyDb.Find(e.Sta.StartsWith("RX ") ? e.Sta.Substring(3).Split('|')[0] : e.Sta.Substring(e.Sta.IndexOf(' ') + 1).Split('-')[0]) : null;
         return c == null ? "?" : c.Cont;
       };
       // Abweichung der eigenen Spots je Kontinent; ab drei Rueckweg-Spots gilt ein
