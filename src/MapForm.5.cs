@@ -564,6 +564,7 @@ namespace UtcPropClock
         {
             wdTimer.Stop();
             SaveCache();
+            lock (antV) if (antLoaded) AntSave();
             CalcAbort = true; /* Abort the analysis thread */
             lock (renderQueue) renderQueue.Clear();
             quietTimer.Stop(); fuseTimer.Stop();

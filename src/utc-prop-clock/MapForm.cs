@@ -306,7 +306,7 @@ public partial class MapForm : Form
         canvas.MouseLeave += delegate { mapTip.Hide(canvas); tipKey = ""; };
         fuseTimer.Interval = (TestMode && File.Exists(Path.Combine(dataDir, "test-fuse60.on"))) ? 60000 : 5 * 60000;
         fuseTimer.Tick += delegate { DataChanged(); };
-        FormClosed += delegate { wdTimer.Stop(); SaveCache(); CalcAbort = true;
+        FormClosed += delegate { wdTimer.Stop(); SaveCache(); lock (antV) if (antLoaded) AntSave(); CalcAbort = true;
             lock (renderQueue) renderQueue.Clear();
             quietTimer.Stop(); fuseTimer.Stop();
             if (ft8 != null) ft8.Stop(); ft8 = null;

@@ -138,6 +138,30 @@ namespace IonoWatch.Tests
         }
 
         [Fact]
+        public void AntennaSectorsLearnedFromOwnRbnSpotsAreKeptWhenTheMapCloses()
+        {
+            File.WriteAllLines(Path.Combine(Dir, "UtcClockMap.ini"), new[] { "Call=DL1ABC", "Locator=JO62qm", "CallFromDx=0", "LocFromDx=0" });
+            string tsv = Path.Combine(Dir, "data", "antenna-sectors.tsv"); File.Delete(tsv);
+            MapForm.NoDx = true; MapForm.TestMode = false; L.Init(Dir, "de");
+            using (MapForm m = new MapForm())
+            {
+                var list = (System.Collections.IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(Priv.T("RbnPair")));
+                foreach (var kv in new[] { new object[] { "DL1ABC", 20 }, new object[] { "DL2XX", 10 }, new object[] { "DL3YY", 12 } })
+                {
+                    object p = Activator.CreateInstance(Priv.T("RbnPair"));
+                    foreach (var f in new Dictionary<string, object> { { "Band", 5 }, { "Remote", "W3LPL-#" }, { "Near", kv[0] }, { "Lat", 39.0 }, { "Lon", -77.0 }, { "T", DateTime.UtcNow.Date } })
+                        Priv.Set(p, f.Key, f.Value);
+                    ((List<int>)Priv.Get(p, "Snrs")).Add((int)kv[1]);
+                    list.Add(p);
+                }
+                Priv.Call(m, "AntLearn", 5, list);                 // W3LPL hears us 9 dB above the other two
+                m.Show(); m.Close();
+                Assert.Matches(@"^5\t\d\t9\.00\t1$", File.ReadAllText(tsv).Trim());
+            }
+            File.Delete(tsv);
+        }
+
+        [Fact]
         public void Ft8PairKeysAndRecencyMedian()
         {
             var ft = Activator.CreateInstance(Priv.T("Ft8Feed"), 52.52, 13.375, Path.Combine(Path.GetTempPath(), "iw-none.tsv"));

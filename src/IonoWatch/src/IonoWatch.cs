@@ -304,6 +304,8 @@ namespace UtcPropClock {
       long tot = sw.ElapsedMilliseconds;
       try { File.AppendAllText(Path.Combine(dataDir, "p533-run.log"), DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " hour=" + hour + " ssn=" + ssn.ToString("0.0", CultureInfo.InvariantCulture) + " raster=" + step + (useBox ? "+5" : "") + " erstes Band " + firstMsLocal(sw) + " " + tot + " ms " + (published > 0 ? "ok " + published + "/20" : "Fehler") + (errs.Count > 0 ? " (" + string.Join(" | ", errs.ToArray()) + ")" : "") + " [" + string.Join("; ", runTimes.ToArray()) + "]\r\n"); } catch { }
       flush(true, true);
+      if (Math.Abs(la - qLat) > .001 || Math.Abs(lo - qLon) > .001)   // Standort waehrend des Laufs geaendert: fuer den neuen rechnen
+        try { BeginInvoke(new MethodInvoker(() => MaybeRun(true))); } catch { }
     }
     string firstMsLocal(Stopwatch sw) { return firstMs >= 0 ? firstMs + " ms" : "?"; }
 
