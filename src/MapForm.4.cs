@@ -527,6 +527,7 @@ namespace UtcPropClock
         {
             try { if (preTimer != null) { preTimer.Stop(); preTimer.Dispose(); preTimer = null; } } catch { }
             try { if (rbn != null) rbn.Stop(); rbn = null; ft8 = null; } catch { }
+            try { netTimer.Stop(); wdTimer.Stop(); blinkTimer.Stop(); } catch { }   // laufende Timer halten das entsorgte Formular am Leben
             var d = preDone; preDone = null;
             try { if (!IsDisposed) base.Dispose(); } catch { }
             if (d != null) { try { d(); } catch { } }

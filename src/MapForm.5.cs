@@ -508,7 +508,7 @@ namespace UtcPropClock
 
         private void OnFormClosedImages(object sender, FormClosedEventArgs e)
         {
-            esTimer.Stop(); zoomTimer.Stop(); projTimer.Stop(); layWaitTimer.Stop();
+            esTimer.Stop(); zoomTimer.Stop(); projTimer.Stop(); layWaitTimer.Stop(); blinkTimer.Stop(); netTimer.Stop();
             for (int i = 0; i < 2; i++)
             {
                 if (aurBmp[i] != null) { aurBmp[i].Dispose(); aurBmp[i] = null; }

@@ -289,7 +289,7 @@ public partial class MapForm : Form
             StartFetch(); dataTimer.Start(); esTimer.Start();
             Timer t1 = new Timer { Interval = 20000 };
             t1.Tick += delegate { t1.Stop(); t1.Dispose(); EsComputeAsync(); }; t1.Start(); };
-        FormClosed += delegate { esTimer.Stop(); zoomTimer.Stop(); projTimer.Stop(); layWaitTimer.Stop();
+        FormClosed += delegate { esTimer.Stop(); zoomTimer.Stop(); projTimer.Stop(); layWaitTimer.Stop(); blinkTimer.Stop(); netTimer.Stop();
             for (int k = 0; k < 2; k++) { if (aurBmp[k] != null) aurBmp[k].Dispose(); if (esBmp[k] != null) esBmp[k].Dispose();
                 aurBmp[k] = esBmp[k] = null; aurPx[k] = esPx[k] = null; }
             canvas.ImgPix = canvas.AurPix = canvas.EsPix = null; canvas.AurImg = canvas.EsImg = null;

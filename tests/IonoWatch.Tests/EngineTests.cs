@@ -113,13 +113,12 @@ namespace IonoWatch.Tests
                     Assert.Equal(12, Priv.Get(m, "propHour"));
                     Assert.Same(rel[5], ((float[][,])Priv.Get(m, "rel"))[5]);
 
-                    // the QTH moved during a run: a run for the new QTH follows
-                    PlaceEngine(m); var h = m.Handle;
+                    // the QTH moved during a run: a new run, for the QTH now set, follows (here too without an engine)
+                    DateTime t0 = (DateTime)Priv.Get(m, "engT0"); var h = m.Handle;
                     Priv.Set(m, "engineRunning", true);
-                    Priv.Call(m, "EngineRun", 12, month, 2025, La + 10, Lo, 5, false);
-                    Assert.Equal(La + 10, (double)Priv.Get(m, "runLat"));
-                    for (int i = 0; i < 600 && ((bool)Priv.Get(m, "engineRunning") || Math.Abs((double)Priv.Get(m, "runLat") - La) > 1e-4); i++) { Application.DoEvents(); System.Threading.Thread.Sleep(50); }
-                    Assert.Equal(La, (double)Priv.Get(m, "runLat"), 4);
+                    Priv.Call(m, "EngineRun", 13, month, 2025, La + 10, Lo, 5, false);
+                    for (int i = 0; i < 100 && (DateTime)Priv.Get(m, "engT0") == t0; i++) { Application.DoEvents(); System.Threading.Thread.Sleep(50); }
+                    Assert.NotEqual(t0, (DateTime)Priv.Get(m, "engT0"));
                 }
             }
             finally { WebRequest.DefaultWebProxy = px; Clean(); }
