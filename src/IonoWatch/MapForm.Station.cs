@@ -71,6 +71,7 @@ namespace UtcPropClock {
       string g = fromDx ? NormGrid(dxg) : ValidGrid(userLoc) ? NormGrid(userLoc) : "";
       double la, lo;
       if (g.Length > 0 && GridToLatLon(g, out la, out lo)) {
+        if (HasQth && (Math.Abs(la - qLat) > .001 || Math.Abs(lo - qLon) > .001)) { for (int i = 0; i <= 10; i++) { rel[i] = null; relLp[i] = null; } propTime = DateTime.MinValue; }   // neuer Standort: alte Vorhersage verwerfen
         qLat = la; qLon = lo; qGrid = g; qSource = fromDx ? L.T("DXLab") : L.T("Einstellungen");
       } else { qLat = qLon = double.NaN; qGrid = ""; qSource = ""; }
     }

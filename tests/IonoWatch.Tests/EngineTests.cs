@@ -112,16 +112,27 @@ namespace IonoWatch.Tests
                     Assert.Contains("p533-run.log", (string)Priv.Get(m, "engineNote"));
                     Assert.Equal(12, Priv.Get(m, "propHour"));
                     Assert.Same(rel[5], ((float[][,])Priv.Get(m, "rel"))[5]);
-
-                    // the QTH moved during a run: a new run, for the QTH now set, follows (here too without an engine)
-                    DateTime t0 = (DateTime)Priv.Get(m, "engT0"); var h = m.Handle;
-                    Priv.Set(m, "engineRunning", true);
-                    Priv.Call(m, "EngineRun", 13, month, 2025, La + 10, Lo, 5, false);
-                    for (int i = 0; i < 100 && (DateTime)Priv.Get(m, "engT0") == t0; i++) { Application.DoEvents(); System.Threading.Thread.Sleep(50); }
-                    Assert.NotEqual(t0, (DateTime)Priv.Get(m, "engT0"));
                 }
             }
             finally { WebRequest.DefaultWebProxy = px; Clean(); }
+        }
+
+        [Fact]
+        public void RunForAQthThatMovedMeanwhileIsFollowedByARunForTheNewOne()
+        {
+            Clean();   // no engine: each run ends at once
+            RenderTests.OnOwnUiThread(() =>
+            {
+                using (MapForm m = Open())
+                {
+                    var h = m.Handle;
+                    DateTime t0 = DateTime.UtcNow;
+                    Priv.Set(m, "engineRunning", true); Priv.Set(m, "engT0", t0);   // as MaybeRun
+                    Priv.Call(m, "EngineRun", 13, DateTime.UtcNow.Month, 2025, La + 10, Lo, 5, false);
+                    for (int i = 0; i < 100 && ((DateTime)Priv.Get(m, "engT0") == t0 || (bool)Priv.Get(m, "engineRunning")); i++) { Application.DoEvents(); System.Threading.Thread.Sleep(50); }
+                    Assert.NotEqual(t0, (DateTime)Priv.Get(m, "engT0"));
+                }
+            });
         }
 
         [Fact]

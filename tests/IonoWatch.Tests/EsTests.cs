@@ -42,7 +42,9 @@ namespace IonoWatch.Tests
         static object Es(MapForm f, string n, params object[] a) { return Priv.Call(MF, f, n, a); }
 
         [Fact]
-        public void EsSwitchShowsHatchedCloudAtPathMidpoints()
+        public void EsSwitchShowsHatchedCloudAtPathMidpoints() { RenderTests.OnOwnUiThread(HatchedCloud); }
+
+        static void HatchedCloud()
         {
             Fixture("6m");
             using (MapForm f = NewMap(false))

@@ -155,7 +155,7 @@ namespace IonoWatch.Tests
                     list.Add(p);
                 }
                 Priv.Call(m, "AntLearn", 5, list);                 // W3LPL hears us 9 dB above the other two
-                m.Show(); m.Close();
+                Priv.Call(m, "OnFormClosed", new FormClosedEventArgs(CloseReason.UserClosing));   // the map closes
                 Assert.Matches(@"^5\t\d\t9\.00\t1$", File.ReadAllText(tsv).Trim());
             }
             File.Delete(tsv);

@@ -36,7 +36,7 @@ namespace IonoWatch.Tests
         static int Rgb(Color c) { return c.ToArgb() & 0xFFFFFF; }
 
         // on an own UI thread: pumping messages here must not wake timers of other tests' forms
-        static void OnOwnUiThread(Action a)
+        internal static void OnOwnUiThread(Action a)
         {
             Exception err = null;
             var t = new System.Threading.Thread(() => { try { a(); } catch (Exception e) { err = e; } });

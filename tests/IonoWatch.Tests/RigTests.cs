@@ -30,7 +30,9 @@ namespace IonoWatch.Tests
         }
 
         [Fact]
-        public void MapFollowsTheRigThroughCommander()
+        public void MapFollowsTheRigThroughCommander() { RenderTests.OnOwnUiThread(FollowsTheRig); }
+
+        static void FollowsTheRig()
         {
             string state = Path.Combine(Dir, "rig-test.txt");
             File.WriteAllLines(state, new[] { "RX=14025.000", "TX=14030.000", "Split=ON" });
