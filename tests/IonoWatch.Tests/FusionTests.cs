@@ -80,7 +80,7 @@ namespace IonoWatch.Tests
             using (MapForm m = Open())
             {
                 object rbn = Activator.CreateInstance(Priv.T("RbnFeed"), 50.5, 7.0, "DL1ABC", Path.Combine(Dir, "cty.dat"));
-                Priv.Set(rbn, "cty", Priv.Static(Priv.T("Cty"), "Load", Path.Combine(Dir, "..", "..", "stubs", "DataServer", "data", "cty.dat")));
+                Priv.Set(rbn, "cty", Priv.Static(Priv.T("Cty"), "Load", LiveTests.StubCty));
                 Priv.Set(m, "rbn", rbn);
                 object x = Activator.CreateInstance(Priv.T("MapForm+FCtx"), true);
                 Priv.Set(x, "Bnd", 5); Priv.Set(x, "Now", DateTime.UtcNow);

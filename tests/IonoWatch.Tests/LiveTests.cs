@@ -14,7 +14,7 @@ namespace IonoWatch.Tests
     public class LiveTests
     {
         static string Dir { get { return Path.GetDirectoryName(Application.ExecutablePath); } }
-        static string StubCty { get { return Path.Combine(Dir, "..", "..", "stubs", "DataServer", "data", "cty.dat"); } }
+        internal static string StubCty { get { return Path.Combine(Dir, "..", "..", "stubs", "DataServer", "data", "cty.dat"); } }
         static IEnumerable<object> Evs(object idx) { return ((IEnumerable)Priv.Call(idx, "All")).Cast<object>(); }
         static string Who(object e) { return (string)Priv.Get(e, "Who"); }
 
