@@ -340,7 +340,7 @@ namespace UtcPropClock
                 string de, dn;
                 cond.TryGetValue(bandKeys[cell] + "|day", out de);
                 cond.TryGetValue(bandKeys[cell] + "|night", out dn);
-                tip.SetToolTip(this, bandShort[cell] + L.T("m  Tag: ") + De(de) + L.T(", Nacht: ") + De(dn));
+                tip.SetToolTip(this, bandShort[cell] + L.T("m  Tag: ") + CondText(de) + L.T(", Nacht: ") + CondText(dn));
             };
             MouseLeave += (s, e) =>
             {
@@ -424,7 +424,7 @@ namespace UtcPropClock
             fGlyph = new Font("Segoe UI Symbol", tnyPx, FontStyle.Regular, GraphicsUnit.Pixel);
         }
 
-        static string De(string v)
+        static string CondText(string v)
         {
             switch ((v ?? "").Trim().ToLowerInvariant())
             {
@@ -435,7 +435,7 @@ namespace UtcPropClock
             }
         }
 
-        static Color DeColor(string v)
+        static Color CondColor(string v)
         {
             switch ((v ?? "").Trim().ToLowerInvariant())
             {
@@ -470,9 +470,9 @@ namespace UtcPropClock
                 c.TryGetValue(bandKeys[i] + "|night", out dn);
                 if (i > 0) r.Add(new KeyValuePair<string, Color>(" | ", cLabel));
                 r.Add(new KeyValuePair<string, Color>(bandShort[i] + " T:", cLabel));
-                r.Add(new KeyValuePair<string, Color>(De(de), DeColor(de)));
+                r.Add(new KeyValuePair<string, Color>(CondText(de), CondColor(de)));
                 r.Add(new KeyValuePair<string, Color>(" N:", cLabel));
-                r.Add(new KeyValuePair<string, Color>(De(dn), DeColor(dn)));
+                r.Add(new KeyValuePair<string, Color>(CondText(dn), CondColor(dn)));
             }
             return r;
         }
