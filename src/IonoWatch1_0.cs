@@ -1137,9 +1137,7 @@ namespace UtcPropClock
             if (si >= 0 && si + 1 < args.Length)
             {
                 Application.EnableVisualStyles();
-                Action<Action<bool, string, bool, string, double, double>> dummy;
-                Func<string> dummy2;
-                Form f = MapForm.BuildSettings(MapForm.DxCall(), MapForm.DxGrid(), true, "", true, "", 100, 3, out dummy2, out dummy);
+                Form f = MapForm.BuildSettings(MapForm.DxCall(), MapForm.DxGrid(), true, "", true, "", 100, 3, out _, out _);
                 f.StartPosition = FormStartPosition.Manual;
                 f.Location = new Point(-3000, -3000);
                 f.Opacity = 0.01;
