@@ -8,7 +8,6 @@ using System.Globalization;
 using System.IO;
 using System.Threading;
 using System.Windows.Forms;
-using Ionosphere;
 using WinTimer = System.Windows.Forms.Timer;
 
 namespace UtcPropClock

@@ -63,5 +63,3 @@ namespace UtcPropClock
     [StructLayout(LayoutKind.Sequential)]
     internal struct PPTS { public uint Version, ControlMask, StateMask; }
 }
-
-namespace Ionosphere { }
