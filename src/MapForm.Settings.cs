@@ -4,7 +4,6 @@ namespace UtcPropClock {
     /// <summary>Baut den Einstellungsdialog (DXLab-Uebernahme, Locator, Leistung, Antenne, Genauigkeit, Skimmer, Sprache). Liefert Validate/Read-Delegates an den Aufrufer.</summary>
     public static Form BuildSettings(string dxCall, string dxGrid, bool cFromDx, string uCall, bool lFromDx, string uLoc,
         double power, double gain, out Func<string> validate, out Action<Action<bool, string, bool, string, double, double>> read) {
-      var _L = L.Ci;
       var dlg = new Form { Text = L.T("Einstellungen"), FormBorderStyle = FormBorderStyle.FixedDialog, MaximizeBox = false, MinimizeBox = false,
         ShowInTaskbar = false, StartPosition = FormStartPosition.CenterParent, Font = new Font(L.UiFont, 9F), AutoScaleMode = AutoScaleMode.Dpi,
         AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, Padding = new Padding(10) };
@@ -93,7 +92,6 @@ namespace UtcPropClock {
     // ------------------------------------------------------------------
     // Verbindungs-/Datenquellen-Anzeige.
     private List<string[]> NetRows() {
-      var _L = L.Ci;
       var rows = new List<string[]>();
       Action<string, bool, string, string> add = (name, ok, key, alt) => {
         string det = ok ? L.T("in Ordnung") : (Net.Reason(key) ?? alt ?? L.T("keine aktuellen Daten"));
