@@ -77,7 +77,7 @@ namespace UtcPropClock
         {
             private const double Bs = 2.5;
             private const int NR = 72, NC = 144;
-            private readonly List<Ev>[,] b = new List<Ev>[72, 144];
+            private readonly List<Ev>[,] b = new List<Ev>[NR, NC];
             public int N;
             public IEnumerable<Ev> All()
             {
@@ -87,8 +87,8 @@ namespace UtcPropClock
             }
             public void Add(Ev e)
             {
-                int r = Math.Min(71, Math.Max(0, (int)((e.Lat + 90) / Bs)));
-                int q = Math.Min(143, Math.Max(0, (int)((e.Lon + 180) / Bs)));
+                int r = Math.Min(NR - 1, Math.Max(0, (int)((e.Lat + 90) / Bs)));
+                int q = Math.Min(NC - 1, Math.Max(0, (int)((e.Lon + 180) / Bs)));
                 if (b[r, q] == null) b[r, q] = new List<Ev>();
                 b[r, q].Add(e); N++;
             }
@@ -101,7 +101,7 @@ namespace UtcPropClock
                 double clat = Math.Max(0.05, Math.Cos(Math.Min(85.0, Math.Abs(lat) + km / 111.2) * Math.PI / 180));
                 int nLon = Math.Min(NR, (int)Math.Ceiling(km / (111.2 * clat) / Bs) + 1);
                 int qC = (int)((lon + 180) / Bs);
-                for (int r = Math.Max(0, rC - nBig); r <= Math.Min(71, rC + nBig); r++)
+                for (int r = Math.Max(0, rC - nBig); r <= Math.Min(NR - 1, rC + nBig); r++)
                     for (int dq = -nLon; dq <= nLon; dq++)
                     {
                         int q = ((qC + dq) % NC + NC) % NC;
