@@ -96,12 +96,12 @@ namespace UtcPropClock
             {
                 outp.Clear();
                 if (N == 0) return;
-                int nBig = (int)Math.Ceiling(km / 111.2 / Bs) + 1;
+                int nLat = (int)Math.Ceiling(km / 111.2 / Bs) + 1;
                 int rC = (int)((lat + 90) / Bs);
                 double clat = Math.Max(0.05, Math.Cos(Math.Min(85.0, Math.Abs(lat) + km / 111.2) * Math.PI / 180));
                 int nLon = Math.Min(NR, (int)Math.Ceiling(km / (111.2 * clat) / Bs) + 1);
                 int qC = (int)((lon + 180) / Bs);
-                for (int r = Math.Max(0, rC - nBig); r <= Math.Min(NR - 1, rC + nBig); r++)
+                for (int r = Math.Max(0, rC - nLat); r <= Math.Min(NR - 1, rC + nLat); r++)
                     for (int dq = -nLon; dq <= nLon; dq++)
                     {
                         int q = ((qC + dq) % NC + NC) % NC;
