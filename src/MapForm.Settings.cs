@@ -7,8 +7,8 @@ namespace UtcPropClock {
       var dlg = new Form { Text = L.T("Einstellungen"), FormBorderStyle = FormBorderStyle.FixedDialog, MaximizeBox = false, MinimizeBox = false,
         ShowInTaskbar = false, StartPosition = FormStartPosition.CenterParent, Font = new Font(L.UiFont, 9F), AutoScaleMode = AutoScaleMode.Dpi,
         AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, Padding = new Padding(10) };
-      var grid6 = new TableLayoutPanel { ColumnCount = 3, AutoSize = true, Dock = DockStyle.Fill };
-      grid6.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize)); grid6.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize)); grid6.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
+      var grid = new TableLayoutPanel { ColumnCount = 3, AutoSize = true, Dock = DockStyle.Fill };
+      grid.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize)); grid.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize)); grid.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
       Func<string, Label> lb = s => new Label { Text = s, AutoSize = true, Anchor = AnchorStyles.Left, Margin = new Padding(0, 7, 8, 3) };
       var tCall = new TextBox { Width = 120, CharacterCasing = CharacterCasing.Upper, MaxLength = 15, Anchor = AnchorStyles.Left };
       var cCall = new CheckBox { Text = L.T("aus DXLab übernehmen"), AutoSize = true, Anchor = AnchorStyles.Left, Margin = new Padding(10, 5, 0, 3) };
@@ -32,49 +32,49 @@ namespace UtcPropClock {
       tCall.TextChanged += (_, __) => { if (!cCall.Checked) ownCall = tCall.Text; };
       tLoc.TextChanged += (_, __) => { if (!cLoc.Checked) ownLoc = tLoc.Text; };
       sync();
-      grid6.Controls.Add(lb(L.T("Rufzeichen")), 0, 0); grid6.Controls.Add(tCall, 1, 0); grid6.Controls.Add(cCall, 2, 0);
-      grid6.Controls.Add(lb(L.T("Locator")), 0, 1); grid6.Controls.Add(tLoc, 1, 1); grid6.Controls.Add(cLoc, 2, 1);
+      grid.Controls.Add(lb(L.T("Rufzeichen")), 0, 0); grid.Controls.Add(tCall, 1, 0); grid.Controls.Add(cCall, 2, 0);
+      grid.Controls.Add(lb(L.T("Locator")), 0, 1); grid.Controls.Add(tLoc, 1, 1); grid.Controls.Add(cLoc, 2, 1);
       var rowPow = new FlowLayoutPanel { AutoSize = true, Margin = new Padding(0), WrapContents = false };
       rowPow.Controls.Add(nPow);
-      grid6.Controls.Add(lb(L.T("Leistung")), 0, 2); grid6.Controls.Add(rowPow, 1, 2); grid6.SetColumnSpan(rowPow, 2);
-      grid6.Controls.Add(lb(L.T("Antenne")), 0, 3); grid6.Controls.Add(cbAnt, 1, 3); grid6.SetColumnSpan(cbAnt, 2);
+      grid.Controls.Add(lb(L.T("Leistung")), 0, 2); grid.Controls.Add(rowPow, 1, 2); grid.SetColumnSpan(rowPow, 2);
+      grid.Controls.Add(lb(L.T("Antenne")), 0, 3); grid.Controls.Add(cbAnt, 1, 3); grid.SetColumnSpan(cbAnt, 2);
       var lbNote = new Label { Text = L.T("Bei Nutzung von DXLab werden Rufzeichen und Locator automatisch übernommen und können hier überschrieben werden."), AutoSize = true, MaximumSize = new Size(cbAnt.Width + 90, 0), Margin = new Padding(0, 10, 0, 4), ForeColor = Color.FromArgb(48, 48, 48) };
       SettingsAcc = -1;
       // P.533-Genauigkeit
       var cbAcc = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Anchor = AnchorStyles.Left, Width = cbAnt.Width };
       foreach (string s in AccLabels) cbAcc.Items.Add(L.T(s));
       cbAcc.SelectedIndex = Math.Max(0, Array.IndexOf(AccSteps, AccStep));
-      grid6.Controls.Add(lb(L.T("Genauigkeit")), 0, 4); grid6.Controls.Add(cbAcc, 1, 4); grid6.SetColumnSpan(cbAcc, 2);
+      grid.Controls.Add(lb(L.T("Genauigkeit")), 0, 4); grid.Controls.Add(cbAcc, 1, 4); grid.SetColumnSpan(cbAcc, 2);
       var lbAccNote = new Label { Text = L.T("Gilt für die ITU-R-P.533-Vorhersage. Schnell zeigt das aktuelle Band nach etwa 1–2 s (Abweichung meist unter 1 dB). Höhere Genauigkeit kann deutlich länger dauern: Genau etwa 1–2 Minuten, Maximal mehrere Minuten für alle Bänder."), AutoSize = true, MaximumSize = new Size(cbAnt.Width + 90, 0), Margin = new Padding(0, 4, 0, 4), ForeColor = Color.FromArgb(48, 48, 48) };
-      grid6.Controls.Add(lbAccNote, 0, 5); grid6.SetColumnSpan(lbAccNote, 3);
+      grid.Controls.Add(lbAccNote, 0, 5); grid.SetColumnSpan(lbAccNote, 3);
       // Skimmer-Anzeigedauer
       SettingsCq = -1;
       var cbCq = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Anchor = AnchorStyles.Left, Width = cbAnt.Width };
       foreach (int m in CqSteps) cbCq.Items.Add(m + L.T(" min"));
       cbCq.SelectedIndex = Math.Max(0, Array.IndexOf(CqSteps, CqMin));
-      grid6.Controls.Add(lb(L.T("Skimmer-Anzeige")), 0, 6); grid6.Controls.Add(cbCq, 1, 6); grid6.SetColumnSpan(cbCq, 2);
+      grid.Controls.Add(lb(L.T("Skimmer-Anzeige")), 0, 6); grid.Controls.Add(cbCq, 1, 6); grid.SetColumnSpan(cbCq, 2);
       // Sprache
       SettingsLang = null;
       var cbLang = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Anchor = AnchorStyles.Left, Width = cbAnt.Width };
       string[] lc = { "de", "en" };
       cbLang.Items.Add("Deutsch"); cbLang.Items.Add("English");
       cbLang.SelectedIndex = L.Lang == "en" ? 1 : 0;
-      grid6.Controls.Add(lb(L.T("Sprache / Language")), 0, 7); grid6.Controls.Add(cbLang, 1, 7); grid6.SetColumnSpan(cbLang, 2);
+      grid.Controls.Add(lb(L.T("Sprache / Language")), 0, 7); grid.Controls.Add(cbLang, 1, 7); grid.SetColumnSpan(cbLang, 2);
       // nahe Skimmer am fernen Hotspot ausblenden
       var chkNear = new CheckBox { Text = L.T("Skimmer unter 2000 km erst beim Hineinzoomen zeigen"), AutoSize = true,
         Checked = SkimNearZoom, Anchor = AnchorStyles.Left, Margin = new Padding(0, 4, 0, 4) };
-      grid6.Controls.Add(chkNear, 1, 8); grid6.SetColumnSpan(chkNear, 2);
-      grid6.Controls.Add(lbNote, 0, 9); grid6.SetColumnSpan(lbNote, 3);
+      grid.Controls.Add(chkNear, 1, 8); grid.SetColumnSpan(chkNear, 2);
+      grid.Controls.Add(lbNote, 0, 9); grid.SetColumnSpan(lbNote, 3);
       var err = new Label { AutoSize = true, ForeColor = Color.FromArgb(176, 0, 0), Margin = new Padding(0, 2, 0, 2) };
-      grid6.Controls.Add(err, 0, 10); grid6.SetColumnSpan(err, 3);
+      grid.Controls.Add(err, 0, 10); grid.SetColumnSpan(err, 3);
       var row2 = new FlowLayoutPanel { FlowDirection = FlowDirection.RightToLeft, AutoSize = true, Dock = DockStyle.Fill, Margin = new Padding(0, 6, 0, 0) };
       var bv = new Button { Text = L.T("OK"), Width = 80, Height = 26 }; var bc = new Button { Text = L.T("Abbrechen"), Width = 90, Height = 26, DialogResult = DialogResult.Cancel };
       row2.Controls.Add(bc); row2.Controls.Add(bv);
-      grid6.Controls.Add(row2, 0, 11); grid6.SetColumnSpan(row2, 3);
-      dlg.Controls.Add(grid6); dlg.AcceptButton = bv; dlg.CancelButton = bc; dlg.ActiveControl = nPow;
+      grid.Controls.Add(row2, 0, 11); grid.SetColumnSpan(row2, 3);
+      dlg.Controls.Add(grid); dlg.AcceptButton = bv; dlg.CancelButton = bc; dlg.ActiveControl = nPow;
       Func<string> val = () => {
-        string c6 = tCall.Text.Trim();
-        if (!(Regex.IsMatch(c6, @"^[A-Z0-9]{1,4}(/[A-Z0-9]{1,4})?[0-9][A-Z0-9]{0,4}[A-Z](/[A-Z0-9]{1,4})?$") || Regex.IsMatch(c6, @"^[A-Z0-9/]{3,15}$"))) return L.T("Rufzeichen ungültig.");
+        string call = tCall.Text.Trim();
+        if (!(Regex.IsMatch(call, @"^[A-Z0-9]{1,4}(/[A-Z0-9]{1,4})?[0-9][A-Z0-9]{0,4}[A-Z](/[A-Z0-9]{1,4})?$") || Regex.IsMatch(call, @"^[A-Z0-9/]{3,15}$"))) return L.T("Rufzeichen ungültig.");
         if (!ValidGrid(tLoc.Text)) return L.T("Locator ungültig (4, 6 oder 8 Zeichen, z. B. JO31 / JO31le / JO31le45).");
         return null;
       };
