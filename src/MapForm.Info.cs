@@ -162,8 +162,8 @@ namespace UtcPropClock {
         for (int bk = 0; bk < 11; bk++) {
           double[] h = hitRate[bk];
           if (h == null) continue;
-          int wi2 = (gWeight[bk] >= 0.5 ? 2 : (gWeight[bk] >= 0.25 ? 1 : 0)) * 3 + (sWeight[bk] >= 0.6 ? 2 : (sWeight[bk] >= 0.3 ? 1 : 0));
-          doc.KV(BandNames[bk] + " m", L.T("Treffer ") + (double.IsNaN(h[wi2]) ? "--" : h[wi2].ToString("0", ci) + " %") +
+          int wi = (gWeight[bk] >= 0.5 ? 2 : (gWeight[bk] >= 0.25 ? 1 : 0)) * 3 + (sWeight[bk] >= 0.6 ? 2 : (sWeight[bk] >= 0.3 ? 1 : 0));
+          doc.KV(BandNames[bk] + " m", L.T("Treffer ") + (double.IsNaN(h[wi]) ? "--" : h[wi].ToString("0", ci) + " %") +
             " (n = " + hitN[bk] + ", " + hitNeg[bk] + L.T(" ohne Empfang), nur Modell und Messung ") +
             (double.IsNaN(h[0]) ? "--" : h[0].ToString("0", ci) + " %") + L.T("; Vertrauen ") + L.T(holdConf[bk] ?? "keine (zu wenige Tests)") + ", " + L.T(holdModeS[bk] ?? "räumlich"), false);
           doc.KV("", L.T("Gewichte: weltweit ") + gWeight[bk].ToString("0.00", ci) + L.T(", ähnliche Pfade ") + sWeight[bk].ToString("0.0", ci) + L.T(", RBN ") + rbnW[bk].ToString("0.00", ci) + "; " + holdMs[bk] + L.T(" ms"), false);
