@@ -15,7 +15,7 @@ namespace UtcPropClock {
       InfoDoc doc = new InfoDoc();
       string na = L.T("veraltet oder fehlt, nicht verwendet");
       string bandLabel = BandNames[band] + " m " + (longPath ? "LP" : "SP");
-      Func<double,string,string> r1 = (v,f) => double.IsNaN(v) ? "--" : v.ToString(f, ci);
+      Func<double,string,string> fmt = (v,f) => double.IsNaN(v) ? "--" : v.ToString(f, ci);
       FCtx fb = ctxCache[bi];
       {
         doc.H(L.T("Ergebnis"));
@@ -33,7 +33,7 @@ namespace UtcPropClock {
           doc.KV(L.T("Bezug"), L.T("100 W, 0 dBi an beiden Enden"), false);
           doc.KV(L.T("Betriebsart"), L.T("CW, 500 Hz, benötigtes SNR +6 dB"), false);
           doc.KV(L.T("Störpegel"), L.T("Wohngebiet (residential)"), false);
-          doc.KV("eSSN", r1.Invoke(propSsn, "0") + " (" + propSsnSrc + ")", false);
+          doc.KV("eSSN", fmt(propSsn, "0") + " (" + propSsnSrc + ")", false);
           doc.KV(L.T("Stunde"), (propHour % 24).ToString("00") + L.T(" UTC"), false);
           doc.KV(L.T("Berechnet"), Hm(propTime) + (engineMs > 0 ? L.T(", Rechenzeit ") + (engineMs / 1000.0).ToString("0.0", ci) + " s" : ""), false);
           doc.KV(L.T("Genauigkeit"), L.T(AccLabels[Math.Max(0, Array.IndexOf(AccSteps, propAcc))]), false);
@@ -48,13 +48,13 @@ namespace UtcPropClock {
         if (!string.IsNullOrEmpty(engineNote)) doc.KV(L.T("Hinweis"), engineNote, true);
 
         doc.H(L.T("Sonne / Geomagnetik"));
-        doc.KV(L.T("KC2G eSSN"), r1.Invoke(live.Essn, "0") + L.T(", alle 15 min; ab 8 Abweichung neue Modellrechnung"), false);
+        doc.KV(L.T("KC2G eSSN"), fmt(live.Essn, "0") + L.T(", alle 15 min; ab 8 Abweichung neue Modellrechnung"), false);
         doc.KV(L.T("D-RAP (NOAA)"), DrapFresh ? L.T("höchstens ") + (live.Drap == null ? "--" : live.DrapMax.ToString("0.0", ci) + L.T(" MHz")) + L.T(", gültig ") + Hm(live.DrapValid) + L.T(", alle 5 min") : na, !DrapFresh);
         if (live.DrapX.Length > 0) doc.KV(L.T("D-RAP Röntgen"), live.DrapX, false);
         doc.KV(L.T("Röntgen (GOES)"), XFresh ? LiveData.XClass(live.XFlux) + ", " + Hm(live.XTime) + (live.FlareActive ? L.T(", M/X-Flare seit ") + Hm(live.FlareStart) : "") : na, !XFresh || live.FlareActive);
-        doc.KV(L.T("Kp verwendet"), KpFresh ? r1.Invoke(live.Kp, "0.0") + " (" + live.KpSrc + "), " + Hm(live.KpTime) : na, !KpFresh || live.Kp >= 5);
-        doc.KV(L.T("Kp-Quellen"), "1-min " + r1.Invoke(live.Kp1m, "0.0") + ", 3-h " + r1.Invoke(live.Kp3h, "0.0") + L.T(", Alarm/G ") + (live.KpAlertNote.Length > 0 ? live.KpAlertNote : "--"), false);
-        doc.KV(L.T("Bz"), BzFresh ? r1.Invoke(live.Bz, "0.0") + " nT (" + live.BzSrc + ")" + (double.IsNaN(live.SwSpeed) ? "" : L.T(", Wind ") + r1.Invoke(live.SwSpeed, "0") + " km/s") : na, !BzFresh);
+        doc.KV(L.T("Kp verwendet"), KpFresh ? fmt(live.Kp, "0.0") + " (" + live.KpSrc + "), " + Hm(live.KpTime) : na, !KpFresh || live.Kp >= 5);
+        doc.KV(L.T("Kp-Quellen"), "1-min " + fmt(live.Kp1m, "0.0") + ", 3-h " + fmt(live.Kp3h, "0.0") + L.T(", Alarm/G ") + (live.KpAlertNote.Length > 0 ? live.KpAlertNote : "--"), false);
+        doc.KV(L.T("Bz"), BzFresh ? fmt(live.Bz, "0.0") + " nT (" + live.BzSrc + ")" + (double.IsNaN(live.SwSpeed) ? "" : L.T(", Wind ") + fmt(live.SwSpeed, "0") + " km/s") : na, !BzFresh);
         doc.KV(L.T("Polarlicht (OVATION)"), AurFresh ? Hm(live.AuroraTime) + L.T(", alle 15 min") : na, !AurFresh);
         doc.P(L.T("D-RAP bei Flare oder PCA: Pfad eine Klasse tiefer, wenn ein Sprungpunkt"));
         doc.L(L.T("in einer betroffenen Zelle liegt und das Band unter der D-RAP-Frequenz."));
