@@ -159,7 +159,7 @@ namespace UtcPropClock {
       using (var dlg = BuildSettings(DxCall(), DxGrid(), callFromDx, userCall, locFromDx, userLoc, ownPower, ownGainDbi, out val, out read)) {
       if (!HasQth) foreach (Control cc in dlg.Controls[0].Controls) if (cc is Label && cc.ForeColor == Color.FromArgb(176, 0, 0)) cc.Text = L.T("Kein Locator gefunden (weder DXLab noch Einstellungen). Bitte eingeben.");
       if (dlg.ShowDialog(this) != DialogResult.OK) return;
-      // a) vorher-Snapshot
+      // vorher-Snapshot
       double pLat = qLat, pLon = qLon, pPow = ownPower, pGain = ownGainDbi;
       string pCall = MyCall;
       read((cc2, uc, lc, ul, p, g) => {
@@ -179,7 +179,7 @@ namespace UtcPropClock {
       bool moved = double.IsNaN(pLat) || Math.Abs(pLat - qLat) > .001 || Math.Abs(pLon - qLon) > .001;
       bool callm = pCall != MyCall;
       bool pwr = Math.Abs(pPow - ownPower) > .01 || Math.Abs(pGain - ownGainDbi) > .01;
-      // b) Rufzeichen/Locator
+      // Rufzeichen/Locator
       if (moved || callm) {
         if (rbn != null) { rbn.Stop(); rbn = new RbnFeed(qLat, qLon, MyCall.Length > 0 ? MyCall : "N0CALL", Path.Combine(dataDir, "cty.dat")); if (MyCall.Length > 0) rbn.Start(); }
         if (moved && ft8 != null) { ft8.Stop(); ft8 = new Ft8Feed(qLat, qLon, Path.Combine(dataDir, "ft8-buffer.tsv")); ft8.Start(); }
