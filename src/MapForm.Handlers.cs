@@ -497,7 +497,7 @@ namespace UtcPropClock
         private void OnShownFetch(object sender, EventArgs e)
         {
             if (!HasQth) return;
-            LoadCache();
+            LoadStoredMuf();
             StartFetch();
             dataTimer.Start();
             esTimer.Start();

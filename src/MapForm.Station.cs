@@ -158,7 +158,7 @@ namespace UtcPropClock {
       });
     }
     // letzte gespeicherte KC2G-Daten beim Öffnen
-    void LoadCache() {
+    void LoadStoredMuf() {
       try {
         if (!File.Exists(MufFile) || !File.Exists(StaFile)) return;
         int n; DateTime newest;

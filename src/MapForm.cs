@@ -285,7 +285,7 @@ public partial class MapForm : Form
         projTimer.Tick += delegate { if (!projWait) projTimer.Stop(); canvas.Invalidate(); };
         esTimer.Interval = 2 * 60000;
         esTimer.Tick += delegate { EsComputeAsync(); };
-        Shown += delegate { if (!HasQth) return; LoadCache();
+        Shown += delegate { if (!HasQth) return; LoadStoredMuf();
             StartFetch(); dataTimer.Start(); esTimer.Start();
             Timer t1 = new Timer { Interval = 20000 };
             t1.Tick += delegate { t1.Stop(); t1.Dispose(); EsComputeAsync(); }; t1.Start(); };
