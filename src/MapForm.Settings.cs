@@ -14,9 +14,9 @@ namespace UtcPropClock {
       var cCall = new CheckBox { Text = L.T("aus DXLab übernehmen"), AutoSize = true, Anchor = AnchorStyles.Left, Margin = new Padding(10, 5, 0, 3) };
       var tLoc = new TextBox { Width = 120, MaxLength = 8, Anchor = AnchorStyles.Left };
       var cLoc = new CheckBox { Text = L.T("aus DXLab übernehmen"), AutoSize = true, Anchor = AnchorStyles.Left, Margin = new Padding(10, 5, 0, 3) };
-      var nPow = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 130, Anchor = AnchorStyles.Left };
-      nPow.Items.AddRange(PowerLabels);
-      int pi = Array.IndexOf(Powers, PowerClass(power)); nPow.SelectedIndex = pi >= 0 ? pi : 2;
+      var cbPow = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 130, Anchor = AnchorStyles.Left };
+      cbPow.Items.AddRange(PowerLabels);
+      int pi = Array.IndexOf(Powers, PowerClass(power)); cbPow.SelectedIndex = pi >= 0 ? pi : 2;
       var cbAnt = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Anchor = AnchorStyles.Left };
       cbAnt.Items.AddRange(AntLabels);
       int ai = Array.FindIndex(AntGains, gg => Math.Abs(gg - gain) < .01); cbAnt.SelectedIndex = ai >= 0 ? ai : 1;
@@ -35,7 +35,7 @@ namespace UtcPropClock {
       grid.Controls.Add(lb(L.T("Rufzeichen")), 0, 0); grid.Controls.Add(tCall, 1, 0); grid.Controls.Add(cCall, 2, 0);
       grid.Controls.Add(lb(L.T("Locator")), 0, 1); grid.Controls.Add(tLoc, 1, 1); grid.Controls.Add(cLoc, 2, 1);
       var rowPow = new FlowLayoutPanel { AutoSize = true, Margin = new Padding(0), WrapContents = false };
-      rowPow.Controls.Add(nPow);
+      rowPow.Controls.Add(cbPow);
       grid.Controls.Add(lb(L.T("Leistung")), 0, 2); grid.Controls.Add(rowPow, 1, 2); grid.SetColumnSpan(rowPow, 2);
       grid.Controls.Add(lb(L.T("Antenne")), 0, 3); grid.Controls.Add(cbAnt, 1, 3); grid.SetColumnSpan(cbAnt, 2);
       var lbNote = new Label { Text = L.T("Bei Nutzung von DXLab werden Rufzeichen und Locator automatisch übernommen und können hier überschrieben werden."), AutoSize = true, MaximumSize = new Size(cbAnt.Width + 90, 0), Margin = new Padding(0, 10, 0, 4), ForeColor = Color.FromArgb(48, 48, 48) };
@@ -67,11 +67,11 @@ namespace UtcPropClock {
       grid.Controls.Add(lbNote, 0, 9); grid.SetColumnSpan(lbNote, 3);
       var err = new Label { AutoSize = true, ForeColor = Color.FromArgb(176, 0, 0), Margin = new Padding(0, 2, 0, 2) };
       grid.Controls.Add(err, 0, 10); grid.SetColumnSpan(err, 3);
-      var row2 = new FlowLayoutPanel { FlowDirection = FlowDirection.RightToLeft, AutoSize = true, Dock = DockStyle.Fill, Margin = new Padding(0, 6, 0, 0) };
+      var row = new FlowLayoutPanel { FlowDirection = FlowDirection.RightToLeft, AutoSize = true, Dock = DockStyle.Fill, Margin = new Padding(0, 6, 0, 0) };
       var bv = new Button { Text = L.T("OK"), Width = 80, Height = 26 }; var bc = new Button { Text = L.T("Abbrechen"), Width = 90, Height = 26, DialogResult = DialogResult.Cancel };
-      row2.Controls.Add(bc); row2.Controls.Add(bv);
-      grid.Controls.Add(row2, 0, 11); grid.SetColumnSpan(row2, 3);
-      dlg.Controls.Add(grid); dlg.AcceptButton = bv; dlg.CancelButton = bc; dlg.ActiveControl = nPow;
+      row.Controls.Add(bc); row.Controls.Add(bv);
+      grid.Controls.Add(row, 0, 11); grid.SetColumnSpan(row, 3);
+      dlg.Controls.Add(grid); dlg.AcceptButton = bv; dlg.CancelButton = bc; dlg.ActiveControl = cbPow;
       Func<string> val = () => {
         string call = tCall.Text.Trim();
         if (!(Regex.IsMatch(call, @"^[A-Z0-9]{1,4}(/[A-Z0-9]{1,4})?[0-9][A-Z0-9]{0,4}[A-Z](/[A-Z0-9]{1,4})?$") || Regex.IsMatch(call, @"^[A-Z0-9/]{3,15}$"))) return L.T("Rufzeichen ungültig.");
@@ -85,7 +85,7 @@ namespace UtcPropClock {
         SkimNearZoom = chkNear.Checked;
         dlg.DialogResult = DialogResult.OK; dlg.Close(); };
       validate = val;
-      read = cb => cb(cCall.Checked, cCall.Checked ? ownCall : tCall.Text.Trim(), cLoc.Checked, cLoc.Checked ? ownLoc : tLoc.Text.Trim(), Powers[Math.Max(0, nPow.SelectedIndex)], AntGains[Math.Max(0, cbAnt.SelectedIndex)]);
+      read = cb => cb(cCall.Checked, cCall.Checked ? ownCall : tCall.Text.Trim(), cLoc.Checked, cLoc.Checked ? ownLoc : tLoc.Text.Trim(), Powers[Math.Max(0, cbPow.SelectedIndex)], AntGains[Math.Max(0, cbAnt.SelectedIndex)]);
       return dlg;
     }
 
