@@ -249,10 +249,10 @@ namespace UtcPropClock {
     List<KeyValuePair<string, string>> BiasRows(FCtx x) {
       List<KeyValuePair<string, string>> v = new List<KeyValuePair<string, string>>();
       if (x == null) return v;
-      string band = BandNames[x.Bnd] + " m " + (x.Lp ? "LP" : "SP");
-      if (x.Model == null) { v.Add(new KeyValuePair<string, string>(band, L.T("nicht anwendbar (kein Modell)"))); return v; }
-      if (!x.BiasReady || double.IsNaN(x.BiasAll)) { v.Add(new KeyValuePair<string, string>(band, L.T("keine Korrektur: nur ") + x.BiasAllN + L.T(" Regionen mit Messwerten (mindestens 10)"))); return v; }
-      v.Add(new KeyValuePair<string, string>(band + L.T(" bandweit"), Pct(x.BiasAll) + " (n = " + x.BiasAllN + ")"));
+      string bandLabel = BandNames[x.Bnd] + " m " + (x.Lp ? "LP" : "SP");
+      if (x.Model == null) { v.Add(new KeyValuePair<string, string>(bandLabel, L.T("nicht anwendbar (kein Modell)"))); return v; }
+      if (!x.BiasReady || double.IsNaN(x.BiasAll)) { v.Add(new KeyValuePair<string, string>(bandLabel, L.T("keine Korrektur: nur ") + x.BiasAllN + L.T(" Regionen mit Messwerten (mindestens 10)"))); return v; }
+      v.Add(new KeyValuePair<string, string>(bandLabel + L.T(" bandweit"), Pct(x.BiasAll) + " (n = " + x.BiasAllN + ")"));
       for (int s = 0; s < 4; s++)
         v.Add(new KeyValuePair<string, string>(StratName[s],
           double.IsNaN(x.BiasRaw[s]) ? L.T("bandweiter Wert (n = ") + x.BiasN[s] + ")" : Pct(x.BiasRaw[s]) + " (n = " + x.BiasN[s] + ")"));
