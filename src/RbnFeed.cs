@@ -161,20 +161,20 @@ internal class RbnFeed {
         double khz; if(!double.TryParse(m.Groups[2].Value,System.Globalization.NumberStyles.Float,System.Globalization.CultureInfo.InvariantCulture,out khz)) return;
         int band=BandOfKHz(khz); if(band<0) return;
         int snr; if(!int.TryParse(m.Groups[5].Value,out snr)) return;
-        var dxRaw=m.Groups[1].Value.ToUpperInvariant().Replace("-#",""); int dd=dxRaw.IndexOf('-'); var dxc=dd>0?dxRaw.Substring(0,dd):dxRaw;
-        var sk=m.Groups[3].Value.ToUpperInvariant();
-        if(Busted(sk,khz,when)) { BustedN++;return; }
-        CtyLoc locS=db.Find(dxc),locK=db.Find(sk); if(locS==null||locK==null) return;
-        try { Learn(dxc,sk,band,snr,locS.Lat,locS.Lon,locK.Lat,locK.Lon,when); } catch {}
-        bool nearDx=Ft8Feed.Km(qLat,qLon,locS.Lat,locS.Lon)<=NearKm;
-        bool nearSk=Ft8Feed.Km(qLat,qLon,locK.Lat,locK.Lon)<=NearKm;
-        bool selfSpot=string.Equals(sk,myCall,StringComparison.OrdinalIgnoreCase);
-        // Spots mit uns selbst als Skimmer: wir sind immer das nahe Ende.
-        if(selfSpot) { nearDx=false;nearSk=true; }
-        if(nearDx==nearSk) return;
-        bool nearIsSk=nearSk;
-        string remote=nearIsSk?dxc:sk, near=nearIsSk?sk:dxc;
-        CtyLoc r=nearIsSk?locS:locK; if(Ft8Feed.Km(qLat,qLon,r.Lat,r.Lon)<(selfSpot?100:300)) return;
+        var skRaw=m.Groups[1].Value.ToUpperInvariant().Replace("-#",""); int dd=skRaw.IndexOf('-'); var sk=dd>0?skRaw.Substring(0,dd):skRaw;
+        var dx=m.Groups[3].Value.ToUpperInvariant();
+        if(Busted(dx,khz,when)) { BustedN++;return; }
+        CtyLoc locSk=db.Find(sk),locDx=db.Find(dx); if(locSk==null||locDx==null) return;
+        try { Learn(sk,dx,band,snr,locSk.Lat,locSk.Lon,locDx.Lat,locDx.Lon,when); } catch {}
+        bool nearSk=Ft8Feed.Km(qLat,qLon,locSk.Lat,locSk.Lon)<=NearKm;
+        bool nearDx=Ft8Feed.Km(qLat,qLon,locDx.Lat,locDx.Lon)<=NearKm;
+        bool selfSpot=string.Equals(dx,myCall,StringComparison.OrdinalIgnoreCase);
+        // Spots von uns selbst (wir als gespottete Station): wir sind immer das nahe Ende.
+        if(selfSpot) { nearSk=false;nearDx=true; }
+        if(nearSk==nearDx) return;
+        bool nearIsDx=nearDx;
+        string remote=nearIsDx?sk:dx, near=nearIsDx?dx:sk;
+        CtyLoc r=nearIsDx?locSk:locDx; if(Ft8Feed.Km(qLat,qLon,r.Lat,r.Lon)<(selfSpot?100:300)) return;
         var now=when;
         string key=band+"|"+remote+"|"+near;
         lock(pairs) {
