@@ -63,7 +63,7 @@ internal class RbnFeed {
         if(n>0) SkSave();
     }
     // true, wenn sich a und b um genau ein Zeichen unterscheiden (Ersetzung oder Einfuegung)
-    static bool Near1(string a,string b) {
+    static bool DiffersByOne(string a,string b) {
         if(a==b) return false; if(a.Length>b.Length) { var t=a;a=b;b=t; } if(b.Length-a.Length>1) return false;
         if(b.Contains(a)&&a.Length>=3) return true;
         int i=0,j=0,e=0;
@@ -82,7 +82,7 @@ internal class RbnFeed {
             if(self==null) { self=new DxSeen{Call=dx,KHz=k,T=when}; recentDx.Add(self); if(recentDx.Count>5000) recentDx.RemoveRange(0,1000); }
             self.N++; if(when>self.T) self.T=when;
             if(string.Equals(dx,myCall,StringComparison.OrdinalIgnoreCase)) return false;
-            foreach(var s in recentDx) if(!ReferenceEquals(s,self)&&Math.Abs(s.KHz-k)<=0.3&&s.N>=2&&s.N>=2*self.N&&Near1(dx,s.Call)) return true;
+            foreach(var s in recentDx) if(!ReferenceEquals(s,self)&&Math.Abs(s.KHz-k)<=0.3&&s.N>=2&&s.N>=2*self.N&&DiffersByOne(dx,s.Call)) return true;
         }
         return false;
     }
@@ -192,10 +192,10 @@ internal class RbnFeed {
     void Learn(string sk,string dx,int b,double snr,double la,double lo,double dla,double dlo,DateTime t) {
         lock(skBias) { if(!biasLoaded) LoadBias(); var key=dx+"|"+b; List<SkSpot> lst; if(!recentSk.TryGetValue(key,out lst)) recentSk[key]=lst=new List<SkSpot>();
             lst.RemoveAll(s=>(t-s.T).TotalSeconds>120||s.Sk==sk);
-            double dir=Ft8Feed.Km(la,lo,dla,dlo);
+            double dist=Ft8Feed.Km(la,lo,dla,dlo);
             var near=new List<double>();
-            foreach(var s in lst) if(Ft8Feed.Km(la,lo,s.Lat,s.Lon)<=1500||(dir>3000&&Math.Abs(s.D/dir-1)<=0.25)) near.Add(s.Snr);
-            lst.Add(new SkSpot{Sk=sk,Lat=la,Lon=lo,Snr=snr,D=dir,T=t});
+            foreach(var s in lst) if(Ft8Feed.Km(la,lo,s.Lat,s.Lon)<=1500||(dist>3000&&Math.Abs(s.D/dist-1)<=0.25)) near.Add(s.Snr);
+            lst.Add(new SkSpot{Sk=sk,Lat=la,Lon=lo,Snr=snr,D=dist,T=t});
             if(near.Count>=2) { near.Sort(); var med=near[near.Count/2]; double dev=Math.Max(-20,Math.Min(20,snr-med)); double[] e; if(!skBias.TryGetValue(sk,out e)) skBias[sk]=e=new double[3]; double w=1/Math.Min(200,e[1]+1); e[0]+=w*(dev-e[0]); e[1]++; e[2]=DateTime.UtcNow.Ticks; }
             if(recentSk.Count>20000) { var dead=new List<string>(); foreach(var kv in recentSk) { if(kv.Value.Count==0||(t-kv.Value[kv.Value.Count-1].T).TotalSeconds>120) dead.Add(kv.Key);} foreach(var k in dead) recentSk.Remove(k); }
             if((DateTime.UtcNow-biasSaved).TotalMinutes>10) SaveBias(); }
