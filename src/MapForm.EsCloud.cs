@@ -26,7 +26,7 @@ namespace UtcPropClock
             if (ws != null)
                 foreach (WsprSpot w in ws)
                 {
-                    if (w.Band < 7) continue;                              // Kernband: 30 m und höher
+                    if (w.Band < 7) continue;                              // Kernband: 15 m und höher
                     if ((now - w.T).TotalMinutes > 20) continue;
                     double km = Ft8Feed.Km(qLat, qLon, w.Lat, w.Lon);
                     if (km < 300 || km > 2300) continue;
@@ -38,7 +38,7 @@ namespace UtcPropClock
             if (rbnF != null)
                 foreach (RbnPair r in rbnF.Snapshot())
                 {
-                    if (r.Band < 7) continue;                              // Kernband: 30 m und höher
+                    if (r.Band < 7) continue;                              // Kernband: 15 m und höher
                     TimeSpan age = now - r.T;
                     if (age.TotalMinutes > 20) continue;
                     double km = Ft8Feed.Km(qLat, qLon, r.Lat, r.Lon);
@@ -64,38 +64,38 @@ namespace UtcPropClock
                 }
             spots = raw.Count;
             used = 0;
-            Dictionary<int, Dictionary<string, double>> hl = new Dictionary<int, Dictionary<string, double>>();
+            Dictionary<int, Dictionary<string, double>> cellCalls = new Dictionary<int, Dictionary<string, double>>();
             bg = new int[91, 180]; for (int r = 0; r < 91; r++) for (int c = 0; c < 180; c++) bg[r, c] = -1;
-            int dsn = 0, ful = 0;
+            int dropSnr = 0, dropF2 = 0;
             // Stationsgewichte je Zelle getrennt nach Band (Index = Band − 7)
-            var ct = new Dictionary<int, Dictionary<string, double>>[4];
-            for (int b = 0; b < 4; b++) ct[b] = new Dictionary<int, Dictionary<string, double>>();
+            var bandCalls = new Dictionary<int, Dictionary<string, double>>[4];
+            for (int b = 0; b < 4; b++) bandCalls[b] = new Dictionary<int, Dictionary<string, double>>();
             // 1) Anzahl der Spots je Rufzeichen
-            Dictionary<string, int> tc = new Dictionary<string, int>();
+            Dictionary<string, int> callSpots = new Dictionary<string, int>();
             foreach (EsIn i in raw)
                 foreach (string s in new[] { i.A, i.B })
                 {
                     if (string.IsNullOrEmpty(s)) continue;
-                    int n; tc.TryGetValue(s, out n); tc[s] = n + 1;
+                    int n; callSpots.TryGetValue(s, out n); callSpots[s] = n + 1;
                 }
-            float[,] gr = new float[91, 180];
-            int[,] dkk = new int[91, 180];                           // Quellen-Bitmaske je Zelle
+            float[,] foGrid = new float[91, 180];
+            int[,] srcMask = new int[91, 180];                           // Quellen-Bitmaske je Zelle
             foreach (EsIn i in raw)
             {
-                TimeSpan sp = now - i.T;
-                if (sp.TotalMinutes > 20 || i.Km < 300 || i.Km > 2300 || i.Band < 7) continue;
-                if (i.Km < 800 && (i.Band < 9 || i.Snr < EsMinFt8 + (i.Src == 0 ? 5 : (i.Src == 1 ? 0 : 25)))) { dsn++; continue; }
-                bool thr = i.Src == 0 ? i.Snr >= EsMinFt8 : (i.Src == 1 ? i.Snr >= EsMinFt8 - 5 : i.Snr >= EsMinFt8 + 20);
-                if (!thr) { dsn++; continue; }
+                TimeSpan age = now - i.T;
+                if (age.TotalMinutes > 20 || i.Km < 300 || i.Km > 2300 || i.Band < 7) continue;
+                if (i.Km < 800 && (i.Band < 9 || i.Snr < EsMinFt8 + (i.Src == 0 ? 5 : (i.Src == 1 ? 0 : 25)))) { dropSnr++; continue; }
+                bool aboveMin = i.Src == 0 ? i.Snr >= EsMinFt8 : (i.Src == 1 ? i.Snr >= EsMinFt8 - 5 : i.Snr >= EsMinFt8 + 20);
+                if (!aboveMin) { dropSnr++; continue; }
                 // F2-MUF auf der Pfadlänge; ohne MUF-Karte gelten nur 6 m und 2 m als Es
                 double bMHz = BandMHz[i.Band];
-                double auX = muf != null ? MufAt(i.MLat, i.MLon) * SecPhi(i.Km) / Sec3000 : double.NaN;
-                if (double.IsNaN(auX) ? i.Band < 10 : bMHz < EsF2Margin * auX) { ful++; continue; }
+                double mufPath = muf != null ? MufAt(i.MLat, i.MLon) * SecPhi(i.Km) / Sec3000 : double.NaN;
+                if (double.IsNaN(mufPath) ? i.Band < 10 : bMHz < EsF2Margin * mufPath) { dropF2++; continue; }
                 used++;
                 // Gewicht fällt mit dem Alter; Rufzeichen mit nur einem Spot zählen halb
-                double ww = Math.Exp(-Math.Max(0, sp.TotalMinutes) / 8) * EsSeason(i.MLat, now);
+                double ww = Math.Exp(-Math.Max(0, age.TotalMinutes) / 8) * EsSeason(i.MLat, now);
                 int na, nb;
-                tc.TryGetValue(i.A ?? "", out na); tc.TryGetValue(i.B ?? "", out nb);
+                callSpots.TryGetValue(i.A ?? "", out na); callSpots.TryGetValue(i.B ?? "", out nb);
                 if (Math.Min(na == 0 ? 9 : na, nb == 0 ? 9 : nb) < 2) ww *= 0.5;
                 double g = bMHz / EsSec(i.Km);
                 int gr0 = (int)Math.Round((90 - i.MLat) / 2), gc0 = (int)Math.Round((i.MLon + 180) / 2);
@@ -106,80 +106,80 @@ namespace UtcPropClock
                         int cc = ((gc0 + dc) % 180 + 180) % 180;
                         double dg = Ft8Feed.Km(i.MLat, i.MLon, 90 - 2 * rr, -180 + 2 * cc);
                         if (dg > 450) continue;
-                        double wdc = ww * Math.Exp(-(dg / 220) * (dg / 220));  // σ = 220 km
-                        if (wdc < 0.02) continue;
-                        if (wdc > 0.2 && g > gr[rr, cc]) gr[rr, cc] = (float)g;
-                        dkk[rr, cc] |= (1 << i.Src);
+                        double wCell = ww * Math.Exp(-(dg / 220) * (dg / 220));  // σ = 220 km
+                        if (wCell < 0.02) continue;
+                        if (wCell > 0.2 && g > foGrid[rr, cc]) foGrid[rr, cc] = (float)g;
+                        srcMask[rr, cc] |= (1 << i.Src);
                         int ck = rr * 180 + cc;
-                        Dictionary<string, double> cell; if (!hl.TryGetValue(ck, out cell)) hl[ck] = cell = new Dictionary<string, double>();
-                        foreach (string s in new[] { i.A, i.B }) { double pv; if (!string.IsNullOrEmpty(s) && (!cell.TryGetValue(s, out pv) || wdc > pv)) cell[s] = wdc; }
-                        Dictionary<string, double> lb; if (!ct[i.Band - 7].TryGetValue(ck, out lb)) ct[i.Band - 7][ck] = lb = new Dictionary<string, double>();
-                        foreach (string s in new[] { i.A, i.B }) { double pl; if (!string.IsNullOrEmpty(s) && (!lb.TryGetValue(s, out pl) || wdc > pl)) lb[s] = wdc; }
+                        Dictionary<string, double> cell; if (!cellCalls.TryGetValue(ck, out cell)) cellCalls[ck] = cell = new Dictionary<string, double>();
+                        foreach (string s in new[] { i.A, i.B }) { double pv; if (!string.IsNullOrEmpty(s) && (!cell.TryGetValue(s, out pv) || wCell > pv)) cell[s] = wCell; }
+                        Dictionary<string, double> lb; if (!bandCalls[i.Band - 7].TryGetValue(ck, out lb)) bandCalls[i.Band - 7][ck] = lb = new Dictionary<string, double>();
+                        foreach (string s in new[] { i.A, i.B }) { double pl; if (!string.IsNullOrEmpty(s) && (!lb.TryGetValue(s, out pl) || wCell > pl)) lb[s] = wCell; }
                     }
             }
             {
                 // höchstes Band je Zelle mit mindestens zwei Stationsgewichten
                 for (int di = 0; di < 4; di++)
-                    foreach (KeyValuePair<int, Dictionary<string, double>> di0 in ct[di])
+                    foreach (KeyValuePair<int, Dictionary<string, double>> kv in bandCalls[di])
                     {
-                        double ls = 0;
-                        foreach (double s in di0.Value.Values) ls += s;
-                        if (ls >= 2) { int az = di0.Key / 180, ac = di0.Key % 180; if (di + 7 > bg[az, ac]) bg[az, ac] = di + 7; }
+                        double sum = 0;
+                        foreach (double s in kv.Value.Values) sum += s;
+                        if (sum >= 2) { int row = kv.Key / 180, col = kv.Key % 180; if (di + 7 > bg[row, col]) bg[row, col] = di + 7; }
                     }
             }
             // 2) Summe der Stationsgewichte je Zelle, dann geglättet
-            float[,] os = new float[91, 180];
-            foreach (KeyValuePair<int, Dictionary<string, double>> kv in hl)
+            float[,] sumGrid = new float[91, 180];
+            foreach (KeyValuePair<int, Dictionary<string, double>> kv in cellCalls)
             {
                 double wss = 0; foreach (double wl in kv.Value.Values) wss += wl;
-                os[kv.Key / 180, kv.Key % 180] = (float)wss;
+                sumGrid[kv.Key / 180, kv.Key % 180] = (float)wss;
             }
             eg = new float[91, 180];                    // gewichtete 3×3-Faltung, mindestens 60 % des Rohwerts
-            for (int mx = 0; mx < 91; mx++)
-                for (int ak = 0; ak < 180; ak++)
+            for (int row = 0; row < 91; row++)
+                for (int col = 0; col < 180; col++)
                 {
                     double ss = 0, wgt = 0;
-                    for (int a0 = -1; a0 <= 1; a0++)
-                        for (int af = -1; af <= 1; af++)
+                    for (int dr = -1; dr <= 1; dr++)
+                        for (int dc = -1; dc <= 1; dc++)
                         {
-                            int r = mx + a0; if (r < 0 || r > 90) continue;
-                            int c = ((ak + af) % 180 + 180) % 180;
-                            double ww = (a0 == 0 ? 2 : 1) * (af == 0 ? 2 : 1);
-                            ss += os[r, c] * ww; wgt += ww;
+                            int r = row + dr; if (r < 0 || r > 90) continue;
+                            int c = ((col + dc) % 180 + 180) % 180;
+                            double ww = (dr == 0 ? 2 : 1) * (dc == 0 ? 2 : 1);
+                            ss += sumGrid[r, c] * ww; wgt += ww;
                         }
-                    eg[mx, ak] = (float)Math.Max(os[mx, ak] * 0.6, ss / wgt);
+                    eg[row, col] = (float)Math.Max(sumGrid[row, col] * 0.6, ss / wgt);
                 }
             // 3) zusammenhängende Zellen ab 3 Stationsgewicht bilden eine Wolke
-            bool[,] bl = new bool[91, 180];
+            bool[,] seen = new bool[91, 180];
             patches = 0;
-            for (int r0 = 0; r0 < 91; r0++)
-                for (int a1 = 0; a1 < 180; a1++)
+            for (int row = 0; row < 91; row++)
+                for (int col = 0; col < 180; col++)
                 {
-                    if (bl[r0, a1] || eg[r0, a1] < 3f) continue;
+                    if (seen[row, col] || eg[row, col] < 3f) continue;
                     patches++;
-                    var st = new Stack<int>(); st.Push(r0 * 180 + a1); bl[r0, a1] = true;
-                    double po = 0; int l1 = r0, l3 = a1, l4 = 0;
-                    int l6 = -1;                                    // höchstes bestätigtes Band der Wolke
+                    var st = new Stack<int>(); st.Push(row * 180 + col); seen[row, col] = true;
+                    double peak = 0; int peakR = row, peakC = col, cells = 0;
+                    int topBand = -1;                                    // höchstes bestätigtes Band der Wolke
                     while (st.Count > 0)
                     {
-                        int z = st.Pop(); int r = z / 180, c0 = z % 180; l4++;
-                        if (eg[r, c0] > po) { po = eg[r, c0]; l1 = r; l3 = c0; }
-                        l6 = Math.Max(l6, bg[r, c0]);
-                        for (int a0 = -1; a0 <= 1; a0++)
-                            for (int af = -1; af <= 1; af++)
+                        int z = st.Pop(); int r = z / 180, c0 = z % 180; cells++;
+                        if (eg[r, c0] > peak) { peak = eg[r, c0]; peakR = r; peakC = c0; }
+                        topBand = Math.Max(topBand, bg[r, c0]);
+                        for (int dr = -1; dr <= 1; dr++)
+                            for (int dc = -1; dc <= 1; dc++)
                             {
-                                int rn = r + a0; if (rn < 0 || rn > 90) continue;
-                                int c = ((c0 + af) % 180 + 180) % 180;
-                                if (!bl[rn, c] && eg[rn, c] >= 3f) { bl[rn, c] = true; st.Push(rn * 180 + c); }
+                                int rn = r + dr; if (rn < 0 || rn > 90) continue;
+                                int c = ((c0 + dc) % 180 + 180) % 180;
+                                if (!seen[rn, c] && eg[rn, c] >= 3f) { seen[rn, c] = true; st.Push(rn * 180 + c); }
                             }
                     }
-                    lg.AppendLine("  Wolke " + patches + ": Zentrum " + (90 - 2 * l1) + "/" + (-180 + 2 * l3)
-                        + ", max " + po.ToString("0.0", inv) + " Stationen, " + l4 + " Zellen, bis " + (l6 >= 0 ? BandNames[l6] + " m" : "?"));
+                    lg.AppendLine("  Wolke " + patches + ": Zentrum " + (90 - 2 * peakR) + "/" + (-180 + 2 * peakC)
+                        + ", max " + peak.ToString("0.0", inv) + " Stationen, " + cells + " Zellen, bis " + (topBand >= 0 ? BandNames[topBand] + " m" : "?"));
                 }
-            esFoNext = gr;
+            esFoNext = foGrid;
             esFt8OnlyNext = new bool[91, 180];
-            for (int r = 0; r < 91; r++) for (int c = 0; c < 180; c++) esFt8OnlyNext[r, c] = dkk[r, c] == 1;
-            lg.AppendLine("  verworfen: SNR " + dsn + ", F2-erklärbar " + ful + (muf == null ? " (keine MUF-Karte)" : ""));
+            for (int r = 0; r < 91; r++) for (int c = 0; c < 180; c++) esFt8OnlyNext[r, c] = srcMask[r, c] == 1;
+            lg.AppendLine("  verworfen: SNR " + dropSnr + ", F2-erklärbar " + dropF2 + (muf == null ? " (keine MUF-Karte)" : ""));
             log = lg.ToString();
         }
 
