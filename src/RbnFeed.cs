@@ -238,7 +238,7 @@ internal class RbnFeed {
         // im Testmodus zusaetzliche Spots aus test-rbn-inject.txt einspielen
         if(MapForm.TestMode) try {
             var inj=Path.Combine(Path.GetDirectoryName(BufPath),"test-rbn-inject.txt");
-            if(File.Exists(inj)) foreach(var ln in File.ReadAllLines(inj)) { var f=ln.Split(new[]{' '},StringSplitOptions.RemoveEmptyEntries); if(f.Length>=3) { var sp="DX de "+f[0]+":  "+f[1]+"  "+(f.Length>=4?f[3]:myCall)+"  CW  "+f[2]+" dB"; var n2=DateTime.UtcNow; OnLine(sp,n2.AddMinutes(-2)); n++; } }
+            if(File.Exists(inj)) foreach(var ln in File.ReadAllLines(inj)) { var f=ln.Split(new[]{' '},StringSplitOptions.RemoveEmptyEntries); if(f.Length>=3) { var sp="DX de "+f[0]+":  "+f[1]+"  "+(f.Length>=4?f[3]:myCall)+"  CW  "+f[2]+" dB"; OnLine(sp,DateTime.UtcNow.AddMinutes(-2)); n++; } }
         } catch {}
         OwnSeed=n+L.T(" eigene Spots aus RBN-Webdaten (60 min, alle 2 min), Stand ")+DateTime.UtcNow.ToString("HH:mm")+L.T(" UTC, Antwort ")+js.Length+L.T(" Zeichen"); }
     }
@@ -283,6 +283,5 @@ internal class RbnFeed {
         }
         State=L.T("beendet");
     }
-    static string jw(string url) { try { using (var wc=new WebClient()) { wc.Headers.Add("User-Agent","IonoWatch/1.0"); return wc.DownloadString(url); } } catch (WebException ex) { if (ex.Response == null) throw; using (var rd=new StreamReader(ex.Response.GetResponseStream())) return rd.ReadToEnd(); } }
 }
 }
