@@ -257,21 +257,21 @@ namespace UtcPropClock
             {
                 string j; using (var wc = Wc()) j = wc.DownloadString("https://services.swpc.noaa.gov/products/noaa-planetary-k-index.json");
                 // rows are either dicts or arrays
-                double best3 = double.NaN; DateTime t3 = DateTime.MinValue;
+                double kp3 = double.NaN; DateTime t3 = DateTime.MinValue;
                 foreach (var row in (object[])Js.DeserializeObject(j))
                 {
-                    if (row is Dictionary<string, object>) { var d = (Dictionary<string, object>)row; best3 = D(d["Kp"]); t3 = Utc((string)d["time_tag"]); }
+                    if (row is Dictionary<string, object>) { var d = (Dictionary<string, object>)row; kp3 = D(d["Kp"]); t3 = Utc((string)d["time_tag"]); }
                     else
                     {
                         // array rows: time in [0], Kp in [1]
-                        var a = (object[])row; if (a.Length >= 2) { double v = D(a[1]); if (!double.IsNaN(v)) { best3 = v; t3 = Utc((string)a[0]); } }
+                        var a = (object[])row; if (a.Length >= 2) { double v = D(a[1]); if (!double.IsNaN(v)) { kp3 = v; t3 = Utc((string)a[0]); } }
                     }
                 }
-                if (!double.IsNaN(best3))
+                if (!double.IsNaN(kp3))
                 {
-                    Kp3h = best3; Kp3hTime = t3;
+                    Kp3h = kp3; Kp3hTime = t3;
                     if ((now - t3).TotalHours <= 4.5)
-                        tryV(best3, "3-h " + t3.ToString("HH", CultureInfo.InvariantCulture) + "-" + t3.AddHours(3).ToString("HH", CultureInfo.InvariantCulture) + " UTC");
+                        tryV(kp3, "3-h " + t3.ToString("HH", CultureInfo.InvariantCulture) + "-" + t3.AddHours(3).ToString("HH", CultureInfo.InvariantCulture) + " UTC");
                 }
             }
             catch { }
@@ -324,7 +324,7 @@ namespace UtcPropClock
                 {
                     string j3; using (var wc = Wc()) j3 = wc.DownloadString("https://services.swpc.noaa.gov/products/noaa-scales.json");
                     var mg = Regex.Match(j3, "\"0\"\\s*:\\s*\\{.*?\"G\"\\s*:\\s*\\{\\s*\"Scale\"\\s*:\\s*\"(\\d)\"", RegexOptions.Singleline);
-                    if (mg.Success) { int g = int.Parse(mg.Groups[1].Value); if (g > 0 && (double.IsNaN(kpAlert) || (double)(g + 4) > kpAlert)) { kpAlert = 4 + g; kpAlertNote = "G" + g; } }
+                    if (mg.Success) { int g = int.Parse(mg.Groups[1].Value); if (g > 0 && (double.IsNaN(kpAlert) || g + 4 > kpAlert)) { kpAlert = 4 + g; kpAlertNote = "G" + g; } }
                 }
                 catch { }
                 KpAlert = kpAlert; KpAlertNote = kpAlertNote;
