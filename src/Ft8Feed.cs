@@ -65,16 +65,16 @@ namespace UtcPropClock {
     }
 
     void GlobalAdd(int bi, double sla, double slo, double rla, double rlo, int snr, DateTime ts) {
-      int gk=Slot(ts);
+      int slot=Slot(ts);
       bool l=false;
       try {
       Monitor.Enter(glock, ref l);
       GlobalMsgs++;
-      int gk0 = bi*10000 + Bin5(sla, slo);
-      int[] a0; if (!gact.TryGetValue(gk0, out a0)) { gact[gk0] = a0 = new int[6]; }
-      Bump(a0, gk);
-      double dGD=Km(sla,slo,rla,rlo);
-      if (dGD < 1000 || dGD > 20000) return;
+      int actKey = bi*10000 + Bin5(sla, slo);
+      int[] a0; if (!gact.TryGetValue(actKey, out a0)) { gact[actKey] = a0 = new int[6]; }
+      Bump(a0, slot);
+      double dist=Km(sla,slo,rla,rlo);
+      if (dist < 1000 || dist > 20000) return;
       foreach (double[] cp in ControlPoints(sla, slo, rla, rlo)) {
         int bin = bi * 10000 + Bin5(cp[0], cp[1]);
         GBin e; if (!gbins.TryGetValue(bin, out e)) { gbins[bin] = e = new GBin(); }
@@ -258,13 +258,13 @@ namespace UtcPropClock {
       }
       if (!nearI && !nearR) { GlobalAdd(bi, ilat, ilon, rlat, rlon, snr, ts); return; }
       bool incoming = nearR;   // heard by a station near us
-      string other = incoming ? call : rcall, near_ = incoming ? rcall : call;
+      string other = incoming ? call : rcall, near = incoming ? rcall : call;
       string oloc = incoming ? loc : rloc;
       double orlat = incoming ? ilat : rlat, orlon = incoming ? ilon : rlon;
-      string key = bi + "|" + other + "|" + near_ + "|" + (incoming ? "i" : "o");
+      string key = bi + "|" + other + "|" + near + "|" + (incoming ? "i" : "o");
       bool lp=false; try { Monitor.Enter(pairs, ref lp);
         Ft8Pair ep;
-        if (!pairs.TryGetValue(key, out ep)) { ep = new Ft8Pair { Band=bi, Remote=other, Near=near_, Incoming=incoming, First=ts }; pairs[key] = ep; }
+        if (!pairs.TryGetValue(key, out ep)) { ep = new Ft8Pair { Band=bi, Remote=other, Near=near, Incoming=incoming, First=ts }; pairs[key] = ep; }
         ep.Loc = oloc; ep.Lat = orlat; ep.Lon = orlon;
         if (ts > ep.T) ep.T = ts;
         ep.Snrs.Add(snr); ep.SnrT.Add(ts); if (ep.Snrs.Count > 8) { ep.Snrs.RemoveAt(0); if (ep.SnrT.Count>0){ep.SnrT.RemoveAt(0);} }
