@@ -32,9 +32,9 @@ namespace UtcPropClock
 					!double.TryParse(f[4].Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out lat) ||
 					!double.TryParse(f[5].Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out lon))
 					continue;
-				string cont = f[3].Trim(), baseCall = f[7].Trim().TrimStart('*'), over = f[8];
+				string cont = f[3].Trim(), baseCall = f[7].Trim().TrimStart('*'), aliases = f[8];
 				CtyLoc loc = new CtyLoc{ Lat=lat, Lon=-lon, Cont=cont, Pfx=baseCall };
-				foreach (var rawA in over.Split(','))
+				foreach (var rawA in aliases.Split(','))
 				{
 					string a = rawA.Trim(); if (a.Length == 0) continue;
 					CtyLoc at = loc;
@@ -79,8 +79,8 @@ namespace UtcPropClock
 						var m = Regex.Match(pfx,@"\d");
 						if (m.Success) {
 							int z = pfx[m.Index] - '0';
-							double[,] arec = r.Pfx == "K" ? UsArea : VeArea;
-							return new CtyLoc{Lat=arec[z,0], Lon=arec[z,1], Cont=r.Cont,
+							double[,] area = r.Pfx == "K" ? UsArea : VeArea;
+							return new CtyLoc{Lat=area[z,0], Lon=area[z,1], Cont=r.Cont,
 								Pfx=r.Pfx+z};
 						}
 					}
