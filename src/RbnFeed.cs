@@ -63,7 +63,7 @@ internal class RbnFeed {
         if(n>0) SkSave();
     }
     // true, wenn sich a und b um genau ein Zeichen unterscheiden (Ersetzung oder Einfuegung)
-    static bool Near1(string a,string b) {
+    static bool DiffersByOne(string a,string b) {
         if(a==b) return false; if(a.Length>b.Length) { var t=a;a=b;b=t; } if(b.Length-a.Length>1) return false;
         if(b.Contains(a)&&a.Length>=3) return true;
         int i=0,j=0,e=0;
@@ -82,7 +82,7 @@ internal class RbnFeed {
             if(self==null) { self=new DxSeen{Call=dx,KHz=k,T=when}; recentDx.Add(self); if(recentDx.Count>5000) recentDx.RemoveRange(0,1000); }
             self.N++; if(when>self.T) self.T=when;
             if(string.Equals(dx,myCall,StringComparison.OrdinalIgnoreCase)) return false;
-            foreach(var s in recentDx) if(!ReferenceEquals(s,self)&&Math.Abs(s.KHz-k)<=0.3&&s.N>=2&&s.N>=2*self.N&&Near1(dx,s.Call)) return true;
+            foreach(var s in recentDx) if(!ReferenceEquals(s,self)&&Math.Abs(s.KHz-k)<=0.3&&s.N>=2&&s.N>=2*self.N&&DiffersByOne(dx,s.Call)) return true;
         }
         return false;
     }
@@ -161,20 +161,20 @@ internal class RbnFeed {
         double khz; if(!double.TryParse(m.Groups[2].Value,System.Globalization.NumberStyles.Float,System.Globalization.CultureInfo.InvariantCulture,out khz)) return;
         int band=BandOfKHz(khz); if(band<0) return;
         int snr; if(!int.TryParse(m.Groups[5].Value,out snr)) return;
-        var dxRaw=m.Groups[1].Value.ToUpperInvariant().Replace("-#",""); int dd=dxRaw.IndexOf('-'); var dxc=dd>0?dxRaw.Substring(0,dd):dxRaw;
-        var sk=m.Groups[3].Value.ToUpperInvariant();
-        if(Busted(sk,khz,when)) { BustedN++;return; }
-        CtyLoc locS=db.Find(dxc),locK=db.Find(sk); if(locS==null||locK==null) return;
-        try { Learn(dxc,sk,band,snr,locS.Lat,locS.Lon,locK.Lat,locK.Lon,when); } catch {}
-        bool nearDx=Ft8Feed.Km(qLat,qLon,locS.Lat,locS.Lon)<=NearKm;
-        bool nearSk=Ft8Feed.Km(qLat,qLon,locK.Lat,locK.Lon)<=NearKm;
-        bool selfSpot=string.Equals(sk,myCall,StringComparison.OrdinalIgnoreCase);
-        // Spots mit uns selbst als Skimmer: wir sind immer das nahe Ende.
-        if(selfSpot) { nearDx=false;nearSk=true; }
-        if(nearDx==nearSk) return;
-        bool nearIsSk=nearSk;
-        string remote=nearIsSk?dxc:sk, near=nearIsSk?sk:dxc;
-        CtyLoc r=nearIsSk?locS:locK; if(Ft8Feed.Km(qLat,qLon,r.Lat,r.Lon)<(selfSpot?100:300)) return;
+        var skRaw=m.Groups[1].Value.ToUpperInvariant().Replace("-#",""); int dd=skRaw.IndexOf('-'); var sk=dd>0?skRaw.Substring(0,dd):skRaw;
+        var dx=m.Groups[3].Value.ToUpperInvariant();
+        if(Busted(dx,khz,when)) { BustedN++;return; }
+        CtyLoc locSk=db.Find(sk),locDx=db.Find(dx); if(locSk==null||locDx==null) return;
+        try { Learn(sk,dx,band,snr,locSk.Lat,locSk.Lon,locDx.Lat,locDx.Lon,when); } catch {}
+        bool nearSk=Ft8Feed.Km(qLat,qLon,locSk.Lat,locSk.Lon)<=NearKm;
+        bool nearDx=Ft8Feed.Km(qLat,qLon,locDx.Lat,locDx.Lon)<=NearKm;
+        bool selfSpot=string.Equals(dx,myCall,StringComparison.OrdinalIgnoreCase);
+        // Spots von uns selbst (wir als gespottete Station): wir sind immer das nahe Ende.
+        if(selfSpot) { nearSk=false;nearDx=true; }
+        if(nearSk==nearDx) return;
+        bool nearIsDx=nearDx;
+        string remote=nearIsDx?sk:dx, near=nearIsDx?dx:sk;
+        CtyLoc r=nearIsDx?locSk:locDx; if(Ft8Feed.Km(qLat,qLon,r.Lat,r.Lon)<(selfSpot?100:300)) return;
         var now=when;
         string key=band+"|"+remote+"|"+near;
         lock(pairs) {
@@ -192,10 +192,10 @@ internal class RbnFeed {
     void Learn(string sk,string dx,int b,double snr,double la,double lo,double dla,double dlo,DateTime t) {
         lock(skBias) { if(!biasLoaded) LoadBias(); var key=dx+"|"+b; List<SkSpot> lst; if(!recentSk.TryGetValue(key,out lst)) recentSk[key]=lst=new List<SkSpot>();
             lst.RemoveAll(s=>(t-s.T).TotalSeconds>120||s.Sk==sk);
-            double dir=Ft8Feed.Km(la,lo,dla,dlo);
+            double dist=Ft8Feed.Km(la,lo,dla,dlo);
             var near=new List<double>();
-            foreach(var s in lst) if(Ft8Feed.Km(la,lo,s.Lat,s.Lon)<=1500||(dir>3000&&Math.Abs(s.D/dir-1)<=0.25)) near.Add(s.Snr);
-            lst.Add(new SkSpot{Sk=sk,Lat=la,Lon=lo,Snr=snr,D=dir,T=t});
+            foreach(var s in lst) if(Ft8Feed.Km(la,lo,s.Lat,s.Lon)<=1500||(dist>3000&&Math.Abs(s.D/dist-1)<=0.25)) near.Add(s.Snr);
+            lst.Add(new SkSpot{Sk=sk,Lat=la,Lon=lo,Snr=snr,D=dist,T=t});
             if(near.Count>=2) { near.Sort(); var med=near[near.Count/2]; double dev=Math.Max(-20,Math.Min(20,snr-med)); double[] e; if(!skBias.TryGetValue(sk,out e)) skBias[sk]=e=new double[3]; double w=1/Math.Min(200,e[1]+1); e[0]+=w*(dev-e[0]); e[1]++; e[2]=DateTime.UtcNow.Ticks; }
             if(recentSk.Count>20000) { var dead=new List<string>(); foreach(var kv in recentSk) { if(kv.Value.Count==0||(t-kv.Value[kv.Value.Count-1].T).TotalSeconds>120) dead.Add(kv.Key);} foreach(var k in dead) recentSk.Remove(k); }
             if((DateTime.UtcNow-biasSaved).TotalMinutes>10) SaveBias(); }
@@ -238,7 +238,7 @@ internal class RbnFeed {
         // im Testmodus zusaetzliche Spots aus test-rbn-inject.txt einspielen
         if(MapForm.TestMode) try {
             var inj=Path.Combine(Path.GetDirectoryName(BufPath),"test-rbn-inject.txt");
-            if(File.Exists(inj)) foreach(var ln in File.ReadAllLines(inj)) { var f=ln.Split(new[]{' '},StringSplitOptions.RemoveEmptyEntries); if(f.Length>=3) { var sp="DX de "+f[0]+":  "+f[1]+"  "+(f.Length>=4?f[3]:myCall)+"  CW  "+f[2]+" dB"; var n2=DateTime.UtcNow; OnLine(sp,n2.AddMinutes(-2)); n++; } }
+            if(File.Exists(inj)) foreach(var ln in File.ReadAllLines(inj)) { var f=ln.Split(new[]{' '},StringSplitOptions.RemoveEmptyEntries); if(f.Length>=3) { var sp="DX de "+f[0]+":  "+f[1]+"  "+(f.Length>=4?f[3]:myCall)+"  CW  "+f[2]+" dB"; OnLine(sp,DateTime.UtcNow.AddMinutes(-2)); n++; } }
         } catch {}
         OwnSeed=n+L.T(" eigene Spots aus RBN-Webdaten (60 min, alle 2 min), Stand ")+DateTime.UtcNow.ToString("HH:mm")+L.T(" UTC, Antwort ")+js.Length+L.T(" Zeichen"); }
     }
@@ -283,6 +283,5 @@ internal class RbnFeed {
         }
         State=L.T("beendet");
     }
-    static string jw(string url) { try { using (var wc=new WebClient()) { wc.Headers.Add("User-Agent","IonoWatch/1.0"); return wc.DownloadString(url); } } catch (WebException ex) { if (ex.Response == null) throw; using (var rd=new StreamReader(ex.Response.GetResponseStream())) return rd.ReadToEnd(); } }
 }
 }
