@@ -1,7 +1,7 @@
 using System.Windows.Forms;
 
 namespace UtcPropClock {
-    internal class BandButton : RadioButton { // 키보드 포커스를 받지 않는 RadioButton
+    internal class BandButton : RadioButton { // a RadioButton that takes no keyboard focus
         public BandButton() {
             SetStyle(ControlStyles.Selectable, false);
             TabStop = false;

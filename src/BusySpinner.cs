@@ -4,8 +4,8 @@ using System.Drawing.Drawing2D;
 using System.Windows.Forms;
 
 namespace UtcPropClock {
-    // GDI+ 회전 링 스피너 — 바쁜 동안에만(IsBusy) 보인다. 스레드 불필요(타이머만).
-    // 진한 머리 + 단계적으로 옅어지는 꼬리 점들이 회전한다.
+    // GDI+ rotating ring spinner — visible only while busy (IsBusy). No thread needed (timer only).
+    // A dark head and tail dots that fade step by step go round.
     internal class BusySpinner : Control {
         private readonly Timer tm = new Timer { Interval = 66 };
         private float ang;
@@ -17,21 +17,21 @@ namespace UtcPropClock {
             Visible = false; TabStop = false;
             tm.Tick += delegate {
                 bool b = IsBusy != null && IsBusy();
-                if (b != Visible) Visible = b; // 타이머 정지/시동 없이 보임만 토글(깜박임 방지)
+                if (b != Visible) Visible = b; // only toggle visibility, without stopping/starting the timer (no flicker)
                 if (b) { ang = (ang + 24f) % 360f; Invalidate(); tm.Interval = 66; }
-                else tm.Interval = 400;        // 바쁘지 않으면 저빈도 재확인만
+                else tm.Interval = 400;        // when not busy, only check again at a low rate
             };
-            tm.Start(); // 타이머는 끝까지 돌리지만, 그릴 때는 바쁠 때만 보임
+            tm.Start(); // the timer runs to the end, but the spinner shows only while busy
         }
         protected override void OnPaint(PaintEventArgs e) {
             Graphics g = e.Graphics; g.SmoothingMode = SmoothingMode.AntiAlias;
             float cx = Width / 2f, cy = Height / 2f, r = 8f;
             const int N = 8;
-            // 머리(i=0)는 진하고 크게, 꼬리로 갈수록 옅고 작아진다.
+            // The head (i=0) is dark and large; toward the tail the dots get lighter and smaller.
             for (int i = N - 1; i >= 0; i--) {
                 double th = (ang - i * 22) * Math.PI / 180.0;
-                float d = i == 0 ? 5f : 4.2f - i * 0.35f; // 머리 5px, 꼬리로 3.85→1.75px
-                int a = Math.Max(20, 230 - i * 30);       // 머리 진함 → 꼬리 옅음
+                float d = i == 0 ? 5f : 4.2f - i * 0.35f; // head 5px, tail 3.85→1.75px
+                int a = Math.Max(20, 230 - i * 30);       // dark head → light tail
                 using (var b = new SolidBrush(Color.FromArgb(a, 30, 90, 180)))
                     g.FillEllipse(b, cx + r * (float)Math.Cos(th) - d / 2f,
                                      cy + r * (float)Math.Sin(th) - d / 2f, d, d);

@@ -10,26 +10,26 @@ using System.Text;
 using System.Windows.Forms;
 
 namespace UtcPropClock {
-    // 지도 + TEC 를 자체(더블버퍼) 캔버스에 그린다.
+    // Draws the map + TEC on its own (double-buffered) canvas.
     internal class MapCanvas : Panel {
         public Bitmap Image;
         public Action<Graphics> Overlay;
         public bool Waiting; public Action<Graphics> WaitDraw;
-        // 렌더 상태: 이미지↔캔버스 아핀 m = (scale,dx,dy), x'=scale·x+dx.
-        // 래스터는 아핀 변환으로 그린다(Overlay 는 렌즈 대역 클립 밖).
+        // Render state: image↔canvas affine m = (scale,dx,dy), x'=scale·x+dx.
+        // Rasters are drawn through the affine transform (Overlay lies outside the lens-band clip).
         public double[] ImgView, CurView;
         public Bitmap AurImg, EsImg;
         public double[] AurView, EsView;
         public bool ShowAur, ShowEs;
         public bool Interacting;
-        public static long PaintMax; // 최대 렌더 시간(ms)
-        public Func<System.Drawing.Drawing2D.GraphicsPath> ClipFn; // 렌즈 대역 클립
-        // 합성 캐시: 각 레이어를 자기 뷰의 아핀으로 캔버스 픽셀에 최근접 샘플링해 비트맵
-        // 하나로 합친다. 크기·뷰·레이어가 같으면 캐시된 합성을 그대로 쓴다.
+        public static long PaintMax; // longest render time (ms)
+        public Func<System.Drawing.Drawing2D.GraphicsPath> ClipFn; // lens-band clip
+        // Composite cache: each layer is sampled nearest-neighbour onto the canvas pixels through its
+        // own view's affine and merged into one bitmap. Same size, view and layers reuse the cached composite.
         private Bitmap comp; private string compKey = ""; private int[] dstBuf;
-        public int[] ImgPix, AurPix, EsPix; // 합성 샘플용 픽셀 배열(GetPixel 대신)
-        public Bitmap ImgPixOf; // ImgPix 가 어느 Image 비트맵의 픽셀인가(지도스왑 원본 교체 감지)
-        private int[] Pix(Bitmap b) { // 레이어 비트맵의 픽셀 배열(없거나 어긋나면 null)
+        public int[] ImgPix, AurPix, EsPix; // pixel arrays for composite sampling (instead of GetPixel)
+        public Bitmap ImgPixOf; // which Image bitmap ImgPix holds the pixels of (detects a swapped source on a map swap)
+        private int[] Pix(Bitmap b) { // pixel array of a layer bitmap (null if missing or not matching)
             if (b == Image) return ImgPixOf == Image ? ImgPix : null;
             if (b == AurImg) return AurPix;
             if (b == EsImg) return EsPix;
@@ -43,11 +43,11 @@ namespace UtcPropClock {
         private static readonly double[] Ident = { 1, 0, 0 };
         private void DrawL(Graphics g, Bitmap img, double[] v, bool stretch) {
             double[] c = CurView ?? Ident; v = v ?? Ident;
-            double k = c[0] / v[0];          // 이미지 px → 캔버스 px
+            double k = c[0] / v[0];          // image px → canvas px
             double tx = c[1] - v[1] * k;
             double ty = c[2] - v[2] * k;
-            // 항등 뷰면 그대로(또는 클라이언트 크기로) 그리고, 아니면 소스 사각형을 잘라
-            // 최근접 보간으로 캔버스 전체에 그린다.
+            // An identity view is drawn as is (or at client size); otherwise the source rectangle is cut out
+            // and drawn over the whole canvas with nearest-neighbour interpolation.
             if (Math.Abs(k - 1) < 1e-6 && Math.Abs(tx) < 0.5 && Math.Abs(ty) < 0.5) {
                 if (img.Width == ClientSize.Width && img.Height == ClientSize.Height)
                     g.DrawImageUnscaled(img, 0, 0);
@@ -66,7 +66,7 @@ namespace UtcPropClock {
         private Bitmap Composite() {
             int W = ClientSize.Width, H = ClientSize.Height;
             double[] c = CurView ?? Ident;
-            var lays = new List<KeyValuePair<Bitmap, double[]>>(); // (비트맵, 표시상태) — 아래부터
+            var lays = new List<KeyValuePair<Bitmap, double[]>>(); // (bitmap, view state) — from the bottom up
             lays.Add(new KeyValuePair<Bitmap, double[]>(Image, ImgView ?? Ident));
             if (ShowAur && AurImg != null) lays.Add(new KeyValuePair<Bitmap, double[]>(AurImg, AurView ?? Ident));
             if (ShowEs && EsImg != null) lays.Add(new KeyValuePair<Bitmap, double[]>(EsImg, EsView ?? Ident));
@@ -79,14 +79,14 @@ namespace UtcPropClock {
             int[] dst = dstBuf;
             int bg = SystemColors.Control.ToArgb();
             for (int i = 0; i < dst.Length; i++) dst[i] = bg;
-            var srcOf = new int[W]; // 열별 소스 x 인덱스(범위 밖이면 -1)
+            var srcOf = new int[W]; // source x index per column (-1 if out of range)
             bool first = true;
             if (Pix(Image) == null) return null;
             foreach (var L in lays) {
                 Bitmap M = L.Key; int[] src = Pix(M);
-                if (src == null) continue; // 픽셀 없음 — 그 층은 건너뜀
+                if (src == null) continue; // no pixels — skip that layer
                 int mw = M.Width, mh = M.Height;
-                // 캔버스 픽셀 중심 → 소스 픽셀(역아핀)
+                // canvas pixel centre → source pixel (inverse affine)
                 double sc = c[0] / L.Value[0];
                 double ix = c[1] - L.Value[1] * sc, iy = c[2] - L.Value[2] * sc;
                 for (int x = 0; x < W; x++) { int s = (int)Math.Floor((x + 0.5 - ix) / sc); srcOf[x] = (s >= 0 && s < mw) ? s : -1; }
@@ -94,7 +94,7 @@ namespace UtcPropClock {
                     int s = (int)Math.Floor((y + 0.5 - iy) / sc); if (s < 0 || s >= mh) continue;
                     int sr = s * mw, dr = y * W;
                     if (first) {
-                        for (int x = 0; x < W; x++) if (srcOf[x] >= 0) dst[dr + x] = src[sr + srcOf[x]]; // 첫 층(불투명) 직복사
+                        for (int x = 0; x < W; x++) if (srcOf[x] >= 0) dst[dr + x] = src[sr + srcOf[x]]; // first layer (opaque): straight copy
                     } else {
                         for (int x = 0; x < W; x++) {
                             if (srcOf[x] < 0) continue;
@@ -115,14 +115,14 @@ namespace UtcPropClock {
             }
             BitmapData bd = comp.LockBits(new Rectangle(0, 0, W, H), ImageLockMode.WriteOnly, PixelFormat.Format32bppPArgb);
             Marshal.Copy(dst, 0, bd.Scan0, dst.Length); comp.UnlockBits(bd);
-            compKey = key; // 생성 성공 시에만(예외면 옛 조건·옛 캐시 유지)
+            compKey = key; // only on success (on an exception the old key and old cache stay)
             return comp;
         }
         public void ReleaseComposite() {
             if (comp != null) comp.Dispose();
             comp = null; compKey = ""; dstBuf = null;
         }
-        protected override void OnPaint(PaintEventArgs e) { // 렌더 시간 계측
+        protected override void OnPaint(PaintEventArgs e) { // measures the render time
             var sw = Stopwatch.StartNew();
             try { Paint0(e); } finally { long ms = sw.ElapsedMilliseconds; if (ms > PaintMax) PaintMax = ms; }
         }
@@ -132,13 +132,13 @@ namespace UtcPropClock {
                 if (WaitDraw != null) { try { WaitDraw(e.Graphics); } catch { } }
                 return;
             }
-            GraphicsPath path = null; // 렌즈 대역 클립
+            GraphicsPath path = null; // lens-band clip
             try { if (ClipFn != null) { path = ClipFn(); if (path != null) e.Graphics.SetClip(path); } } catch { }
             try {
-                Bitmap cb = (Image != null && !SameView(ImgView)) ? Composite() : null; // 뷰가 다르면 합성(캐시)
+                Bitmap cb = (Image != null && !SameView(ImgView)) ? Composite() : null; // another view: composite (cached)
                 if (cb != null) e.Graphics.DrawImageUnscaled(cb, 0, 0);
                 else {
-                    if (comp != null && Image != null && SameView(ImgView)) ReleaseComposite(); // 항등 뷰면 합성 캐시 해제
+                    if (comp != null && Image != null && SameView(ImgView)) ReleaseComposite(); // identity view: release the composite cache
                     if (Image != null) DrawL(e.Graphics, Image, ImgView, true);
                     if (ShowAur && AurImg != null) DrawL(e.Graphics, AurImg, AurView, false);
                     if (ShowEs && EsImg != null) DrawL(e.Graphics, EsImg, EsView, false);
