@@ -41,7 +41,7 @@ namespace UtcPropClock {
                      | ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, true);
         }
         private static readonly double[] Ident = { 1, 0, 0 };
-        private void DrawL(Graphics g, Bitmap img, double[] v, bool stretch) {
+        private void DrawLayer(Graphics g, Bitmap img, double[] v, bool stretch) {
             double[] c = CurView ?? Ident; v = v ?? Ident;
             double k = c[0] / v[0];          // image px → canvas px
             double tx = c[1] - v[1] * k;
@@ -71,8 +71,8 @@ namespace UtcPropClock {
             if (ShowAur && AurImg != null) lays.Add(new KeyValuePair<Bitmap, double[]>(AurImg, AurView ?? Ident));
             if (ShowEs && EsImg != null) lays.Add(new KeyValuePair<Bitmap, double[]>(EsImg, EsView ?? Ident));
             var sb = new StringBuilder(W + "x" + H + "|" + c[0] + "," + c[1] + "," + c[2]);
-            foreach (var L in lays)
-                sb.Append("|" + RuntimeHelpers.GetHashCode(L.Key) + ":" + L.Value[0] + "," + L.Value[1] + "," + L.Value[2]);
+            foreach (var lay in lays)
+                sb.Append("|" + RuntimeHelpers.GetHashCode(lay.Key) + ":" + lay.Value[0] + "," + lay.Value[1] + "," + lay.Value[2]);
             string key = sb.ToString();
             if (comp != null && key == compKey) return comp;
             if (dstBuf == null || dstBuf.Length != W * H) dstBuf = new int[W * H];
@@ -82,13 +82,13 @@ namespace UtcPropClock {
             var srcOf = new int[W]; // source x index per column (-1 if out of range)
             bool first = true;
             if (Pix(Image) == null) return null;
-            foreach (var L in lays) {
-                Bitmap M = L.Key; int[] src = Pix(M);
+            foreach (var lay in lays) {
+                Bitmap M = lay.Key; int[] src = Pix(M);
                 if (src == null) continue; // no pixels — skip that layer
                 int mw = M.Width, mh = M.Height;
                 // canvas pixel centre → source pixel (inverse affine)
-                double sc = c[0] / L.Value[0];
-                double ix = c[1] - L.Value[1] * sc, iy = c[2] - L.Value[2] * sc;
+                double sc = c[0] / lay.Value[0];
+                double ix = c[1] - lay.Value[1] * sc, iy = c[2] - lay.Value[2] * sc;
                 for (int x = 0; x < W; x++) { int s = (int)Math.Floor((x + 0.5 - ix) / sc); srcOf[x] = (s >= 0 && s < mw) ? s : -1; }
                 for (int y = 0; y < H; y++) {
                     int s = (int)Math.Floor((y + 0.5 - iy) / sc); if (s < 0 || s >= mh) continue;
@@ -102,8 +102,8 @@ namespace UtcPropClock {
                             int dp = dst[dr + x], m = 255 - a;
                             int r = ((sp >> 16) & 0xFF) + (((dp >> 16) & 0xFF) * m >> 8);
                             int g = ((sp >> 8) & 0xFF) + (((dp >> 8) & 0xFF) * m >> 8);
-                            int b2 = (sp & 0xFF) + (((dp & 0xFF) * m) >> 8);
-                            dst[dr + x] = unchecked((int)0xFF000000) | (Math.Min(255, r) << 16) | (Math.Min(255, g) << 8) | Math.Min(255, b2);
+                            int b = (sp & 0xFF) + (((dp & 0xFF) * m) >> 8);
+                            dst[dr + x] = unchecked((int)0xFF000000) | (Math.Min(255, r) << 16) | (Math.Min(255, g) << 8) | Math.Min(255, b);
                         }
                     }
                 }
@@ -124,9 +124,9 @@ namespace UtcPropClock {
         }
         protected override void OnPaint(PaintEventArgs e) { // measures the render time
             var sw = Stopwatch.StartNew();
-            try { Paint0(e); } finally { long ms = sw.ElapsedMilliseconds; if (ms > PaintMax) PaintMax = ms; }
+            try { DoPaint(e); } finally { long ms = sw.ElapsedMilliseconds; if (ms > PaintMax) PaintMax = ms; }
         }
-        private void Paint0(PaintEventArgs e) {
+        private void DoPaint(PaintEventArgs e) {
             e.Graphics.Clear(SystemColors.Control);
             if (Waiting) {
                 if (WaitDraw != null) { try { WaitDraw(e.Graphics); } catch { } }
@@ -139,9 +139,9 @@ namespace UtcPropClock {
                 if (cb != null) e.Graphics.DrawImageUnscaled(cb, 0, 0);
                 else {
                     if (comp != null && Image != null && SameView(ImgView)) ReleaseComposite(); // identity view: release the composite cache
-                    if (Image != null) DrawL(e.Graphics, Image, ImgView, true);
-                    if (ShowAur && AurImg != null) DrawL(e.Graphics, AurImg, AurView, false);
-                    if (ShowEs && EsImg != null) DrawL(e.Graphics, EsImg, EsView, false);
+                    if (Image != null) DrawLayer(e.Graphics, Image, ImgView, true);
+                    if (ShowAur && AurImg != null) DrawLayer(e.Graphics, AurImg, AurView, false);
+                    if (ShowEs && EsImg != null) DrawLayer(e.Graphics, EsImg, EsView, false);
                 }
             } catch { }
             e.Graphics.ResetClip();
