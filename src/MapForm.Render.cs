@@ -424,7 +424,7 @@ namespace UtcPropClock
         {
             if (IsDisposed) return;
             int W = canvas.ClientSize.Width, H = canvas.ClientSize.Height, pi = azimuthal ? 0 : 1;
-            bool due = !waiting && AnyBitmap() != null && W >= 50 && H >= 50
+            bool due = !waiting && CurBitmap() != null && W >= 50 && H >= 50
                 && ((canvas.ShowAur && live.Aurora != null && aurKey[pi] != LayerKey(0, azimuthal, W, H))
                  || (canvas.ShowEs && esGrid != null && esKey[pi] != LayerKey(1, azimuthal, W, H)));
             layWaitLbl.Visible = layWaitBar.Visible = due;

@@ -102,7 +102,7 @@ namespace UtcPropClock
         public void Render()
         {
             Stopwatch sw = Stopwatch.StartNew();
-            try { Render0(); }
+            try { DoRender(); }
             finally
             {
                 long ms = sw.ElapsedMilliseconds;
@@ -110,7 +110,7 @@ namespace UtcPropClock
             }
         }
 
-        private void Render0()
+        private void DoRender()
         {
             if (Headless) return;
             if (!IsHandleCreated || canvas.Width < 50 || canvas.Height < 50 || WindowState == FormWindowState.Minimized) return;
@@ -265,7 +265,7 @@ namespace UtcPropClock
             projTimer.Stop();
         }
 
-        private Bitmap AnyBitmap()
+        private Bitmap CurBitmap()
         {
             int b = CurSlot;
             if (bandBmp[b] != null) return bandBmp[b];
