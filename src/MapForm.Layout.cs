@@ -28,12 +28,12 @@ namespace UtcPropClock
             if (pAzi)
             {
                 // größter Kreis, der die Textbereiche freilässt; Suche von der Mitte nach außen
-                double Maxr = Math.Min(W, H) / 2.0 - YellowRel;
-                for (double rr = Maxr; rr > 40; rr -= 2)
+                double maxR = Math.Min(W, H) / 2.0 - 30;
+                for (double rr = maxR; rr > 40; rr -= 2)
                 {
                     double cyd = H / 2.0;
                     double? best = null;
-                    double xmin = rr + YellowRel, xmax = W - rr - YellowRel;
+                    double xmin = rr + 30, xmax = W - rr - 30;
                     if (xmax >= xmin)
                     {
                         double cxd = W / 2.0;
@@ -43,8 +43,8 @@ namespace UtcPropClock
                             foreach (double t in ts)
                             {
                                 if (t < xmin || t > xmax) continue;
-                                if (Clear(t, cyd, rr + YellowRel, 0, 0, ulW, y0)
-                                 && Clear(t, cyd, rr + YellowRel - 8, 0, y1, lrW, H))
+                                if (Clear(t, cyd, rr + 30, 0, 0, ulW, y0)
+                                 && Clear(t, cyd, rr + 30 - 8, 0, y1, lrW, H))
                                 { best = t; break; }
                             }
                             if (best != null || (cxd + d > xmax && cxd - d < xmin)) break;
@@ -179,8 +179,8 @@ namespace UtcPropClock
                     double la, lo;
                     Dest(la1, lo1, az, c / 2.0, out la, out lo);
                     double mm = MufAt(la / D2R, lo / D2R) * SecPhi(Dist) / Sec3000;
-                    double pearl = Lerp(f / mm, PFull, (Dist - 900.0) / 300.0);
-                    v = Math.Min(v, pearl);
+                    double mufCap = Lerp(f / mm, PFull, (Dist - 900.0) / 300.0);
+                    v = Math.Min(v, mufCap);
                 }
                 // 160 m bis 400 km begrenzt
                 if (band == 0 && Dist < 400.0) v = Math.Min(v, Lerp(PElbow, PFull, (Dist - 250.0) / 150.0));
