@@ -43,10 +43,10 @@ namespace UtcPropClock {
                         + L.T(" km") + "\n";
                 }
             }
-            string key2 = idx + ":" + Math.Round(la * 2) + ":" + Math.Round(lo * 2) + wwtip
+            string newTipKey = idx + ":" + Math.Round(la * 2) + ":" + Math.Round(lo * 2) + wwtip
                 + (showAurora ? "a" : "") + (showEs ? "e" + esVersion : "");
-            if (key2 == tipKey) return;   // unchanged footprint: no per-pixel ToolTip flicker while moving the mouse
-            tipKey = key2;
+            if (newTipKey == tipKey) return;   // unchanged footprint: no per-pixel ToolTip flicker while moving the mouse
+            tipKey = newTipKey;
             CultureInfo ci = L.Ci;
 
             double dist, az0;
@@ -80,16 +80,16 @@ namespace UtcPropClock {
                 : L.T("Vorhersage P.533: ") + fcSnr.ToString("+0;−0;0", ci) + L.T(" dB (CW 500 Hz, ")
                 + ownPower.ToString("0", ci) + " W, " + ownGainDbi.ToString("+0;−0;0", ci) + " dBi)";
             double corr = CorrAt(idx, la, lo);
-            FCtx fc0Rev = ctxCache[idx];
-            if (fc0Rev != null && fc0Rev.RevPts.Count > 0) {
+            FCtx revCtx = ctxCache[idx];
+            if (revCtx != null && revCtx.RevPts.Count > 0) {
                 int bi = -1; double bd = 1500;
-                for (int r = 0; r < fc0Rev.RevPts.Count; r++) {
-                    double dd = Ft8Feed.Km(la, lo, fc0Rev.RevPts[r][0], fc0Rev.RevPts[r][1]);
+                for (int r = 0; r < revCtx.RevPts.Count; r++) {
+                    double dd = Ft8Feed.Km(la, lo, revCtx.RevPts[r][0], revCtx.RevPts[r][1]);
                     if (dd < bd) { bd = dd; bi = r; }
                 }
                 if (bi >= 0) {
-                    double[] rp = fc0Rev.RevPts[bi];
-                    fcStr += L.T("\nhier gehört: ") + fc0Rev.RevCalls[bi] + " " + rp[2].ToString("0", ci)
+                    double[] rp = revCtx.RevPts[bi];
+                    fcStr += L.T("\nhier gehört: ") + revCtx.RevCalls[bi] + " " + rp[2].ToString("0", ci)
                         + L.T(" dB (Rückweg-Vorhersage ") + rp[3].ToString("+0;−0;0", ci)
                         + L.T(" dB bei 100 W, Residuum ") + rp[4].ToString("+0;−0;0", ci) + " dB)";
                 }
@@ -346,7 +346,7 @@ namespace UtcPropClock {
                 bool xf = !double.IsNaN(live.XFlux) && live.XFlux >= 1e-5;
                 // status column: one line per quantity, colored by severity
                 {
-                    float slh = 46f;
+                    float slh = StatusTop;
                     foreach (KeyValuePair<string, int> sl in StatusLines()) {
                         using (SolidBrush ssb = new SolidBrush(sl.Value == 3 ? Color.FromArgb(112, 112, 112) : sl.Value == 2 ? sr : sl.Value == 1 ? sa : sg))
                             g.DrawString(sl.Key, StatusFont, ssb, 8, slh);
