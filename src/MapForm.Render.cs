@@ -293,7 +293,7 @@ namespace UtcPropClock
         {
             int n = (int)Math.Max(90, Math.Min(2000, rp / 2));
             List<PointF> cur = new List<PointF>();
-            PointF prev = new PointF((float)cxp, (float)(cyp - rp));
+            PointF prev = new PointF(cxp, (float)(cyp - rp));
             for (int i = 1; i <= n; i++)
             {
                 double a = 2 * Math.PI * i / n;

@@ -25,11 +25,11 @@ namespace UtcPropClock
 
             // Isolinien nur bei neuen Daten neu berechnen
             var aurLocal = live.Aurora; var esLocal = esGrid;
-            string ak2 = (aurLocal == null ? "-" : live.AuroraTime.Ticks.ToString(ci))
+            string newSegKey = (aurLocal == null ? "-" : live.AuroraTime.Ticks.ToString(ci))
                        + "|" + (esLocal == null ? "-" : esVersion.ToString(ci));
-            if (ak2 != segKey)
+            if (newSegKey != segKey)
             {
-                segKey = ak2;
+                segKey = newSegKey;
                 segAur10 = aurLocal == null ? new List<double[]>() : Contour(delegate(double la, double lo){ return LiveData.AurAtF(aurLocal, la, lo); }, 10);
                 segAur50 = aurLocal == null ? new List<double[]>() : Contour(delegate(double la, double lo){ return LiveData.AurAtF(aurLocal, la, lo); }, 50);
                 segEs = esLocal == null ? new List<double[]>() : Contour(delegate(double la, double lo){ return EsAt(esLocal, la, lo); }, 3);
@@ -52,7 +52,7 @@ namespace UtcPropClock
                     {
                         double rp2 = rk / 20015.086796020572 * rpx;
                         RingArcs(vecRings, rp2, globe);
-                        PointF lab = new PointF((float)(cxp + 3), (float)(cyp - rp2 + 1));
+                        PointF lab = new PointF(cxp + 3, (float)(cyp - rp2 + 1));
                         if (RectangleF.Inflate(globe, 40, 10).Contains(lab)) ringLab.Add(new KeyValuePair<PointF, string>(lab, rk.ToString("#,0", L.Ci) + L.T(" km")));
                     }
                     for (int br = 0; br < 360; br += 30)
@@ -114,7 +114,7 @@ namespace UtcPropClock
                     using (Pen au1 = new Pen(Color.FromArgb(150, 168, 60, 216), 1)) foreach (PointF[] pl in vecAur10) g.DrawLines(au1, pl);
                     using (Pen au5 = new Pen(Color.FromArgb(200, 138, 32, 192), 1.5f)) foreach (PointF[] pl in vecAur50) g.DrawLines(au5, pl);
                 }
-                if (showEs) using (Pen sp_ = new Pen(Color.FromArgb(230, 240, 120, 0), 1.6f)) foreach (PointF[] pl in vecEs) g.DrawLines(sp_, pl);
+                if (showEs) using (Pen esPen = new Pen(Color.FromArgb(230, 240, 120, 0), 1.6f)) foreach (PointF[] pl in vecEs) g.DrawLines(esPen, pl);
                 using (Font rf = new Font(L.UiFont, 8.5f))
                 using (SolidBrush rb = new SolidBrush(Color.FromArgb(32, 32, 32)))
                 {
