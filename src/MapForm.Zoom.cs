@@ -247,16 +247,16 @@ namespace UtcPropClock
                     + " paintMax " + MapCanvas.PaintMax + " vecMax " + VecMax + " renderUi " + RenderUiMax);
                 // Testorte: Hin- und Rückprojektion
                 double[][] pts = { new double[]{ qLat, qLon }, new double[]{ 40.7, -74.0 }, new double[]{ 35.7, 139.7 }, new double[]{ -33.9, 18.4 } };
-                foreach (double[] la in pts)
+                foreach (double[] pt in pts)
                 {
                     PointF p; double sp;
-                    bool ok = Project(la[0], la[1], out p, out sp);
+                    bool ok = Project(pt[0], pt[1], out p, out sp);
                     bool vis = ok && p.X >= 0 && p.Y >= 0 && p.X < canvas.ClientSize.Width && p.Y < canvas.ClientSize.Height;
                     double ql, qo;
                     if (vis && Unproject((int)Math.Round(p.X), (int)Math.Round(p.Y), out ql, out qo))
-                        sb.Append(" | " + la[0].ToString("0.0", ci) + "/" + la[1].ToString("0.0", ci) + " @" + p.X.ToString("0", ci) + "," + p.Y.ToString("0", ci) + " zurück " + ql.ToString("0.00", ci) + "/" + qo.ToString("0.00", ci) + " Fehler " + Ft8Feed.Km(la[0], la[1], ql, qo).ToString("0", ci) + " km");
+                        sb.Append(" | " + pt[0].ToString("0.0", ci) + "/" + pt[1].ToString("0.0", ci) + " @" + p.X.ToString("0", ci) + "," + p.Y.ToString("0", ci) + " zurück " + ql.ToString("0.00", ci) + "/" + qo.ToString("0.00", ci) + " Fehler " + Ft8Feed.Km(pt[0], pt[1], ql, qo).ToString("0", ci) + " km");
                     else
-                        sb.Append(" | " + la[0].ToString("0.0", ci) + "/" + la[1].ToString("0.0", ci) + " außerhalb");
+                        sb.Append(" | " + pt[0].ToString("0.0", ci) + "/" + pt[1].ToString("0.0", ci) + " außerhalb");
                 }
                 System.IO.File.AppendAllText(System.IO.Path.Combine(dataDir, "zoom.log"), sb + "\r\n");
             }
