@@ -293,7 +293,7 @@ namespace UtcPropClock
         {
             int n = (int)Math.Max(90, Math.Min(2000, rp / 2));
             List<PointF> cur = new List<PointF>();
-            PointF prev = new PointF((float)cxp, (float)(cyp - rp));
+            PointF prev = new PointF(cxp, (float)(cyp - rp));
             for (int i = 1; i <= n; i++)
             {
                 double a = 2 * Math.PI * i / n;
@@ -424,7 +424,7 @@ namespace UtcPropClock
         {
             if (IsDisposed) return;
             int W = canvas.ClientSize.Width, H = canvas.ClientSize.Height, pi = azimuthal ? 0 : 1;
-            bool due = !waiting && AnyBitmap() != null && W >= 50 && H >= 50
+            bool due = !waiting && CurBitmap() != null && W >= 50 && H >= 50
                 && ((canvas.ShowAur && live.Aurora != null && aurKey[pi] != LayerKey(0, azimuthal, W, H))
                  || (canvas.ShowEs && esGrid != null && esKey[pi] != LayerKey(1, azimuthal, W, H)));
             layWaitLbl.Visible = layWaitBar.Visible = due;
