@@ -68,7 +68,7 @@ public partial class MapForm : Form {
       // Kontinent auch ohne Gegenprobe.
       var ownByC = new Dictionary<string, List<double>>();
       foreach (var e in x.OwnList) {
-        double pr = RelAt1(S, e.Lat, e.Lon);
+        double pr = RelAtFine(S, e.Lat, e.Lon);
         if (double.IsNaN(pr) || double.IsNaN(e.Cw)) continue;
         string k = cont(e);
         List<double> l; if (!ownByC.TryGetValue(k, out l)) ownByC[k] = l = new List<double>();
@@ -76,7 +76,7 @@ public partial class MapForm : Form {
       }
       var byC = new Dictionary<string, List<KeyValuePair<Ev, double>>>();
       foreach (var e in x.RevList) {
-        double pr = RelAt1(S, e.Lat, e.Lon);
+        double pr = RelAtFine(S, e.Lat, e.Lon);
         if (double.IsNaN(pr)) continue;
         string c = e.Sta.Split('|')[1];
         List<KeyValuePair<Ev, double>> l;
@@ -113,7 +113,7 @@ public partial class MapForm : Form {
         double bestAt = -1e9, bestD = 0;
         for (double d = 100; d <= tot; d += 100) {
           Dest(x.La1, x.Lo1, ga, d / Re, out double ea, out double oa);
-          double v = RelAt1(S, ea / D2R, ((oa / D2R + 540) % 360) - 180);
+          double v = RelAtFine(S, ea / D2R, ((oa / D2R + 540) % 360) - 180);
           if (!double.IsNaN(v) && v > bestAt) { bestAt = v; bestD = d; }
         }
         if (tot < bestD + 300) continue; // Station nicht deutlich hinter dem Maximum
@@ -122,7 +122,7 @@ public partial class MapForm : Form {
           double d = k / 100.0 * tot;
           if (d < bestD) continue;
           Dest(x.La1, x.Lo1, ga, d / Re, out double ea, out double oa);
-          double v = RelAt1(S, ea / D2R, ((oa / D2R + 540) % 360) - 180);
+          double v = RelAtFine(S, ea / D2R, ((oa / D2R + 540) % 360) - 180);
           if (double.IsNaN(v)) continue;
           double dv = Math.Abs(v - e.Cw);
           if (dv < bestD2) { bestD2 = dv; scale = k / 100.0; }
@@ -158,7 +158,7 @@ public partial class MapForm : Form {
             if (Math.Abs(k - 1) < 0.005) continue;
             Dest(x.La1, x.Lo1, az, d * k, out double la1, out double lo1);
             double la = la1 / C, lo = ((lo1 / C + 540) % 360) - 180;
-            double nf = RelAt1(S0, la, lo), bv = RelAt1(B0, la, lo);
+            double nf = RelAtFine(S0, la, lo), bv = RelAtFine(B0, la, lo);
             if (!double.IsNaN(nf)) S[r, c] = (float)nf;
             if (!double.IsNaN(bv)) bas[r, c] = (float)bv;
           }
@@ -200,15 +200,15 @@ public partial class MapForm : Form {
         double dkm = Ft8Feed.Km(qLat, qLon, slat, slon);
         if (dkm < 300) continue;
         if (x.Lp) dkm = 40030.173592041145 - dkm;
-        double pred = RelAt1(S, slat, slon);
+        double pred = RelAtFine(S, slat, slon);
         if (double.IsNaN(pred)) continue;
         double rel = Median(vals);
         double res0 = Math.Max(-20, Math.Min(20, rel - pred));
         if (tag == "rev" && res0 <= 0) continue;  // Rueckweg: nur positive Residuen
         double gwt = wgt * age * (dkm > FarKm ? 0.5 : 1);  // jenseits 9000 km: am Horizont halb
         // positive Residuen nur dort voll, wo das Modell schon Signal sieht
-        if (res0 > 0) gwt *= Smooth(5, 25, RelAt1(bas, slat, slon));
-        double lr = RelAt1(Lk, slat, slon);
+        if (res0 > 0) gwt *= Smooth(5, 25, RelAtFine(bas, slat, slon));
+        double lr = RelAtFine(Lk, slat, slon);
         if (double.IsNaN(lr)) lr = 800;
         res.Add(new double[] { slat, slon, res0, gwt, lr, tag == "rev" ? 1 : 0 });
         if (tag == "eigen" && x.CorrLog.Count < 80) x.CorrLog.Add("EIGEN " + kvs.Key + " " + dkm.ToString("0", ic) + " km: gemessen " + rel.ToString("+0;-0", ic) + " dB, Vorhersage " + pred.ToString("+0;-0", ic) + " dB, Residuum " + res0.ToString("+0;-0", ic) + " dB, Gewicht " + gwt.ToString("0.00", ic) + ", L " + lr.ToString("0", ic) + " km");
@@ -220,9 +220,9 @@ public partial class MapForm : Form {
     int negN = 0;
     if (x.NegSk != null) foreach (var sk in x.NegSk) {
       double dkm = Ft8Feed.Km(qLat, qLon, sk[0], sk[1]);
-      double pred = RelAt1(S, sk[0], sk[1]);
+      double pred = RelAtFine(S, sk[0], sk[1]);
       if (double.IsNaN(pred) || pred <= -3) continue;
-      double lr = RelAt1(Lk, sk[0], sk[1]);
+      double lr = RelAtFine(Lk, sk[0], sk[1]);
       if (double.IsNaN(lr)) lr = 800;
       res.Add(new double[] { sk[0], sk[1], Math.Max(-10, -3 - pred), 0.3, lr, 0 });
       negN++;
@@ -272,7 +272,7 @@ public partial class MapForm : Form {
   double CorrAt(int ix, double lat, double lon) {
     var cx = ctxCache[ix];
     if (cx == null || cx.Corr == null) return double.NaN;
-    return RelAt1(cx.Corr, lat, lon);
+    return RelAtFine(cx.Corr, lat, lon);
   }
 
   // Fusionsfeld je Band und Weg (kurz/lang), zwischengespeichert je Datenversion.
@@ -328,7 +328,7 @@ public partial class MapForm : Form {
       foreach (var p in pts) {
         var pv = new Prov();
         Evaluate(x, p.la, p.lo, pv, probe);
-        sb.AppendLine("  " + p.n + ": " + ProvText(pv, RelAt1(outp, p.la, p.lo)).Replace("\n", " | "));
+        sb.AppendLine("  " + p.n + ": " + ProvText(pv, RelAtFine(outp, p.la, p.lo)).Replace("\n", " | "));
       }
       sb.AppendLine("  " + BiasText(x));
       var hr = hitRate[bnd];

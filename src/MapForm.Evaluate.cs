@@ -459,7 +459,7 @@ namespace UtcPropClock
         {
             double snr = ForecastSnr(ix, lat, lon);
             if (!double.IsNaN(snr)) return snr - FarLossDb(D);
-            double rel = RelAt1(bas, lat, lon);
+            double rel = RelAtFine(bas, lat, lon);
             if (double.IsNaN(rel)) return double.NaN;
             return 6 + 7 * NormInv(Math.Max(0.5, Math.Min(99.5, rel)) / 100);
         }

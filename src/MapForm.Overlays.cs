@@ -54,7 +54,7 @@ namespace UtcPropClock {
             double km = dist * Re;
             if (longPath) { km = 40030.173592041145 - km; az0 += Math.PI; }  // reciprocal long path
             double fromDeg = ((az0 / D2R % 360) + 360) % 360;
-            double rel = RelAt1(dep, la, lo);
+            double rel = RelAtFine(dep, la, lo);
             string extra = "";
             if (showAurora && live.Aurora != null) {
                 double a = LiveData.AurAtF(live.Aurora, la, lo);

@@ -44,7 +44,7 @@ namespace UtcPropClock {
         x.FarFix = true;
         double nw = Evaluate(x, rlat, rlon, null, cls);
         x.Ft8 = ft8All; x.Wspr = wsAll; x.Own = ownAll; x.Rbn = rbnAll;
-        fer.Add(new double[] { reg1, old, nw, RelAt1(gs, rlat, rlon), perSta.Count });
+        fer.Add(new double[] { reg1, old, nw, RelAtFine(gs, rlat, rlon), perSta.Count });
       }
       sb.AppendLine("  Evidenz-Regionen > 9000 km (5°, ≥ 2 Stationen): " + fer.Count + ", nur 1 Station: " + onlyOne + "  (Vorhersage OHNE die direkte Evidenz = was evidenzlose Fernzellen zeigen)");
       Action<string, List<double[]>> stat = (name, rr) => {
@@ -72,7 +72,7 @@ namespace UtcPropClock {
           x.Ft8.Query(la, lo, 500, cls); if (cls.Count > 0) continue;
           x.FarFix = false; double old = Evaluate(x, la, lo, null, cls);
           x.FarFix = true; double nw = Evaluate(x, la, lo, null, cls);
-          neg.Add(new double[] { 15, old, nw, RelAt1(gs, la, lo), 0 });
+          neg.Add(new double[] { 15, old, nw, RelAtFine(gs, la, lo), 0 });
         }
       sb.AppendLine("  Negativ-Evidenz > 9000 km (FT8 aktiv dort, QTH hört nichts): " + neg.Count + " Felder");
       stat("Negativ", neg);
@@ -241,7 +241,7 @@ namespace UtcPropClock {
     }
 
     /// <summary>Cell value at 1° precision (bilinear over 2x2), NaN where not all four cells are known.</summary>
-    private static double RelAt1(float[,] g, double lat, double lon) {
+    private static double RelAtFine(float[,] g, double lat, double lon) {
       double y = 90 - lat, xx = lon + 180;
       if (y < 0) y = 0; if (y > 180) y = 180;
       xx = ((xx % 360) + 360) % 360;

@@ -64,7 +64,7 @@ namespace UtcPropClock
                 if (!Unproject(x, y, out la, out lo)) return bg;
                 // ausgeblendet: Ziele jenseits 17.000 km (Gegenpunkt), LP-Ziele unter 5000 km
                 double km = Ft8Feed.Km(qLat, qLon, la, lo);
-                double rel = km > 17000 || (lp && km < 5000) ? double.NaN : RelAt1(g, la, lo);
+                double rel = km > 17000 || (lp && km < 5000) ? double.NaN : RelAtFine(g, la, lo);
                 double cosz = Math.Sin(la * D2R) * sD + Math.Cos(la * D2R) * cD * Math.Cos(lo * D2R - ssLon);
                 return Shade(rel, 1 - Smooth(-0.06, 0.06, cosz), na);
             };
