@@ -231,7 +231,7 @@ namespace UtcPropClock
             List<double[]> sp = new List<double[]>();
             foreach (Ev e in x.OwnList)
             {
-                if ((x.Now - e.T).TotalMinutes > YellowRel) continue;
+                if ((x.Now - e.T).TotalMinutes > 30.0) continue;
                 double km = Ft8Feed.Km(qLat, qLon, e.Lat, e.Lon);
                 if (km > FarKm || km < 100.0) continue;
                 bool good = e.Src == 2 ? e.Raw >= OwnGoodRbn : e.Src == 0 ? e.Raw >= -8.0 : e.Raw >= -15.0;
@@ -496,7 +496,7 @@ namespace UtcPropClock
 
         private bool KpFresh
         {
-            get { return !double.IsNaN(live.Kp) && (DateTime.UtcNow - live.KpTime).TotalMinutes < YellowRel; }
+            get { return !double.IsNaN(live.Kp) && (DateTime.UtcNow - live.KpTime).TotalMinutes < 30.0; }
         }
 
         private bool XFresh

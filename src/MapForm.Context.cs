@@ -232,7 +232,7 @@ namespace UtcPropClock
             {
                 var gruppe = new Dictionary<string, List<SkimHeard>>();
                 foreach (var h in skim.Snapshot())
-                    if (RbnFeed.BandOfKHz(h.KHz) == bnd && (b.Now - h.T).TotalMinutes <= YellowRel)
+                    if (RbnFeed.BandOfKHz(h.KHz) == bnd && (b.Now - h.T).TotalMinutes <= 30)
                     { List<SkimHeard> lst2; if (!gruppe.TryGetValue(h.Call, out lst2)) gruppe[h.Call] = lst2 = new List<SkimHeard>(); lst2.Add(h); }
                 foreach (var kv in gruppe)
                 {

@@ -140,7 +140,7 @@ namespace UtcPropClock {
     }
     void MaybeRun(bool force) {
       if (engineRunning || !HasQth) return;
-      int h = TargetHour(), m = DateTime.UtcNow.AddMinutes(YellowRel).Month;
+      int h = TargetHour(), m = DateTime.UtcNow.AddMinutes(30).Month;
       if (!force && propSnr6 && propHour == h && propMonth == m && rel[5] != null && relLp[5] != null && propAcc <= AccStep) return;
       engineRunning = true;
       firstPublished = false;
@@ -148,7 +148,7 @@ namespace UtcPropClock {
       engT0 = DateTime.UtcNow;
       engineNote = "";
       Render();
-      int y = DateTime.UtcNow.AddMinutes(YellowRel).Year;
+      int y = DateTime.UtcNow.AddMinutes(30).Year;
       double la = qLat, lo = qLon;
       int cbx = band;
       bool clp = longPath;

@@ -239,7 +239,7 @@ namespace UtcPropClock
             int best = 8;                               // argmax with epsilon
             for (int k = 7; k >= 0; k--) if (store[k] > store[best] + 0.01) best = k;
             // Confidence grows with the test count.
-            double conf = N / (N + YellowRel);
+            double conf = N / (N + 30.0);
             if (bnd <= 2) conf *= 0.5;               // lowest bands → half
             gWeight[bnd] = StepW(gWeight[bnd], full.GB != null ? target + (W3[best / 3] - target) * conf : 0);
             sWeight[bnd] = StepW(sWeight[bnd], target2 + (W3s[best % 3] - target2) * conf);
