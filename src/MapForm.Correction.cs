@@ -43,7 +43,6 @@ public partial class MapForm : Form {
   public static void DedicatedThread() { tDedicated = true; tMode = 0; ApplyPrio(); }
 
   float[,] CorrField(FCtx x, int ix, float[,] bas) {
-    const double D2R = Math.PI / 180, Re = 6371.0;
     var ic = CultureInfo.InvariantCulture;
     var S = new float[181, 361];
     var Lk = new float[181, 361];
@@ -146,18 +145,17 @@ public partial class MapForm : Form {
         }
         var S0 = (float[,])S.Clone();
         var B0 = (float[,])bas.Clone();
-        const double C = Math.PI / 180.0;
         Parallel.For(0, 181, PO, r => {
           for (int c = 0; c < 361; c++) {
-            DistAz(x.La1, x.Lo1, (90 - r) * C, (-180 + c) * C, out double d, out double az);
+            DistAz(x.La1, x.Lo1, (90 - r) * D2R, (-180 + c) * D2R, out double d, out double az);
             if (d * Re < 50) continue;
-            double cidx = (((az / C) % 360) + 360) % 360;
+            double cidx = (((az / D2R) % 360) + 360) % 360;
             int i0 = (int)cidx % 360, i1 = (i0 + 1) % 360;
             double fr = cidx - Math.Floor(cidx);
             double k = kStr[i0] * (1 - fr) + kStr[i1] * fr;
             if (Math.Abs(k - 1) < 0.005) continue;
             Dest(x.La1, x.Lo1, az, d * k, out double la1, out double lo1);
-            double la = la1 / C, lo = ((lo1 / C + 540) % 360) - 180;
+            double la = la1 / D2R, lo = ((lo1 / D2R + 540) % 360) - 180;
             double nf = RelAtFine(S0, la, lo), bv = RelAtFine(B0, la, lo);
             if (!double.IsNaN(nf)) S[r, c] = (float)nf;
             if (!double.IsNaN(bv)) bas[r, c] = (float)bv;
@@ -167,15 +165,14 @@ public partial class MapForm : Form {
       }
     }
     // Reichweite je Zelle aus dem Gradienten der Vorhersage
-    var Smo = S;
     int half = 3;           // +-3 Gitterzellen
     for (int r = 0; r < 181; r++) {
       int r0 = Math.Max(0, r - half), r1 = Math.Min(180, r + half);
       double coslat = Math.Max(0.15, Math.Cos((90 - r) * D2R));
       for (int c = 0; c < 361; c++) {
         int c0 = (c - half + 360) % 360, c1 = (c + half) % 360;
-        double dnb = (Smo[r0, c] - Smo[r1, c]) / ((r1 - r0) * 111.2);
-        double dew = (Smo[r, c1] - Smo[r, c0]) / (6 * 111.2 * coslat);
+        double dnb = (S[r0, c] - S[r1, c]) / ((r1 - r0) * 111.2);
+        double dew = (S[r, c1] - S[r, c0]) / (6 * 111.2 * coslat);
         double g = Math.Sqrt(dew * dew + dnb * dnb);
         if (double.IsNaN(g)) g = 0.005;
         Lk[r, c] = (float)Math.Max(400, Math.Min(3000, 6.0 / Math.Max(1e-4, g)));
