@@ -218,7 +218,7 @@ namespace UtcPropClock {
     }
 
     // Catmull-Rom-Spline
-    static double CRs(double p0, double p1, double p2, double p3, double t) {
+    static double CatmullRom(double p0, double p1, double p2, double p3, double t) {
       return 0.5 * (2 * p1 + (-p0 + p2) * t + (2 * p0 - 5 * p1 + 4 * p2 - p3) * t * t + (-p0 + 3 * p1 - 3 * p2 + p3) * t * t * t);
     }
     // bikubisch auf einem Weltraster (Zeile 0 = 90°N, Spalte 0 = 180°W, letzte Spalte = erste)
@@ -237,9 +237,9 @@ namespace UtcPropClock {
           int c = ((c0 + dc) % (cols - 1) + (cols - 1)) % (cols - 1);
           row[dc + 1] = g[r, c];
         }
-        col[dr + 1] = CRs(row[0], row[1], row[2], row[3], tx);
+        col[dr + 1] = CatmullRom(row[0], row[1], row[2], row[3], tx);
       }
-      return CRs(col[0], col[1], col[2], col[3], ty);
+      return CatmullRom(col[0], col[1], col[2], col[3], ty);
     }
     // bilinear im 5-°-Feld ab (laTop, lo0)
     static double BilAt(float[,] g, double laTop, double lo0, double lat, double lon) {
@@ -277,18 +277,18 @@ namespace UtcPropClock {
         double dLo = Math.Min(75, 45 / Math.Max(0.2, Math.Cos(la * Math.PI / 180.0)));
         double bLo0 = Math.Max(-180, Math.Floor((lo - dLo) / 5) * 5), bLo1 = Math.Min(180, Math.Ceiling((lo + dLo) / 5) * 5);
         // Baender vom gewaehlten aus nach aussen
-        List<int> bandDhr = new List<int> { cb }; for (int bc = 1; bc < 10; bc++) { if (cb + bc < 10) bandDhr.Add(cb + bc); if (cb - bc >= 0) bandDhr.Add(cb - bc); }
+        List<int> bandOrder = new List<int> { cb }; for (int bc = 1; bc < 10; bc++) { if (cb + bc < 10) bandOrder.Add(cb + bc); if (cb - bc >= 0) bandOrder.Add(cb - bc); }
         var jobs = new List<PJob>();
         jobs.Add(new PJob { Lp = curLp, Bands = new[] { cb }, Prio = true });
         if (useBox) jobs.Add(new PJob { Box = true, Bands = new[] { cb }, Prio = true });
         jobs.Add(new PJob { Lp = !curLp, Bands = new[] { cb }, Prio = true });
         // Paketgroesse der uebrigen Baender je nach Raster
-        int fine = step >= 10 ? 5 : step == 5 ? 3 : 2;
-        List<int> bandSticke = bandDhr.GetRange(1, 9);
+        int batch = step >= 10 ? 5 : step == 5 ? 3 : 2;
+        List<int> otherBands = bandOrder.GetRange(1, 9);
         foreach (bool lp in new[] { curLp, !curLp })  {
-          for (int p = 0; p < bandSticke.Count; p += fine)
-            jobs.Add(new PJob { Lp = lp, Bands = bandSticke.GetRange(p, Math.Min(fine, bandSticke.Count - p)).ToArray() });
-          if (!lp && useBox) jobs.Add(new PJob { Box = true, Bands = bandSticke.ToArray() });
+          for (int p = 0; p < otherBands.Count; p += batch)
+            jobs.Add(new PJob { Lp = lp, Bands = otherBands.GetRange(p, Math.Min(batch, otherBands.Count - p)).ToArray() });
+          if (!lp && useBox) jobs.Add(new PJob { Box = true, Bands = otherBands.ToArray() });
         }
         var glob = new[] { new float[10][,], new float[10][,] };
         var globS = new[] { new float[10][,], new float[10][,] };
@@ -302,12 +302,12 @@ namespace UtcPropClock {
         runJobs(jobs.FindAll(j => !j.Prio), Math.Max(1, Math.Min(Math.Max(1, Environment.ProcessorCount - 1), P533Procs)));
       } catch (Exception e) { errs.Add(e.Message); } finally { try { if (work != null) Directory.Delete(work, true); } catch { } }
       long tot = sw.ElapsedMilliseconds;
-      try { File.AppendAllText(Path.Combine(dataDir, "p533-run.log"), DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " hour=" + hour + " ssn=" + ssn.ToString("0.0", CultureInfo.InvariantCulture) + " raster=" + step + (useBox ? "+5" : "") + " erstes Band " + firstMsLocal(sw) + " " + tot + " ms " + (published > 0 ? "ok " + published + "/20" : "Fehler") + (errs.Count > 0 ? " (" + string.Join(" | ", errs.ToArray()) + ")" : "") + " [" + string.Join("; ", runTimes.ToArray()) + "]\r\n"); } catch { }
+      try { File.AppendAllText(Path.Combine(dataDir, "p533-run.log"), DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " hour=" + hour + " ssn=" + ssn.ToString("0.0", CultureInfo.InvariantCulture) + " raster=" + step + (useBox ? "+5" : "") + " erstes Band " + FirstMsText(sw) + " " + tot + " ms " + (published > 0 ? "ok " + published + "/20" : "Fehler") + (errs.Count > 0 ? " (" + string.Join(" | ", errs.ToArray()) + ")" : "") + " [" + string.Join("; ", runTimes.ToArray()) + "]\r\n"); } catch { }
       flush(true, true);
       if (Math.Abs(la - qLat) > .001 || Math.Abs(lo - qLon) > .001)   // Standort waehrend des Laufs geaendert: fuer den neuen rechnen
         try { BeginInvoke(new MethodInvoker(() => MaybeRun(true))); } catch { }
     }
-    string firstMsLocal(Stopwatch sw) { return firstMs >= 0 ? firstMs + " ms" : "?"; }
+    string FirstMsText(Stopwatch sw) { return firstMs >= 0 ? firstMs + " ms" : "?"; }
 
     // Energiesparmodus (Power Throttling) fuer den Prozess
     static void EcoQoS(Process p) {
