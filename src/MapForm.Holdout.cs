@@ -16,22 +16,22 @@ namespace UtcPropClock
             // Window-mean and per-stratum regional offset (observed minus predicted) over
             // the grid; a stratum with too few distinct sites falls back to the window median.
             if (x.Model == null) return;
-            var L = new List<double>[4]; var S = new HashSet<int>[4];
+            var vals = new List<double>[4]; var sites = new HashSet<int>[4];
             var all = new List<double>(); var allS = new HashSet<int>();
-            for (int k = 0; k < 4; k++) { L[k] = new List<double>(); S[k] = new HashSet<int>(); }
-            int STx = rs.GetLength(0), SGx = rs.GetLength(1) - 1;
-            for (int r = 0; r < STx; r++) for (int c = 0; c < SGx; c++) {
+            for (int k = 0; k < 4; k++) { vals[k] = new List<double>(); sites[k] = new HashSet<int>(); }
+            int rows = rs.GetLength(0), cols = rs.GetLength(1) - 1;
+            for (int r = 0; r < rows; r++) for (int c = 0; c < cols; c++) {
                 if (float.IsNaN(obs[r, c]) || float.IsNaN(rs[r, c])) continue;
                 double v = obs[r, c] - rs[r, c];
                 int k = stg[r, c];
                 int sid = r * step / 5 * 100 + c * step / 5;
-                L[k].Add(v); S[k].Add(sid); all.Add(v); allS.Add(sid);
+                vals[k].Add(v); sites[k].Add(sid); all.Add(v); allS.Add(sid);
             }
             x.BiasAllN = allS.Count;
             x.BiasAll = allS.Count >= 10 ? TrimmedMedian(all) : double.NaN;
             for (int k = 0; k < 4; k++) {
-                x.BiasN[k] = S[k].Count;
-                x.BiasRaw[k] = S[k].Count >= 5 ? TrimmedMedian(L[k]) : double.NaN;
+                x.BiasN[k] = sites[k].Count;
+                x.BiasRaw[k] = sites[k].Count >= 5 ? TrimmedMedian(vals[k]) : double.NaN;
                 x.Bias[k] = double.IsNaN(x.BiasAll) ? double.NaN
                     : (!double.IsNaN(x.BiasRaw[k]) ? x.BiasRaw[k] : x.BiasAll);
             }
@@ -218,7 +218,7 @@ namespace UtcPropClock
 
             x.GW = 0; x.SW = 0; BuildSims(x);
             var W3 = new[] { 0.0, .25, .5 }; var W3s = new[] { 0.0, .3, .6 };
-            var store = new double[9];
+            var rates = new double[9];
             for (int i = 0; i < 9; i++) {
                 x.GW = full.Model != null ? W3[i / 3] : 0.0;
                 x.SW = full.Model != null ? W3s[i % 3] : 0.0;
@@ -227,35 +227,35 @@ namespace UtcPropClock
                     double g = Evaluate(x, t[0], t[1], null, lst);
                     if (!double.IsNaN(g) && Cls3(g) == (int)t[2]) hit++;
                 }
-                store[i] = tests.Count > 0 ? 100.0 * hit / tests.Count : double.NaN;
+                rates[i] = tests.Count > 0 ? 100.0 * hit / tests.Count : double.NaN;
             }   // index 0 = pure climatology (gW=0, sW=0)
-            hitRate[bnd] = store;
+            hitRate[bnd] = rates;
             hitN[bnd] = N; hitNeg[bnd] = negN;   // test count and negative tests of the hold-out
             if (full.Model == null) { gWeight[bnd] = 0; sWeight[bnd] = 0; return; }      // no model, no learning
             // neutral targets the weights move toward while evidence is thin
             double target = full.GB != null ? 0.25 : 0;
-            double target2 = 0.3; double targetR = 0.7;
-            if (N < 10) { gWeight[bnd] = StepW(gWeight[bnd], target); sWeight[bnd] = StepW(sWeight[bnd], target2); rbnW[bnd] = StepW(rbnW[bnd], targetR); x.GW = gWeight[bnd]; x.SW = sWeight[bnd]; farHold[bnd] = FarHoldText(x, tests); return; }   // too small a sample
+            double targetS = 0.3; double targetR = 0.7;
+            if (N < 10) { gWeight[bnd] = StepW(gWeight[bnd], target); sWeight[bnd] = StepW(sWeight[bnd], targetS); rbnW[bnd] = StepW(rbnW[bnd], targetR); x.GW = gWeight[bnd]; x.SW = sWeight[bnd]; farHold[bnd] = FarHoldText(x, tests); return; }   // too small a sample
             int best = 8;                               // argmax with epsilon
-            for (int k = 7; k >= 0; k--) if (store[k] > store[best] + 0.01) best = k;
+            for (int k = 7; k >= 0; k--) if (rates[k] > rates[best] + 0.01) best = k;
             // Confidence grows with the test count.
             double conf = N / (N + 30.0);
             if (bnd <= 2) conf *= 0.5;               // lowest bands → half
             gWeight[bnd] = StepW(gWeight[bnd], full.GB != null ? target + (W3[best / 3] - target) * conf : 0);
-            sWeight[bnd] = StepW(sWeight[bnd], target2 + (W3s[best % 3] - target2) * conf);
+            sWeight[bnd] = StepW(sWeight[bnd], targetS + (W3s[best % 3] - targetS) * conf);
             x.GW = gWeight[bnd]; x.SW = sWeight[bnd];
             // regional-PN weighting learns by the same rule — detached, on its own
             // "would the PN upgrade be worth it if it were 0 or 0.35 or 0.7"
-            var W3r = new[] { 0.0, .35, .7 }; var strR = new double[3];
+            var W3r = new[] { 0.0, .35, .7 }; var ratesR = new double[3];
             for (int i = 0; i < 3; i++) {
                 x.RW = W3r[i];
                 int hit = 0;
                 var lstR = new List<KeyValuePair<Ev, double>>();
                 foreach (var t in tests) { double g = Evaluate(x, t[0], t[1], null, lstR); if (!double.IsNaN(g) && Cls3(g) == (int)t[2]) hit++; }
-                strR[i] = 100.0 * hit / N;
+                ratesR[i] = 100.0 * hit / N;
             }
-            hitRbn[bnd] = strR;
-            int bestR = 2; for (int k = 1; k >= 0; k--) if (strR[k] > strR[bestR] + 0.01) bestR = k;
+            hitRbn[bnd] = ratesR;
+            int bestR = 2; for (int k = 1; k >= 0; k--) if (ratesR[k] > ratesR[bestR] + 0.01) bestR = k;
             rbnW[bnd] = StepW(rbnW[bnd], targetR + (W3r[bestR] - targetR) * conf);
             x.RW = rbnW[bnd];
             farHold[bnd] = FarHoldText(x, tests);
@@ -266,7 +266,7 @@ namespace UtcPropClock
         // held-out hit rate split by distance from the home QTH at FarKm,
         // each without and with the far-range rules
         string FarHoldText(FCtx xh, List<double[]> tests) {
-            var Inv2 = System.Globalization.CultureInfo.InvariantCulture;
+            var inv = System.Globalization.CultureInfo.InvariantCulture;
             var sb = new StringBuilder();
             var lstH = new List<KeyValuePair<Ev, double>>();   // reused throughout FarHoldText
             bool prev = xh.FarFix;
@@ -287,7 +287,7 @@ namespace UtcPropClock
                         }
                     }
                 }
-                sb.Append(L.T("Treffer ")).Append(n2 > 0 ? (100.0 * hit / n2).ToString("0", Inv2) : "--")
+                sb.Append(L.T("Treffer ")).Append(n2 > 0 ? (100.0 * hit / n2).ToString("0", inv) : "--")
                   .Append(" % (n = ").Append(n2).Append(L.T("), zu optimistisch ")).Append(over);
             }
             xh.FarFix = prev;
