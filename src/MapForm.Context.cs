@@ -93,7 +93,7 @@ namespace UtcPropClock
             }
             b.Ft8Off = off - 2;
             stOffsetVal[k] = off;
-            int ftempf = 0;
+            int ft8Count = 0;
             foreach (var p in ft8Snap)
                 if (p.Band == bnd)
                 {
@@ -114,7 +114,7 @@ namespace UtcPropClock
                                          Who = p.Remote + "–" + p.Near, Sta = p.Remote, Recent = rec, Src = 0 };
                         if (hold && (Fnv("bin" + Ft8Feed.Bin5(p.Lat, p.Lon)) % 5 == 0 && (hmode == 1 || (b.Now - p.T).TotalMinutes <= 8))) { b.Held.Add(f); continue; }
                         if (hold && hmode == 2 && (b.Now - p.T).TotalMinutes <= 8) continue;
-                        b.Ft8.Add(f); ftempf++;
+                        b.Ft8.Add(f); ft8Count++;
                     }
                 }
             if (!lp || OwnFix)
@@ -201,16 +201,16 @@ namespace UtcPropClock
                             foreach (var lst in pft[kv.Key].Values) b2.Add(Median(lst));
                             deltas.Add(TrimmedMedian(b2) - TrimmedMedian(a));
                         }
-                    double cand = -8, spanner = 0;
+                    double cand = -8, spread = 0;
                     string candNote = L.T("Ersatzwert −8 dB (zu wenige Überlappungs-Regionen: ") + deltas.Count + L.T(", min. 4)");
                     if (deltas.Count >= 4)
                     {
                         double o = TrimmedMedian(new List<double>(deltas));
                         var spr = new List<double>();
                         foreach (var d in deltas) spr.Add(Math.Abs(d - o));
-                        spanner = TrimmedMedian(spr);
-                        if (spanner <= 5 && o >= -25 && o <= 5) { cand = o; candNote = L.T("gemessen ") + o.ToString("+0.0;−0.0", L.Ci) + L.T(" dB (") + deltas.Count + L.T(" Regionen, Streuung ") + spanner.ToString("0.0", L.Ci) + L.T(" dB)"); }
-                        else candNote = L.T("Ersatzwert −8 dB (Messung uneinheitlich: ") + deltas.Count + L.T(" Regionen, ") + o.ToString("0.0", CultureInfo.InvariantCulture) + " ± " + spanner.ToString("0.0", CultureInfo.InvariantCulture) + L.T(" dB)");
+                        spread = TrimmedMedian(spr);
+                        if (spread <= 5 && o >= -25 && o <= 5) { cand = o; candNote = L.T("gemessen ") + o.ToString("+0.0;−0.0", L.Ci) + L.T(" dB (") + deltas.Count + L.T(" Regionen, Streuung ") + spread.ToString("0.0", L.Ci) + L.T(" dB)"); }
+                        else candNote = L.T("Ersatzwert −8 dB (Messung uneinheitlich: ") + deltas.Count + L.T(" Regionen, ") + o.ToString("0.0", CultureInfo.InvariantCulture) + " ± " + spread.ToString("0.0", CultureInfo.InvariantCulture) + L.T(" dB)");
                     }
                     b.RbnOff = cand;
                     foreach (var e in eigene) { e.Cw = e.Raw + cand; b.Rbn.Add(e); }
@@ -220,13 +220,13 @@ namespace UtcPropClock
             b.StaDb = StaDb;
             if (Math.Abs(b.StaDb) >= 0.1)
             {
-                var gesEinm = new HashSet<Ev>();
-                foreach (var e in b.Ft8.All()) if (gesEinm.Add(e)) e.Cw += b.StaDb;
-                foreach (var e in b.Wspr.All()) if (gesEinm.Add(e)) e.Cw += b.StaDb;
-                foreach (var e in b.Rbn.All()) if (gesEinm.Add(e)) e.Cw += b.StaDb;
-                foreach (var e in b.Own.All()) if (gesEinm.Add(e)) e.Cw += b.StaDb;
-                foreach (var e in b.Held) if (gesEinm.Add(e)) e.Cw += b.StaDb;
-                foreach (var e in b.OwnList) if (gesEinm.Add(e)) e.Cw += b.StaDb;
+                var adjusted = new HashSet<Ev>();
+                foreach (var e in b.Ft8.All()) if (adjusted.Add(e)) e.Cw += b.StaDb;
+                foreach (var e in b.Wspr.All()) if (adjusted.Add(e)) e.Cw += b.StaDb;
+                foreach (var e in b.Rbn.All()) if (adjusted.Add(e)) e.Cw += b.StaDb;
+                foreach (var e in b.Own.All()) if (adjusted.Add(e)) e.Cw += b.StaDb;
+                foreach (var e in b.Held) if (adjusted.Add(e)) e.Cw += b.StaDb;
+                foreach (var e in b.OwnList) if (adjusted.Add(e)) e.Cw += b.StaDb;
             }
             if (!lp && !hold && skim != null && rbn != null && rbn.CtyDb != null)
             {
@@ -246,11 +246,11 @@ namespace UtcPropClock
                         { if (Ft8Feed.Km(rlat, rlon, sl.Lat, sl.Lon) > 6000) continue; }
                         else { rlat = sl.Lat; rlon = sl.Lon; }
                         if (Ft8Feed.Km(qLat, qLon, rlat, rlon) < 300) continue;   // Bodenwelle
-                        var sns = new List<double>(); DateTime jng = DateTime.MinValue;
-                        foreach (var h in kv.Value) { sns.Add(h.Snr); if (h.T > jng) jng = h.T; }
+                        var sns = new List<double>(); DateTime newest = DateTime.MinValue;
+                        foreach (var h in kv.Value) { sns.Add(h.Snr); if (h.T > newest) newest = h.T; }
                         sns.Sort();
-                        double bes = sns[Math.Min(sns.Count - 1, (int)Math.Floor(0.75 * (sns.Count - 1) + 0.5))];   // 75-Perzentil
-                        b.RevList.Add(new Ev { Lat = rlat, Lon = rlon, Raw = bes, Cw = bes - 6 + b.StaDb, T = jng, Who = "RX " + kv.Key, Sta = "RX " + kv.Key + "|" + kont, Src = 3 });
+                        double p75 = sns[Math.Min(sns.Count - 1, (int)Math.Floor(0.75 * (sns.Count - 1) + 0.5))];   // 75-Perzentil
+                        b.RevList.Add(new Ev { Lat = rlat, Lon = rlon, Raw = p75, Cw = p75 - 6 + b.StaDb, T = newest, Who = "RX " + kv.Key, Sta = "RX " + kv.Key + "|" + kont, Src = 3 });
                     }
                 }
             }
@@ -269,7 +269,7 @@ namespace UtcPropClock
                 }
             }
             if (hold) return b;
-            stFt8Pairs[k] = ftempf; stWsprPairs[k] = b.Wspr.N; stOffset[k] = offNote;
+            stFt8Pairs[k] = ft8Count; stWsprPairs[k] = b.Wspr.N; stOffset[k] = offNote;
             return b;
         }
     }
