@@ -116,7 +116,7 @@ public partial class MapForm : Form {
           if (!double.IsNaN(v) && v > bestAt) { bestAt = v; bestD = d; }
         }
         if (tot < bestD + 300) continue; // Station nicht deutlich hinter dem Maximum
-        double bestD2 = 1e9, scale = 1;
+        double bestDiff = 1e9, scale = 1;
         for (int k = 70; k <= 110; k++) {
           double d = k / 100.0 * tot;
           if (d < bestD) continue;
@@ -124,7 +124,7 @@ public partial class MapForm : Form {
           double v = RelAtFine(S, ea / D2R, ((oa / D2R + 540) % 360) - 180);
           if (double.IsNaN(v)) continue;
           double dv = Math.Abs(v - e.Cw);
-          if (dv < bestD2) { bestD2 = dv; scale = k / 100.0; }
+          if (dv < bestDiff) { bestDiff = dv; scale = k / 100.0; }
         }
         if (kvs.Value < 1 && scale >= 1) continue; // Rueckweg-Spot ohne Stauchung traegt nichts bei
         kern.Add(new double[] { ga, scale, aw });

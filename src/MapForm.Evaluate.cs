@@ -74,8 +74,8 @@ namespace UtcPropClock
             }
             if (x.StormGlobal) { R *= 0.85; corr += "Sturm: −15 % (≥ 14 MHz); "; }
             if (noModel) { R = 0; corr = ""; }
-            double WAY = x.FarFix ? FarRamp(dmm) : 0.0;
-            if (x.FarFix && !noModel && dmm > FarKm && R > 0) { double der = FarLossDb(dmm); double Rn = R > 5 ? Math.Min(R, RelExt(RelToCw(R) - der)) : R * (1 - der / 12.0); if (R - Rn >= 1) corr += "Weitstrecke: −" + der.ToString("0.0", L.Ci) + " dB Mehrsprungverlust; "; R = Rn; }
+            double farW = x.FarFix ? FarRamp(dmm) : 0.0;
+            if (x.FarFix && !noModel && dmm > FarKm && R > 0) { double lossDb = FarLossDb(dmm); double Rn = R > 5 ? Math.Min(R, RelExt(RelToCw(R) - lossDb)) : R * (1 - lossDb / 12.0); if (R - Rn >= 1) corr += "Weitstrecke: −" + lossDb.ToString("0.0", L.Ci) + " dB Mehrsprungverlust; "; R = Rn; }
             if (!noModel && Math.Abs(x.StaDb) >= 0.1 && R > 0)
             {
                 double Rs = R > 5 ? RelExt(RelToCw(R) + x.StaDb) : x.StaDb < 0 ? R * Math.Max(0, 1 + x.StaDb / 12.0) : R;
@@ -124,7 +124,7 @@ namespace UtcPropClock
                 {
                     bias = Math.Min(bias, Math.Max(0, R));
                     if (x.F >= 21 && (strat & 1) == 1) bias = 0;
-                    bias *= 1 - WAY;
+                    bias *= 1 - farW;
                 }
                 bias = Math.Max(-20, Math.Min(20, bias));
                 capped = raw - bias >= 3;
@@ -136,7 +136,7 @@ namespace UtcPropClock
 
             // Beobachtungen FT8 (0) und WSPR (1)
             double obs = double.NaN, conf = 0;
-            string kernel = "Modell" + (corr.Length > 0 ? " + Sonne/Geomagnetik" : "");
+            string used = "Modell" + (corr.Length > 0 ? " + Sonne/Geomagnetik" : "");
             int excluded = 0;
             double ft8M = double.NaN, wsM = double.NaN;
             int ft8N = 0, wsN = 0, ft8R = 0;
@@ -199,10 +199,10 @@ namespace UtcPropClock
             if (pick >= 0)
             {
                 double sg = gain[pick];
-                double sw = sg / (sg + 3 + 2 * WAY);
+                double sw = sg / (sg + 3 + 2 * farW);
                 double rel = CwToRel(med[pick]);
                 if (R < YellowRel && sg < 2 && rel > R) sw = 0;
-                if (sw > 0.01) { obs = rel; conf = sw; dist = near[pick]; kernel = pick == 0 ? "FT8" : "WSPR"; stations = cnt[pick]; }
+                if (sw > 0.01) { obs = rel; conf = sw; dist = near[pick]; used = pick == 0 ? "FT8" : "WSPR"; stations = cnt[pick]; }
             }
 
             // ähnliche Strecken aus der Simulation, nur ohne eigene Beobachtung
@@ -231,7 +231,7 @@ namespace UtcPropClock
                     simT = sSum / wSum;
                     simW = x.SW * Smooth(0.3, 2, wSum);
                     double Rs = Lerp(Rb, simT, simW);
-                    if (Rs > Rb && WAY > 0) Rs = Rb + (Rs - Rb) * (1 - WAY * (simN >= 3 ? 0.5 : 1));
+                    if (Rs > Rb && farW > 0) Rs = Rb + (Rs - Rb) * (1 - farW * (simN >= 3 ? 0.5 : 1));
                     if (Rs > Rb)
                     {
                         double cap = R >= 5 && !(x.F >= 21 && Se <= 0) ? R + 30 : Rb;
@@ -244,8 +244,8 @@ namespace UtcPropClock
             {
                 Rf = Lerp(Rb, obs, conf);
                 if (stations < 2 && Rf > Rb + 20) { Rf = Rb + 20; corr += "Einzelstation: max. +½ Klasse; "; }
-                double lim = Rb + 20 * (1 - 0.5 * WAY);
-                if (WAY > 0 && stations < 3 && Rf > lim) { Rf = Math.Max(Rb, lim); corr += "Weitstrecke: < 3 Stationen, Anhebung begrenzt; "; }
+                double lim = Rb + 20 * (1 - 0.5 * farW);
+                if (farW > 0 && stations < 3 && Rf > lim) { Rf = Math.Max(Rb, lim); corr += "Weitstrecke: < 3 Stationen, Anhebung begrenzt; "; }
             }
             else if (!ft8Hit && x.FtAct != null && x.NearRx >= 20 && dmm > 1000)
             {
@@ -323,9 +323,9 @@ namespace UtcPropClock
                         int sup = rbnFull + stations;
                         if (R < YellowRel && sup < 2) rn = Rf;
                         if (sup < 2 && rn > Rb + 20) rn = Math.Max(Rf, Rb + 20);
-                        if (WAY > 0 && sup < 3)
+                        if (farW > 0 && sup < 3)
                         {
-                            double lim = Rb + 20 * (1 - 0.5 * WAY);
+                            double lim = Rb + 20 * (1 - 0.5 * farW);
                             if (rn > lim) rn = Math.Max(Rf, lim);
                         }
                         rbnGain = rn - Rf;
@@ -421,7 +421,7 @@ namespace UtcPropClock
                 pv.OwnS = ownS; pv.OwnMed = ownMed; pv.OwnGain = ownGain;
                 pv.RbnS = rbnS; pv.RbnFull = rbnFull; pv.RbnMed = rbnMed; pv.RbnGain = rbnGain; pv.RbnCorr = rbnCorr;
                 pv.Model = noModel ? double.NaN : Rmodel; pv.Solar = R; pv.Final = Rf; pv.Corr = corr;
-                pv.Used = noModel && double.IsNaN(obs) ? "keine Daten (kein Modell)" : kernel;
+                pv.Used = noModel && double.IsNaN(obs) ? "keine Daten (kein Modell)" : used;
                 pv.Conf = conf; pv.Ft8Med = ft8M; pv.Ft8N = ft8N; pv.WsprMed = wsM; pv.WsprN = wsN; pv.Excluded = excluded;
                 pv.DistKm = dist; pv.Obs = stations >= 3 ? obs : double.NaN; pv.Stations = stations;
                 pv.Ft8S = ft8S; pv.WsprS = wsS; pv.Strat = strat; pv.BiasApplied = biasApplied; pv.BiasStratum = biasStratum;

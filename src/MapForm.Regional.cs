@@ -37,14 +37,14 @@ namespace UtcPropClock {
         if (kv.Value.Count < 2) { onlyOne++; continue; }
         var perSta = new List<double>();
         foreach (var ls in kv.Value.Values) perSta.Add(Median(ls)); // median per source callsign (within region)
-        double reg1 = CwToRel(TrimmedMedian(perSta));               // trimmed median over the stations
+        double obsRel = CwToRel(TrimmedMedian(perSta));               // trimmed median over the stations
         double rlat = rsum[kv.Key][0] / rsum[kv.Key][2], rlon = rsum[kv.Key][1] / rsum[kv.Key][2];
         x.Ft8 = none; x.Wspr = none; x.Own = none; x.Rbn = none; x.FarFix = false;
         double old = Evaluate(x, rlat, rlon, null, cls);
         x.FarFix = true;
         double nw = Evaluate(x, rlat, rlon, null, cls);
         x.Ft8 = ft8All; x.Wspr = wsAll; x.Own = ownAll; x.Rbn = rbnAll;
-        fer.Add(new double[] { reg1, old, nw, RelAtFine(gs, rlat, rlon), perSta.Count });
+        fer.Add(new double[] { obsRel, old, nw, RelAtFine(gs, rlat, rlon), perSta.Count });
       }
       sb.AppendLine("  Evidenz-Regionen > 9000 km (5°, ≥ 2 Stationen): " + fer.Count + ", nur 1 Station: " + onlyOne + "  (Vorhersage OHNE die direkte Evidenz = was evidenzlose Fernzellen zeigen)");
       Action<string, List<double[]>> stat = (name, rr) => {
@@ -207,9 +207,9 @@ namespace UtcPropClock {
             if (keep != null && keep[r, c]) hold = true;
             mass += 12364.0 * Math.Max(0.02, Math.Cos((90 - r) * Math.PI / 180));
             for (int dr = -1; dr <= 1; dr++)
-              for (int dc2 = -1; dc2 <= 1; dc2++) {
+              for (int dc = -1; dc <= 1; dc++) {
               int rr = r + dr; if (rr < 0 || rr > 180) continue;
-              int cc = ((c + dc2) % 360 + 360) % 360;
+              int cc = ((c + dc) % 360 + 360) % 360;
               if (vis[rr, cc] || float.IsNaN(g[rr, cc]) || g[rr, cc] < thr) continue;
               vis[rr, cc] = true; stk.Push(rr * 361 + cc);
             }
