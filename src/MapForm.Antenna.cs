@@ -524,8 +524,8 @@ namespace UtcPropClock
             get { return ft8 != null && ft8.Fresh; }
         }
 
-        private MapForm.FCtx BuildCtx(int bnd, bool lp) { return BuildCtx(bnd, lp, false); }
+        private FCtx BuildCtx(int bnd, bool lp) { return BuildCtx(bnd, lp, false); }
 
-        private MapForm.FCtx BuildCtx(int bnd, bool lp, bool hold) { return BuildCtx(bnd, lp, hold, 1); }
+        private FCtx BuildCtx(int bnd, bool lp, bool hold) { return BuildCtx(bnd, lp, hold, 1); }
     }
 }

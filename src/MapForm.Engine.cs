@@ -14,7 +14,7 @@ namespace UtcPropClock
     public partial class MapForm : Form
     {
         // ITU-R P.533 (ITURHFProp): Läufe, Veröffentlichung, SNR-Vorhersage
-        string EngDir { get { return System.IO.Path.Combine(dataDir, "p533"); } }
+        string EngDir { get { return Path.Combine(dataDir, "p533"); } }
 
         // Kenndaten des laufenden Laufs; PublishPending übernimmt sie mit den Rastern
         int runHour, runMonth, runAcc; double runSsn, runLat, runLon; string runSrc, runRuns; DateTime runTime;

@@ -265,8 +265,7 @@ namespace UtcPropClock {
       object plock = new object();
       List<KeyValuePair<int, float[,]>> pend = new List<KeyValuePair<int, float[,]>>();
       int cb = curBand >= 0 && curBand < 10 ? curBand : 5;
-      Action<bool, bool> flush = null;
-      flush = (changed, final) => PublishPending(pend, plock, ref lastDc, changed, final);
+      Action<bool, bool> flush = (changed, final) => PublishPending(pend, plock, ref lastDc, changed, final);
       try {
         ssn = GetEssn(out src);
         EnsureMonthData(month);
@@ -385,12 +384,11 @@ namespace UtcPropClock {
       wsprBusy = true;
       double la = qLat, lo = qLon;
       ThreadPool.QueueUserWorkItem(_ => {
-        MethodInvoker ui = null;
         ApplyPrio();
         try { ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12; live.FetchWspr(la, lo); }
         catch (Exception fe) { Net.Fail("WSPR", fe); }
         try { if ((DateTime.UtcNow - live.WsprGlobalTime).TotalMinutes >= 9.5) live.FetchWsprGlobal(); } catch { }
-        try { ui = ui ?? new MethodInvoker(() => { wsprBusy = false; stWspr = true; DataChanged(); }); BeginInvoke(ui); }
+        try { BeginInvoke(new MethodInvoker(() => { wsprBusy = false; stWspr = true; DataChanged(); })); }
         catch { wsprBusy = false; }   // Formular bereits geschlossen
       });
     }

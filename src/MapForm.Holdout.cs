@@ -150,7 +150,7 @@ namespace UtcPropClock
         void RegimeStore(int bnd) {     // after learning step: store in the active regime's store
             lock (regW) {
             regW[Regime() + "|" + bnd] = new[] { gWeight[bnd], sWeight[bnd], rbnW[bnd] };
-            if (MapForm.TestMode) return;
+            if (TestMode) return;
             try {
                 var sb = new StringBuilder();
                 foreach (var e in regW) sb.Append(e.Key).Append('\t')
