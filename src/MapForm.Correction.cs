@@ -21,7 +21,7 @@ public partial class MapForm : Form {
     }
   }
   // Wird in allen inneren Schleifen gerufen: Abbruch und Prioritaetswechsel.
-  static void CalcPoint() {
+  static void CalcCheckpoint() {
     if (CalcAbort) throw new OperationCanceledException();
     ApplyPrio();
   }
@@ -241,7 +241,7 @@ public partial class MapForm : Form {
     }
     // Gauss-gewichtetes Mittel der Residuen je Zelle, zum bandweiten Versatz hin gedaempft.
     Parallel.For(0, 181, PO, r => {
-      CalcPoint();
+      CalcCheckpoint();
       double la = (90 - r) * D2R, cosLa = Math.Cos(la), sinLa = Math.Sin(la);
       for (int c = 0; c < 361; c++) {
         double lo = (-180 + c) * D2R;
@@ -288,7 +288,7 @@ public partial class MapForm : Form {
     var outp = new float[181, 361];
     var bas = new float[181, 361];
     Parallel.For(0, 181, PO, () => new List<KeyValuePair<Ev, double>>(), (r, st, tmp) => {
-      CalcPoint();
+      CalcCheckpoint();
       var rowProv = new Prov();
       for (int c = 0; c < 361; c++) bas[r, c] = (float)Evaluate(x, 90 - r, -180 + c, rowProv, tmp);
       return tmp;

@@ -64,7 +64,7 @@ namespace UtcPropClock
                     add(pr[0], pr[1], CwToRel(pr[2] + x.Ft8Off + 7.0), 0.5 * (pr[3] <= 10 ? 1.0 : 0.4));
 
             for (int r = 0; r < 181; r += 2) for (int c = 0; c < 360; c += 2) {   // 2° grid of the forecast
-                float rsv = rs[r, c];                 // predicted MUF value
+                float rsv = rs[r, c];                 // predicted reliability
                 if (float.IsNaN(rsv)) continue;
                 double tLat = (90 - r) * D2R, tLon = (-180 + c) * D2R;
                 DistAz(x.La1, x.Lo1, tLat, tLon, out double dR, out double bR);
@@ -91,7 +91,7 @@ namespace UtcPropClock
             // Kernel 1750 km with a 5250 km horizon; points without enough evidence stay blank.
             double sig = 1750.0, lim = 3 * sig;
             Parallel.For(0, 36, PO, r => {
-                CalcPoint();   // per-thread scratch
+                CalcCheckpoint();   // abort and priority check
                 for (int c = 0; c < 72; c++) {
                     double la = r * 5 - 87.5, lo = c * 5 - 177.5;
                     double sn = 0, wsum = 0;
@@ -177,7 +177,7 @@ namespace UtcPropClock
                 var rs = new float[HR, HC]; var obs = new float[HR, HC]; var stg = new byte[HR, HC];
                 var xc = x;
                 Parallel.For(0, HR, PO, () => new List<KeyValuePair<Ev, double>>(), (r, ps, tmp) => {
-                    CalcPoint(); var pr = new Prov();
+                    CalcCheckpoint(); var pr = new Prov();
                     for (int cc = 0; cc < HC; cc++) {
                         Evaluate(xc, Math.Max(-90, 90 - r * st), Math.Min(180, -180 + cc * st), pr, tmp);
                         rs[r, cc] = (float)pr.Solar; obs[r, cc] = (float)pr.Obs; stg[r, cc] = (byte)pr.Strat;

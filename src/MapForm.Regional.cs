@@ -127,7 +127,7 @@ namespace UtcPropClock {
       const int R = 181, C = 361;
       var t = new float[R, C]; var o = new float[R, C];
       int lr = (int)Math.Ceiling(3 * sigmaKm / 111.2);
-      Parallel.For(0, R, PO, r => { CalcPoint();
+      Parallel.For(0, R, PO, r => { CalcCheckpoint();
         for (int c = 0; c < C; c++) {
           double s = 0, ws = 0;
           for (int d = -lr; d <= lr; d++) {
@@ -139,7 +139,7 @@ namespace UtcPropClock {
           t[r, c] = ws > 0 ? (float)(s / ws) : float.NaN;
         }
       });
-      Parallel.For(0, R, PO, r => { CalcPoint();
+      Parallel.For(0, R, PO, r => { CalcCheckpoint();
         int lc = LonRad(r, 3 * sigmaKm);
         double cosR = 111.2 * Math.Max(0.035, Math.Cos(Math.Min(88, Math.Abs(90 - r)) * D2R)); // km per column
         for (int c = 0; c < C; c++) {
@@ -162,7 +162,7 @@ namespace UtcPropClock {
       const int R = 181, C = 361;
       var t = new float[R, C]; var o = new float[R, C];
       int lr = (int)Math.Ceiling(radKm / 111.2);
-      Parallel.For(0, R, PO, r => { CalcPoint();
+      Parallel.For(0, R, PO, r => { CalcCheckpoint();
         for (int c = 0; c < C; c++) {
           float best = max ? float.MinValue : float.MaxValue; bool any = false;
           for (int d = -lr; d <= lr; d++) {
@@ -173,7 +173,7 @@ namespace UtcPropClock {
           t[r, c] = any ? best : float.NaN;
         }
       });
-      Parallel.For(0, R, PO, r => { CalcPoint();
+      Parallel.For(0, R, PO, r => { CalcCheckpoint();
         int lc = LonRad(r, radKm);
         for (int c = 0; c < C; c++) {
           float best = max ? float.MinValue : float.MaxValue; bool any = false;

@@ -529,7 +529,7 @@ namespace UtcPropClock
         // rows in parallel: on the thread pool, or on a few own threads that stop on cancel
         private static void RunRows(int n, bool inter, Func<bool> cancel, Action<int> row)
         {
-            if (!inter) { Parallel.For(0, n, PO, delegate(int y) { CalcPoint(); row(y); }); return; }
+            if (!inter) { Parallel.For(0, n, PO, delegate(int y) { CalcCheckpoint(); row(y); }); return; }
             int workers = Math.Max(1, Math.Min(InterThreads, n));
             Thread[] th = new Thread[workers];
             for (int t = 0; t < workers; t++)
