@@ -231,7 +231,7 @@ namespace UtcPropClock
             List<double[]> sp = new List<double[]>();
             foreach (Ev e in x.OwnList)
             {
-                if ((x.Now - e.T).TotalMinutes > YellowRel) continue;
+                if ((x.Now - e.T).TotalMinutes > 30.0) continue;
                 double km = Ft8Feed.Km(qLat, qLon, e.Lat, e.Lon);
                 if (km > FarKm || km < 100.0) continue;
                 bool good = e.Src == 2 ? e.Raw >= OwnGoodRbn : e.Src == 0 ? e.Raw >= -8.0 : e.Raw >= -15.0;
@@ -496,7 +496,7 @@ namespace UtcPropClock
 
         private bool KpFresh
         {
-            get { return !double.IsNaN(live.Kp) && (DateTime.UtcNow - live.KpTime).TotalMinutes < YellowRel; }
+            get { return !double.IsNaN(live.Kp) && (DateTime.UtcNow - live.KpTime).TotalMinutes < 30.0; }
         }
 
         private bool XFresh
@@ -524,8 +524,8 @@ namespace UtcPropClock
             get { return ft8 != null && ft8.Fresh; }
         }
 
-        private MapForm.FCtx BuildCtx(int bnd, bool lp) { return BuildCtx(bnd, lp, false); }
+        private FCtx BuildCtx(int bnd, bool lp) { return BuildCtx(bnd, lp, false); }
 
-        private MapForm.FCtx BuildCtx(int bnd, bool lp, bool hold) { return BuildCtx(bnd, lp, hold, 1); }
+        private FCtx BuildCtx(int bnd, bool lp, bool hold) { return BuildCtx(bnd, lp, hold, 1); }
     }
 }

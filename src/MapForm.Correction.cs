@@ -21,7 +21,7 @@ public partial class MapForm : Form {
     }
   }
   // Wird in allen inneren Schleifen gerufen: Abbruch und Prioritaetswechsel.
-  static void CalcPoint() {
+  static void CalcCheckpoint() {
     if (CalcAbort) throw new OperationCanceledException();
     ApplyPrio();
   }
@@ -43,7 +43,6 @@ public partial class MapForm : Form {
   public static void DedicatedThread() { tDedicated = true; tMode = 0; ApplyPrio(); }
 
   float[,] CorrField(FCtx x, int ix, float[,] bas) {
-    const double D2R = Math.PI / 180, Re = 6371.0;
     var ic = CultureInfo.InvariantCulture;
     var S = new float[181, 361];
     var Lk = new float[181, 361];
@@ -68,7 +67,7 @@ public partial class MapForm : Form {
       // Kontinent auch ohne Gegenprobe.
       var ownByC = new Dictionary<string, List<double>>();
       foreach (var e in x.OwnList) {
-        double pr = RelAt1(S, e.Lat, e.Lon);
+        double pr = RelAtFine(S, e.Lat, e.Lon);
         if (double.IsNaN(pr) || double.IsNaN(e.Cw)) continue;
         string k = cont(e);
         List<double> l; if (!ownByC.TryGetValue(k, out l)) ownByC[k] = l = new List<double>();
@@ -76,7 +75,7 @@ public partial class MapForm : Form {
       }
       var byC = new Dictionary<string, List<KeyValuePair<Ev, double>>>();
       foreach (var e in x.RevList) {
-        double pr = RelAt1(S, e.Lat, e.Lon);
+        double pr = RelAtFine(S, e.Lat, e.Lon);
         if (double.IsNaN(pr)) continue;
         string c = e.Sta.Split('|')[1];
         List<KeyValuePair<Ev, double>> l;
@@ -113,19 +112,19 @@ public partial class MapForm : Form {
         double bestAt = -1e9, bestD = 0;
         for (double d = 100; d <= tot; d += 100) {
           Dest(x.La1, x.Lo1, ga, d / Re, out double ea, out double oa);
-          double v = RelAt1(S, ea / D2R, ((oa / D2R + 540) % 360) - 180);
+          double v = RelAtFine(S, ea / D2R, ((oa / D2R + 540) % 360) - 180);
           if (!double.IsNaN(v) && v > bestAt) { bestAt = v; bestD = d; }
         }
         if (tot < bestD + 300) continue; // Station nicht deutlich hinter dem Maximum
-        double bestD2 = 1e9, scale = 1;
+        double bestDiff = 1e9, scale = 1;
         for (int k = 70; k <= 110; k++) {
           double d = k / 100.0 * tot;
           if (d < bestD) continue;
           Dest(x.La1, x.Lo1, ga, d / Re, out double ea, out double oa);
-          double v = RelAt1(S, ea / D2R, ((oa / D2R + 540) % 360) - 180);
+          double v = RelAtFine(S, ea / D2R, ((oa / D2R + 540) % 360) - 180);
           if (double.IsNaN(v)) continue;
           double dv = Math.Abs(v - e.Cw);
-          if (dv < bestD2) { bestD2 = dv; scale = k / 100.0; }
+          if (dv < bestDiff) { bestDiff = dv; scale = k / 100.0; }
         }
         if (kvs.Value < 1 && scale >= 1) continue; // Rueckweg-Spot ohne Stauchung traegt nichts bei
         kern.Add(new double[] { ga, scale, aw });
@@ -146,19 +145,18 @@ public partial class MapForm : Form {
         }
         var S0 = (float[,])S.Clone();
         var B0 = (float[,])bas.Clone();
-        const double C = Math.PI / 180.0;
         Parallel.For(0, 181, PO, r => {
           for (int c = 0; c < 361; c++) {
-            DistAz(x.La1, x.Lo1, (90 - r) * C, (-180 + c) * C, out double d, out double az);
+            DistAz(x.La1, x.Lo1, (90 - r) * D2R, (-180 + c) * D2R, out double d, out double az);
             if (d * Re < 50) continue;
-            double cidx = (((az / C) % 360) + 360) % 360;
+            double cidx = (((az / D2R) % 360) + 360) % 360;
             int i0 = (int)cidx % 360, i1 = (i0 + 1) % 360;
             double fr = cidx - Math.Floor(cidx);
             double k = kStr[i0] * (1 - fr) + kStr[i1] * fr;
             if (Math.Abs(k - 1) < 0.005) continue;
             Dest(x.La1, x.Lo1, az, d * k, out double la1, out double lo1);
-            double la = la1 / C, lo = ((lo1 / C + 540) % 360) - 180;
-            double nf = RelAt1(S0, la, lo), bv = RelAt1(B0, la, lo);
+            double la = la1 / D2R, lo = ((lo1 / D2R + 540) % 360) - 180;
+            double nf = RelAtFine(S0, la, lo), bv = RelAtFine(B0, la, lo);
             if (!double.IsNaN(nf)) S[r, c] = (float)nf;
             if (!double.IsNaN(bv)) bas[r, c] = (float)bv;
           }
@@ -167,15 +165,14 @@ public partial class MapForm : Form {
       }
     }
     // Reichweite je Zelle aus dem Gradienten der Vorhersage
-    var Smo = S;
     int half = 3;           // +-3 Gitterzellen
     for (int r = 0; r < 181; r++) {
       int r0 = Math.Max(0, r - half), r1 = Math.Min(180, r + half);
       double coslat = Math.Max(0.15, Math.Cos((90 - r) * D2R));
       for (int c = 0; c < 361; c++) {
         int c0 = (c - half + 360) % 360, c1 = (c + half) % 360;
-        double dnb = (Smo[r0, c] - Smo[r1, c]) / ((r1 - r0) * 111.2);
-        double dew = (Smo[r, c1] - Smo[r, c0]) / (6 * 111.2 * coslat);
+        double dnb = (S[r0, c] - S[r1, c]) / ((r1 - r0) * 111.2);
+        double dew = (S[r, c1] - S[r, c0]) / (6 * 111.2 * coslat);
         double g = Math.Sqrt(dew * dew + dnb * dnb);
         if (double.IsNaN(g)) g = 0.005;
         Lk[r, c] = (float)Math.Max(400, Math.Min(3000, 6.0 / Math.Max(1e-4, g)));
@@ -200,15 +197,15 @@ public partial class MapForm : Form {
         double dkm = Ft8Feed.Km(qLat, qLon, slat, slon);
         if (dkm < 300) continue;
         if (x.Lp) dkm = 40030.173592041145 - dkm;
-        double pred = RelAt1(S, slat, slon);
+        double pred = RelAtFine(S, slat, slon);
         if (double.IsNaN(pred)) continue;
         double rel = Median(vals);
         double res0 = Math.Max(-20, Math.Min(20, rel - pred));
         if (tag == "rev" && res0 <= 0) continue;  // Rueckweg: nur positive Residuen
         double gwt = wgt * age * (dkm > FarKm ? 0.5 : 1);  // jenseits 9000 km: am Horizont halb
         // positive Residuen nur dort voll, wo das Modell schon Signal sieht
-        if (res0 > 0) gwt *= Smooth(5, 25, RelAt1(bas, slat, slon));
-        double lr = RelAt1(Lk, slat, slon);
+        if (res0 > 0) gwt *= Smooth(5, 25, RelAtFine(bas, slat, slon));
+        double lr = RelAtFine(Lk, slat, slon);
         if (double.IsNaN(lr)) lr = 800;
         res.Add(new double[] { slat, slon, res0, gwt, lr, tag == "rev" ? 1 : 0 });
         if (tag == "eigen" && x.CorrLog.Count < 80) x.CorrLog.Add("EIGEN " + kvs.Key + " " + dkm.ToString("0", ic) + " km: gemessen " + rel.ToString("+0;-0", ic) + " dB, Vorhersage " + pred.ToString("+0;-0", ic) + " dB, Residuum " + res0.ToString("+0;-0", ic) + " dB, Gewicht " + gwt.ToString("0.00", ic) + ", L " + lr.ToString("0", ic) + " km");
@@ -220,9 +217,9 @@ public partial class MapForm : Form {
     int negN = 0;
     if (x.NegSk != null) foreach (var sk in x.NegSk) {
       double dkm = Ft8Feed.Km(qLat, qLon, sk[0], sk[1]);
-      double pred = RelAt1(S, sk[0], sk[1]);
+      double pred = RelAtFine(S, sk[0], sk[1]);
       if (double.IsNaN(pred) || pred <= -3) continue;
-      double lr = RelAt1(Lk, sk[0], sk[1]);
+      double lr = RelAtFine(Lk, sk[0], sk[1]);
       if (double.IsNaN(lr)) lr = 800;
       res.Add(new double[] { sk[0], sk[1], Math.Max(-10, -3 - pred), 0.3, lr, 0 });
       negN++;
@@ -244,7 +241,7 @@ public partial class MapForm : Form {
     }
     // Gauss-gewichtetes Mittel der Residuen je Zelle, zum bandweiten Versatz hin gedaempft.
     Parallel.For(0, 181, PO, r => {
-      CalcPoint();
+      CalcCheckpoint();
       double la = (90 - r) * D2R, cosLa = Math.Cos(la), sinLa = Math.Sin(la);
       for (int c = 0; c < 361; c++) {
         double lo = (-180 + c) * D2R;
@@ -272,7 +269,7 @@ public partial class MapForm : Form {
   double CorrAt(int ix, double lat, double lon) {
     var cx = ctxCache[ix];
     if (cx == null || cx.Corr == null) return double.NaN;
-    return RelAt1(cx.Corr, lat, lon);
+    return RelAtFine(cx.Corr, lat, lon);
   }
 
   // Fusionsfeld je Band und Weg (kurz/lang), zwischengespeichert je Datenversion.
@@ -291,7 +288,7 @@ public partial class MapForm : Form {
     var outp = new float[181, 361];
     var bas = new float[181, 361];
     Parallel.For(0, 181, PO, () => new List<KeyValuePair<Ev, double>>(), (r, st, tmp) => {
-      CalcPoint();
+      CalcCheckpoint();
       var rowProv = new Prov();
       for (int c = 0; c < 361; c++) bas[r, c] = (float)Evaluate(x, 90 - r, -180 + c, rowProv, tmp);
       return tmp;
@@ -328,7 +325,7 @@ public partial class MapForm : Form {
       foreach (var p in pts) {
         var pv = new Prov();
         Evaluate(x, p.la, p.lo, pv, probe);
-        sb.AppendLine("  " + p.n + ": " + ProvText(pv, RelAt1(outp, p.la, p.lo)).Replace("\n", " | "));
+        sb.AppendLine("  " + p.n + ": " + ProvText(pv, RelAtFine(outp, p.la, p.lo)).Replace("\n", " | "));
       }
       sb.AppendLine("  " + BiasText(x));
       var hr = hitRate[bnd];

@@ -37,14 +37,14 @@ namespace UtcPropClock {
         if (kv.Value.Count < 2) { onlyOne++; continue; }
         var perSta = new List<double>();
         foreach (var ls in kv.Value.Values) perSta.Add(Median(ls)); // median per source callsign (within region)
-        double reg1 = CwToRel(TrimmedMedian(perSta));               // trimmed median over the stations
+        double obsRel = CwToRel(TrimmedMedian(perSta));               // trimmed median over the stations
         double rlat = rsum[kv.Key][0] / rsum[kv.Key][2], rlon = rsum[kv.Key][1] / rsum[kv.Key][2];
         x.Ft8 = none; x.Wspr = none; x.Own = none; x.Rbn = none; x.FarFix = false;
         double old = Evaluate(x, rlat, rlon, null, cls);
         x.FarFix = true;
         double nw = Evaluate(x, rlat, rlon, null, cls);
         x.Ft8 = ft8All; x.Wspr = wsAll; x.Own = ownAll; x.Rbn = rbnAll;
-        fer.Add(new double[] { reg1, old, nw, RelAt1(gs, rlat, rlon), perSta.Count });
+        fer.Add(new double[] { obsRel, old, nw, RelAtFine(gs, rlat, rlon), perSta.Count });
       }
       sb.AppendLine("  Evidenz-Regionen > 9000 km (5°, ≥ 2 Stationen): " + fer.Count + ", nur 1 Station: " + onlyOne + "  (Vorhersage OHNE die direkte Evidenz = was evidenzlose Fernzellen zeigen)");
       Action<string, List<double[]>> stat = (name, rr) => {
@@ -72,7 +72,7 @@ namespace UtcPropClock {
           x.Ft8.Query(la, lo, 500, cls); if (cls.Count > 0) continue;
           x.FarFix = false; double old = Evaluate(x, la, lo, null, cls);
           x.FarFix = true; double nw = Evaluate(x, la, lo, null, cls);
-          neg.Add(new double[] { 15, old, nw, RelAt1(gs, la, lo), 0 });
+          neg.Add(new double[] { 15, old, nw, RelAtFine(gs, la, lo), 0 });
         }
       sb.AppendLine("  Negativ-Evidenz > 9000 km (FT8 aktiv dort, QTH hört nichts): " + neg.Count + " Felder");
       stat("Negativ", neg);
@@ -127,7 +127,7 @@ namespace UtcPropClock {
       const int R = 181, C = 361;
       var t = new float[R, C]; var o = new float[R, C];
       int lr = (int)Math.Ceiling(3 * sigmaKm / 111.2);
-      Parallel.For(0, R, PO, r => { CalcPoint();
+      Parallel.For(0, R, PO, r => { CalcCheckpoint();
         for (int c = 0; c < C; c++) {
           double s = 0, ws = 0;
           for (int d = -lr; d <= lr; d++) {
@@ -139,7 +139,7 @@ namespace UtcPropClock {
           t[r, c] = ws > 0 ? (float)(s / ws) : float.NaN;
         }
       });
-      Parallel.For(0, R, PO, r => { CalcPoint();
+      Parallel.For(0, R, PO, r => { CalcCheckpoint();
         int lc = LonRad(r, 3 * sigmaKm);
         double cosR = 111.2 * Math.Max(0.035, Math.Cos(Math.Min(88, Math.Abs(90 - r)) * D2R)); // km per column
         for (int c = 0; c < C; c++) {
@@ -162,7 +162,7 @@ namespace UtcPropClock {
       const int R = 181, C = 361;
       var t = new float[R, C]; var o = new float[R, C];
       int lr = (int)Math.Ceiling(radKm / 111.2);
-      Parallel.For(0, R, PO, r => { CalcPoint();
+      Parallel.For(0, R, PO, r => { CalcCheckpoint();
         for (int c = 0; c < C; c++) {
           float best = max ? float.MinValue : float.MaxValue; bool any = false;
           for (int d = -lr; d <= lr; d++) {
@@ -173,7 +173,7 @@ namespace UtcPropClock {
           t[r, c] = any ? best : float.NaN;
         }
       });
-      Parallel.For(0, R, PO, r => { CalcPoint();
+      Parallel.For(0, R, PO, r => { CalcCheckpoint();
         int lc = LonRad(r, radKm);
         for (int c = 0; c < C; c++) {
           float best = max ? float.MinValue : float.MaxValue; bool any = false;
@@ -207,9 +207,9 @@ namespace UtcPropClock {
             if (keep != null && keep[r, c]) hold = true;
             mass += 12364.0 * Math.Max(0.02, Math.Cos((90 - r) * Math.PI / 180));
             for (int dr = -1; dr <= 1; dr++)
-              for (int dc2 = -1; dc2 <= 1; dc2++) {
+              for (int dc = -1; dc <= 1; dc++) {
               int rr = r + dr; if (rr < 0 || rr > 180) continue;
-              int cc = ((c + dc2) % 360 + 360) % 360;
+              int cc = ((c + dc) % 360 + 360) % 360;
               if (vis[rr, cc] || float.IsNaN(g[rr, cc]) || g[rr, cc] < thr) continue;
               vis[rr, cc] = true; stk.Push(rr * 361 + cc);
             }
@@ -241,7 +241,7 @@ namespace UtcPropClock {
     }
 
     /// <summary>Cell value at 1° precision (bilinear over 2x2), NaN where not all four cells are known.</summary>
-    private static double RelAt1(float[,] g, double lat, double lon) {
+    private static double RelAtFine(float[,] g, double lat, double lon) {
       double y = 90 - lat, xx = lon + 180;
       if (y < 0) y = 0; if (y > 180) y = 180;
       xx = ((xx % 360) + 360) % 360;
