@@ -86,7 +86,7 @@ namespace UtcPropClock
         // Zeichnen, Zoom, Warteschirm
         Bitmap[] bandBmp; string[] bandKey; DateTime[] bandTime; double[][] bandView;
         readonly object renderLock; readonly Queue<int> renderQueue;
-        bool renderWorkerBusy; int workerB, workerGen, renderingIdx, curFail;
+        bool renderWorkerBusy; int workerSlot, workerGen, renderingIdx, curFail;
         int rcRows, rcH, lyH;
         string lastRenderErr, lastStep; int lastPct, lastProgRows; DateTime lastProgT;
         double zoomZ, zoomTx, zoomTy; bool dragging; Point dragP; double dragTx, dragTy;

@@ -367,10 +367,10 @@ namespace UtcPropClock
                 lock (renderQueue)
                 {
                     if (stale()) return;
-                    if (renderQueue.Count == 0 || IsDisposed) { renderWorkerBusy = false; workerB = -1; break; }
+                    if (renderQueue.Count == 0 || IsDisposed) { renderWorkerBusy = false; workerSlot = -1; break; }
                     b = renderQueue.Dequeue();
                 }
-                workerB = b;
+                workerSlot = b;
                 int W = 0, H = 0;
                 string key = null;
                 double[] v = null;
@@ -388,7 +388,7 @@ namespace UtcPropClock
                 }
                 catch
                 {
-                    lock (renderQueue) { if (!stale()) { renderWorkerBusy = false; workerB = -1; } }
+                    lock (renderQueue) { if (!stale()) { renderWorkerBusy = false; workerSlot = -1; } }
                     return;
                 }
                 if (W < 50 || H < 50 || key == null) continue;
@@ -502,7 +502,7 @@ namespace UtcPropClock
                 queued = renderQueue.Contains(slot);
                 count = renderQueue.Count;
             }
-            int wb = workerB;
+            int wb = workerSlot;
             bool drawing = busy && wb == slot && rows < rcH;
             double waitS = (now - projWaitT0).TotalSeconds;
             double sinceProg = (now - lastProgT).TotalSeconds;
@@ -519,7 +519,7 @@ namespace UtcPropClock
                 + ", P533 " + (engineRunning ? "laeuft" : "-")
                 + (lastRenderErr != "" ? ", letzter Fehler " + lastRenderErr : "") + " -> Neustart " + wdRestarts);
             workerGen++;
-            lock (renderQueue) { renderWorkerBusy = false; workerB = -1; }
+            lock (renderQueue) { renderWorkerBusy = false; workerSlot = -1; }
             if (zoomBusyKey != null) { zoomGen++; zoomBusyKey = null; }
             projWaitT0 = lastProgT = now; lastProgRows = -1;
             curFail = 0;

@@ -72,7 +72,7 @@ public partial class MapForm : Form
         openedAt = DateTime.UtcNow;
         fromCache = new bool[22]; fusedAt = new DateTime[22];
         zsw = Stopwatch.StartNew(); zShowC = -1; openSw = Stopwatch.StartNew();
-        workerB = -1; lastProgRows = -1; lastRenderErr = "";
+        workerSlot = -1; lastProgRows = -1; lastRenderErr = "";
         wdTimer = new Timer();
         rcH = 1; vecKey = ""; segKey = "";
         vecRings = new List<PointF[]>(); vecSpokes = new List<PointF[]>(); vecGrid = new List<PointF[]>();
