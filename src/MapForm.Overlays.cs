@@ -24,7 +24,7 @@ namespace UtcPropClock {
                 mapTip.Hide(canvas); tipKey = ""; return;
             }
             dep = EsApplied(idx, dep, false);
-            // Hover over the Weltwetter callsign marker gets its own tooltip text.
+            // Hover over the WinWarbler callsign marker gets its own tooltip text.
             string wwtip = "";
             PointF wp; double wd;
             if (WwVisible && Project(wwLat, wwLon, out wp, out wd)
@@ -104,7 +104,7 @@ namespace UtcPropClock {
                 canvas, e.X + 18, e.Y + 18, 30000);
         }
 
-        // ---------- storm-watch: Weltwetter beacon (no FT8 visibility needed) ----------
+        // ---------- WinWarbler station (no FT8 visibility needed) ----------
         bool WwVisible {
             get { return wwCall.Length > 0 && wwCall != wwHidden && (wwBand < 0 || wwBand == band)
                 && !double.IsNaN(wwLat) && !double.IsNaN(wwLon) && HasQth; }
@@ -118,7 +118,7 @@ namespace UtcPropClock {
                 bool ok;
                 try {
                     string tf = Path.Combine(dataDir, "test-wwcall.txt");
-                    if (TestMode && File.Exists(tf)) {   // storm-watch test: beacon without a real WW window
+                    if (TestMode && File.Exists(tf)) {   // test: station without a real WinWarbler window
                         string[] tk = File.ReadAllText(tf).Trim().Split(new char[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
                         call = tk.Length > 0 ? tk[0].ToUpperInvariant() : "";
                         grid = tk.Length > 1 ? tk[1] : "";
@@ -243,7 +243,7 @@ namespace UtcPropClock {
                 g.FillEllipse(Brushes.Red, op.X - rr, op.Y - rr, 2 * rr, 2 * rr);
                 using (Pen dp = new Pen(Color.White, 1f)) g.DrawEllipse(dp, op.X - rr, op.Y - rr, 2 * rr, 2 * rr);
                 DrawSkimmers(g);
-                // Weltwetter beacon: a blue marker that blinks for 15 s after it
+                // WinWarbler station: a blue marker that blinks for 15 s after it
                 // appears, then stays steady, labelled with the callsign.
                 if (WwVisible) {
                     DrawGc(g, wwLat, wwLon);
