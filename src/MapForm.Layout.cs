@@ -419,7 +419,7 @@ namespace UtcPropClock
         }
         void DrawWait(Graphics g)
         {
-            if (projWait && !waiting) { DrawProjWait(g); return; } // erste Sicht: nur der Projektionsputz
+            if (projWait && !waiting) { DrawProjWait(g); return; } // erste Sicht: nur die Warteanzeige der Projektionsumschaltung
             g.SmoothingMode = SmoothingMode.AntiAlias; g.TextRenderingHint = TextRenderingHint.AntiAliasGridFit;
             int w = canvas.ClientSize.Width, h = canvas.ClientSize.Height;
             double e = (DateTime.UtcNow - waitT0).TotalSeconds;
