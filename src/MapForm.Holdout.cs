@@ -108,7 +108,7 @@ namespace UtcPropClock
             x.GB = GB; x.GConf = GC;
         }
 
-        // --- context weighting (regional + global PN) -----------------------
+        // --- context weighting (global, simulation and RBN weights) ----------
 
         // learning speed: coefficients move no faster than ±0.1 per step
         static double StepW(double o, double t) { return o + Math.Max(-0.1, Math.Min(0.1, t - o)); }
@@ -164,7 +164,7 @@ namespace UtcPropClock
 
         // Hold-out validation: rebuild the context with part of the evidence held back,
         // score the held-out test points by reliability class for each weighting
-        // combination and move the global-sim, fence and regional-PN weights a bounded
+        // combination and move the global, simulation and RBN weights a bounded
         // step toward the best one.
         void Holdout(int bnd, FCtx full) {
             try {
@@ -244,8 +244,8 @@ namespace UtcPropClock
             gWeight[bnd] = StepW(gWeight[bnd], full.GB != null ? target + (W3[best / 3] - target) * conf : 0);
             sWeight[bnd] = StepW(sWeight[bnd], targetS + (W3s[best % 3] - targetS) * conf);
             x.GW = gWeight[bnd]; x.SW = sWeight[bnd];
-            // regional-PN weighting learns by the same rule — detached, on its own
-            // "would the PN upgrade be worth it if it were 0 or 0.35 or 0.7"
+            // the RBN weighting learns by the same rule — detached, on its own
+            // "would the RBN upgrade be worth it if it were 0 or 0.35 or 0.7"
             var W3r = new[] { 0.0, .35, .7 }; var ratesR = new double[3];
             for (int i = 0; i < 3; i++) {
                 x.RW = W3r[i];
