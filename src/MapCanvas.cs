@@ -10,20 +10,20 @@ using System.Text;
 using System.Windows.Forms;
 
 namespace UtcPropClock {
-    // Draws the map + TEC on its own (double-buffered) canvas.
+    // Draws the map and its aurora and Es layers on its own (double-buffered) canvas.
     internal class MapCanvas : Panel {
         public Bitmap Image;
         public Action<Graphics> Overlay;
         public bool Waiting; public Action<Graphics> WaitDraw;
         // Render state: image↔canvas affine m = (scale,dx,dy), x'=scale·x+dx.
-        // Rasters are drawn through the affine transform (Overlay lies outside the lens-band clip).
+        // Rasters are drawn through the affine transform (Overlay lies outside the map-area clip).
         public double[] ImgView, CurView;
         public Bitmap AurImg, EsImg;
         public double[] AurView, EsView;
         public bool ShowAur, ShowEs;
         public bool Interacting;
         public static long PaintMax; // longest render time (ms)
-        public Func<System.Drawing.Drawing2D.GraphicsPath> ClipFn; // lens-band clip
+        public Func<System.Drawing.Drawing2D.GraphicsPath> ClipFn; // map-area clip (globe disc or world-map rectangle)
         // Composite cache: each layer is sampled nearest-neighbour onto the canvas pixels through its
         // own view's affine and merged into one bitmap. Same size, view and layers reuse the cached composite.
         private Bitmap comp; private string compKey = ""; private int[] dstBuf;
@@ -132,7 +132,7 @@ namespace UtcPropClock {
                 if (WaitDraw != null) { try { WaitDraw(e.Graphics); } catch { } }
                 return;
             }
-            GraphicsPath path = null; // lens-band clip
+            GraphicsPath path = null; // map-area clip (globe disc or world-map rectangle)
             try { if (ClipFn != null) { path = ClipFn(); if (path != null) e.Graphics.SetClip(path); } } catch { }
             try {
                 Bitmap cb = (Image != null && !SameView(ImgView)) ? Composite() : null; // another view: composite (cached)
