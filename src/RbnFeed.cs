@@ -56,8 +56,8 @@ internal class RbnFeed {
             // Plausibilitaet: das Grid darf nicht zu weit vom Landeszentrum des Rufzeichens liegen
             // (grosse Laender 6000 km, sonst 3000 km), sonst ist es fast sicher ein Fremdgrid.
             var cl=db.Find(sk.Split('-')[0]); if(cl==null) continue;
-            bool eu=cl.Pfx.StartsWith("K")||cl.Pfx.StartsWith("VE")||cl.Pfx=="UA9"||cl.Pfx=="UA"||cl.Pfx=="VK"||cl.Pfx=="BY"||cl.Pfx=="PY"||cl.Pfx=="LU";
-            if(Ft8Feed.Km(la,lo,cl.Lat,cl.Lon)>(eu?6000:3000)) continue;
+            bool large=cl.Pfx.StartsWith("K")||cl.Pfx.StartsWith("VE")||cl.Pfx=="UA9"||cl.Pfx=="UA"||cl.Pfx=="VK"||cl.Pfx=="BY"||cl.Pfx=="PY"||cl.Pfx=="LU";
+            if(Ft8Feed.Km(la,lo,cl.Lat,cl.Lon)>(large?6000:3000)) continue;
             lock(skLoc) { double[] p; if(!skLoc.TryGetValue(sk,out p)||Math.Abs(p[0]-la)>1e-6||Math.Abs(p[1]-lo)>1e-6) { skLoc[sk]=new double[]{la,lo}; skLoc[sk.Split('-')[0]]=new double[]{la,lo}; n++; } }
         }
         if(n>0) SkSave();
