@@ -175,13 +175,12 @@ internal class RbnFeed {
         bool nearIsDx=nearDx;
         string remote=nearIsDx?sk:dx, near=nearIsDx?dx:sk;
         CtyLoc r=nearIsDx?locSk:locDx; if(Ft8Feed.Km(qLat,qLon,r.Lat,r.Lon)<(selfSpot?100:300)) return;
-        var now=when;
         string key=band+"|"+remote+"|"+near;
         lock(pairs) {
             RbnPair pp; if(!pairs.TryGetValue(key,out pp)) pairs[key]=pp=new RbnPair{Band=band,Remote=remote,Near=near,Lat=r.Lat,Lon=r.Lon,EuNa=EuNaCont(r.Cont)};
-            for(int i=0;i<pp.Snrs.Count;i++) if(pp.Snrs[i]==snr) { if(Math.Abs((pp.SnrT[i]-now).TotalSeconds)<90) return; }
-            if(now>pp.T) pp.T=now;
-            pp.Snrs.Add(snr); pp.SnrT.Add(now); if(pp.Snrs.Count>10) { pp.Snrs.RemoveAt(0); pp.SnrT.RemoveAt(0); }
+            for(int i=0;i<pp.Snrs.Count;i++) if(pp.Snrs[i]==snr) { if(Math.Abs((pp.SnrT[i]-when).TotalSeconds)<90) return; }
+            if(when>pp.T) pp.T=when;
+            pp.Snrs.Add(snr); pp.SnrT.Add(when); if(pp.Snrs.Count>10) { pp.Snrs.RemoveAt(0); pp.SnrT.RemoveAt(0); }
         }
         Kept++;
     }
@@ -264,8 +263,8 @@ internal class RbnFeed {
                     var stream=c.GetStream(); var buf=new byte[8192]; var sb=new System.Text.StringBuilder(); bool loggedIn=false;
                     State=L.T("verbunden"); Since=DateTime.UtcNow; backoff=15;
                     while(!stop) {
-                        int ln=stream.Read(buf,0,buf.Length); if(ln<=0) break;  // Server hat geschlossen
-                        sb.Append(System.Text.Encoding.ASCII.GetString(buf,0,ln));
+                        int n=stream.Read(buf,0,buf.Length); if(n<=0) break;  // Server hat geschlossen
+                        sb.Append(System.Text.Encoding.ASCII.GetString(buf,0,n));
                         var data=sb.ToString(); int nl; while((nl=data.IndexOf('\n'))>=0) {
                             var line=data.Substring(0,nl).TrimEnd('\r'); data=data.Substring(nl+1);
                             if(line.StartsWith("DX de")) OnLine(line);
