@@ -87,7 +87,7 @@ namespace UtcPropClock
                 if (i.Km < 800 && (i.Band < 9 || i.Snr < EsMinFt8 + (i.Src == 0 ? 5 : (i.Src == 1 ? 0 : 25)))) { dropSnr++; continue; }
                 bool aboveMin = i.Src == 0 ? i.Snr >= EsMinFt8 : (i.Src == 1 ? i.Snr >= EsMinFt8 - 5 : i.Snr >= EsMinFt8 + 20);
                 if (!aboveMin) { dropSnr++; continue; }
-                // F2-MUF auf der Pfadlänge; ohne MUF-Karte gelten nur 6 m und 2 m als Es
+                // F2-MUF auf der Pfadlänge; ohne MUF-Karte gilt nur 6 m als Es
                 double bMHz = BandMHz[i.Band];
                 double mufPath = muf != null ? MufAt(i.MLat, i.MLon) * SecPhi(i.Km) / Sec3000 : double.NaN;
                 if (double.IsNaN(mufPath) ? i.Band < 10 : bMHz < EsF2Margin * mufPath) { dropF2++; continue; }
@@ -189,7 +189,7 @@ namespace UtcPropClock
         }
 
         /// <summary>Hebt die Bandkarte dort an, wo eine Es-Wolke am Pfadmittelpunkt das Band trägt.
-        /// Ergebnis wird je Zeitstufe zwischengespeichert.</summary>
+        /// Ergebnis wird je Bandseite zwischengespeichert.</summary>
         private float[,] EsApplied(int idx, float[,] g, bool compute)
         {
             int band = idx % 11;
@@ -249,7 +249,7 @@ namespace UtcPropClock
 
         private sealed class EsIn
         {
-            public int Band, Src;          // Src: 0 = FT8 (lokal beobachtet), 1 = WSPR, 2 = RBN-Telegrafie
+            public int Band, Src;          // Src: 0 = FT8 (PSK Reporter, weltweit), 1 = WSPR, 2 = RBN-Telegrafie
             public double MLat, MLon, Km, Snr;
             public string A, B; public DateTime T;
         }
