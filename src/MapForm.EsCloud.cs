@@ -97,7 +97,7 @@ namespace UtcPropClock
                 int na, nb;
                 callSpots.TryGetValue(i.A ?? "", out na); callSpots.TryGetValue(i.B ?? "", out nb);
                 if (Math.Min(na == 0 ? 9 : na, nb == 0 ? 9 : nb) < 2) ww *= 0.5;
-                double g = bMHz / EsSec(i.Km);
+                double fo = bMHz / EsSec(i.Km);
                 int gr0 = (int)Math.Round((90 - i.MLat) / 2), gc0 = (int)Math.Round((i.MLon + 180) / 2);
                 for (int dr = -2; dr <= 2; dr++)
                     for (int dc = -4; dc <= 4; dc++)
@@ -108,7 +108,7 @@ namespace UtcPropClock
                         if (dg > 450) continue;
                         double wCell = ww * Math.Exp(-(dg / 220) * (dg / 220));  // σ = 220 km
                         if (wCell < 0.02) continue;
-                        if (wCell > 0.2 && g > foGrid[rr, cc]) foGrid[rr, cc] = (float)g;
+                        if (wCell > 0.2 && fo > foGrid[rr, cc]) foGrid[rr, cc] = (float)fo;
                         srcMask[rr, cc] |= (1 << i.Src);
                         int ck = rr * 180 + cc;
                         Dictionary<string, double> cell; if (!cellCalls.TryGetValue(ck, out cell)) cellCalls[ck] = cell = new Dictionary<string, double>();
@@ -193,9 +193,9 @@ namespace UtcPropClock
         private float[,] EsApplied(int idx, float[,] g, bool compute)
         {
             int band = idx % 11;
-            bool alt = idx >= 11;
+            bool lp = idx >= 11;
             float[,] grid = esGrid;
-            if (g == null || !showEs || band < 7 || alt || grid == null || !EsRaise) return g;
+            if (g == null || !showEs || band < 7 || lp || grid == null || !EsRaise) return g;
             lock (esAppl)
             {
                 if (esAppl[idx] != null && esApplVer[idx] == esVersion && esApplSrc[idx] == g) return esAppl[idx];
@@ -216,8 +216,8 @@ namespace UtcPropClock
                     double fo = EsFoAt(mlat, mlon);
                     bool open = fo > 0 ? fo * EsSec(km) >= BandMHz[band] : EsBandAt(mlat, mlon) >= band;
                     if (!open) continue;
-                    double dist = Smooth(300, 400, km) * (1 - Smooth(2200, 2400, km));
-                    double w = es / (es + 3) * Smooth(2, 3.5, es) * dist;
+                    double distW = Smooth(300, 400, km) * (1 - Smooth(2200, 2400, km));
+                    double w = es / (es + 3) * Smooth(2, 3.5, es) * distW;
                     float v = g[r, c];
                     if (float.IsNaN(v)) v = 0f;
                     if (50 > v && w > 0.01) add[r, c] = (float)(w * (50 - v));
