@@ -43,8 +43,8 @@ namespace UtcPropClock
 						Lat=double.Parse(ml.Groups[1].Value,CultureInfo.InvariantCulture),
 						Lon=-double.Parse(ml.Groups[2].Value,CultureInfo.InvariantCulture),
 						Cont=cont, Pfx=baseCall+"~"};
-					var mz = Regex.Match(a,@"\{(\w\w)\}");
-					if (mz.Success) at = new CtyLoc{Lat=at.Lat,Lon=at.Lon,Cont=mz.Groups[1].Value,Pfx=at.Pfx};
+					var mc = Regex.Match(a,@"\{(\w\w)\}");
+					if (mc.Success) at = new CtyLoc{Lat=at.Lat,Lon=at.Lon,Cont=mc.Groups[1].Value,Pfx=at.Pfx};
 					a = Regex.Replace(a, @"\(.*?\)|\[.*?\]|<.*?>|\{.*?\}|~.*?~", "").Trim();
 					if (a.StartsWith("=")) c.exact[a.Substring(1)] = at;
 					else if (a.Length > 0) { c.pre[a] = at; if (a.Length > c.maxLen) c.maxLen = a.Length; }
