@@ -227,11 +227,11 @@ namespace UtcPropClock {
       int snr; if (!int.TryParse(J(js, "rp"), NumberStyles.Integer, CultureInfo.InvariantCulture, out snr)) return;
       string call = J(js, "sc"), rcall = J(js, "rc"); string loc = J(js, "sl"), rloc = J(js, "rl");
       long tt; if (call == null || rcall == null || !long.TryParse(J(js, "t"), NumberStyles.Integer, CultureInfo.InvariantCulture, out tt)) return;
-      double ilat, ilon, rlat, rlon; if (!Locator(loc, out ilat, out ilon) || !Locator(rloc, out rlat, out rlon)) return;
+      double slat, slon, rlat, rlon; if (!Locator(loc, out slat, out slon) || !Locator(rloc, out rlat, out rlon)) return;
       if (bi >= 7) {   // 15m and up: short-skip midpoints
-        double gd = Km(ilat, ilon, rlat, rlon);
+        double gd = Km(slat, slon, rlat, rlon);
         if (gd >= 300 && gd <= 2300) { double gmla, gmlo;
-          Mid(ilat, ilon, rlat, rlon, out gmla, out gmlo);
+          Mid(slat, slon, rlat, rlon, out gmla, out gmlo);
           long gt; DateTime gts = DateTime.UtcNow;
           if (long.TryParse(J(js, "t"), NumberStyles.Integer, CultureInfo.InvariantCulture, out gt)) {
             gts=new DateTime(1970,1,1,0,0,0,DateTimeKind.Utc).AddSeconds(gt);
@@ -244,7 +244,7 @@ namespace UtcPropClock {
           } finally { if(le)Monitor.Exit(esl); }
         }
       }
-      bool nearR = Km(qLat, qLon, rlat, rlon) <= NearKm, nearI = Km(qLat, qLon, ilat, ilon) <= NearKm;
+      bool nearR = Km(qLat, qLon, rlat, rlon) <= NearKm, nearS = Km(qLat, qLon, slat, slon) <= NearKm;
       DateTime ts = new DateTime(1970,1,1,0,0,0,DateTimeKind.Utc).AddSeconds(tt);
       if (ts>DateTime.UtcNow.AddMinutes(2)||ts<DateTime.UtcNow.AddMinutes(-30)) ts=DateTime.UtcNow;
       if (nearR) {   // receiver within NearKm
@@ -256,11 +256,11 @@ namespace UtcPropClock {
           nearRx[bi, gs + 1]++;
         } finally { if(l)Monitor.Exit(glock); }
       }
-      if (!nearI && !nearR) { GlobalAdd(bi, ilat, ilon, rlat, rlon, snr, ts); return; }
+      if (!nearS && !nearR) { GlobalAdd(bi, slat, slon, rlat, rlon, snr, ts); return; }
       bool incoming = nearR;   // heard by a station near us
       string other = incoming ? call : rcall, near = incoming ? rcall : call;
       string oloc = incoming ? loc : rloc;
-      double orlat = incoming ? ilat : rlat, orlon = incoming ? ilon : rlon;
+      double orlat = incoming ? slat : rlat, orlon = incoming ? slon : rlon;
       string key = bi + "|" + other + "|" + near + "|" + (incoming ? "i" : "o");
       bool lp=false; try { Monitor.Enter(pairs, ref lp);
         Ft8Pair ep;
