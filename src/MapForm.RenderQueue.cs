@@ -16,7 +16,7 @@ namespace UtcPropClock
 {
     public partial class MapForm : Form
     {
-        // restore the last finished screen from cache/mapcache.bin
+        // can the last finished screen be restored from mapcache.bin in the data folder? CacheNote says why (not)
         private bool CacheUsable()
         {
             if (cGrid == null && !LoadCacheFile()) { CacheNote = L.T("kein Zwischenspeicher"); return false; }
@@ -69,7 +69,8 @@ namespace UtcPropClock
         }
 
         // decides what new data means: a preload check (headless), a redraw over the
-        // cached screen, a deferred restart of the P.533 phase, the waiting check,
+        // cached screen, a deferral while the waiting screen draws its bands (pendingData:
+        // CheckWait calls this again when the wait ends), the waiting check,
         // or a redraw of all bands
         private void DataChanged()
         {
@@ -227,7 +228,7 @@ namespace UtcPropClock
             th.Start();
         }
 
-        // convert a source bitmap to plain ARGB ints for fast manual blend
+        // convert a source bitmap to premultiplied ARGB ints for fast manual blend
         private void PixAsync(Bitmap bm)
         {
             if (bm == null) return;
