@@ -109,11 +109,11 @@ namespace UtcPropClock
         static double SecPhi(double dKm)
         {
             double cc = dKm / (2 * Re);    // halber Zentriwinkel
-            double altest = 300.0;         // Reflexionshöhe 300 km
-            double satv = Re * Math.Sin(cc);
-            double sath = Re + altest - Re * Math.Cos(cc);
-            double sats = Math.Sqrt(satv * satv + sath * sath);
-            return sats / sath;
+            double reflH = 300.0;          // Reflexionshöhe 300 km
+            double across = Re * Math.Sin(cc);
+            double up = Re + reflH - Re * Math.Cos(cc);
+            double slant = Math.Sqrt(across * across + up * up);
+            return slant / up;
         }
         static double Lerp(double a, double b, double t)
         {
