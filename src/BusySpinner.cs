@@ -21,7 +21,7 @@ namespace UtcPropClock {
                 if (b) { ang = (ang + 24f) % 360f; Invalidate(); tm.Interval = 66; }
                 else tm.Interval = 400;        // when not busy, only check again at a low rate
             };
-            tm.Start(); // the timer runs to the end, but the spinner shows only while busy
+            tm.Start(); // the timer runs until Dispose, but the spinner shows only while busy
         }
         protected override void OnPaint(PaintEventArgs e) {
             Graphics g = e.Graphics; g.SmoothingMode = SmoothingMode.AntiAlias;

@@ -22,7 +22,7 @@ namespace UtcPropClock {
         public double[] AurView, EsView;
         public bool ShowAur, ShowEs;
         public bool Interacting;
-        public static long PaintMax; // longest render time (ms)
+        public static long PaintMax; // longest paint time (ms)
         public Func<System.Drawing.Drawing2D.GraphicsPath> ClipFn; // map-area clip (globe disc or world-map rectangle)
         // Composite cache: each layer is sampled nearest-neighbour onto the canvas pixels through its
         // own view's affine and merged into one bitmap. Same size, view and layers reuse the cached composite.
@@ -122,7 +122,7 @@ namespace UtcPropClock {
             if (comp != null) comp.Dispose();
             comp = null; compKey = ""; dstBuf = null;
         }
-        protected override void OnPaint(PaintEventArgs e) { // measures the render time
+        protected override void OnPaint(PaintEventArgs e) { // measures the paint time
             var sw = Stopwatch.StartNew();
             try { DoPaint(e); } finally { long ms = sw.ElapsedMilliseconds; if (ms > PaintMax) PaintMax = ms; }
         }

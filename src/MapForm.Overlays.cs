@@ -322,7 +322,7 @@ namespace UtcPropClock {
                 leg(Color.FromArgb((int)(236 * nd), (int)(230 * nd), (int)(210 * nd)), L.T("Nacht"), false);
 
                 // optional layers
-                if (showAurora) leg(Color.FromArgb(200, 140, 230), L.T("Aurora"), false);   // UV-violet
+                if (showAurora) leg(Color.FromArgb(200, 140, 230), L.T("Aurora"), false);   // violet, as in the aurora layer (AurPixel)
                 if (showEs) leg(Color.FromArgb(253, 232, 208), L.T("Sporadic-E"), true);
                 g.DrawString(L.T("Gesamtbewertung · Details: ⓘ Info"), fn, tb, lx0 + 4, ly0);
 
