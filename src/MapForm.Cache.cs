@@ -25,11 +25,11 @@ namespace UtcPropClock {
           have++;
         }
         if (have < 22) return;
-        DateTime youngest = DateTime.UtcNow;
-        foreach (DateTime t in fusedAt) if (t != DateTime.MinValue && t < youngest) youngest = t;
+        DateTime oldest = DateTime.UtcNow;
+        foreach (DateTime t in fusedAt) if (t != DateTime.MinValue && t < oldest) oldest = t;
         cGrid = copy;
-        cTime = youngest;
-        cHour = youngest.Hour;
+        cTime = oldest;
+        cHour = oldest.Hour;
         cLat = qLat; cLon = qLon;
         cVal = new double[] { live.Kp, live.XFlux, live.Bz, live.Sfi, live.Essn, live.DrapMax };
         cT = new long[] { live.KpTime.Ticks, live.XTime.Ticks, live.BzTime.Ticks, live.SfiTime.Ticks,
