@@ -301,7 +301,7 @@ public partial class MapForm : Form {
       for (int c = 0; c < 361; c++)
         outp[r, c] = x.Corr == null ? bas[r, c] : (float)ApplyCorr(bas[r, c], x.Corr[r, c]);
     stCellsFt8[ix] = stCellsWspr[ix] = stCellsSolar[ix] = stCellsAbs[ix] = 0;
-    stSpill[ix] = x.Corr == null ? "--" : x.CorrN + L.T(" Stationen, bandweit ") + x.CorrOff.ToString("+0.0;−0.0;0", L.Ci) + " dB" + (x.StretchNote.Length > 0 ? L.T("; Reichweite ") + x.StretchNote : "");
+    stCorr[ix] = x.Corr == null ? "--" : x.CorrN + L.T(" Stationen, bandweit ") + x.CorrOff.ToString("+0.0;−0.0;0", L.Ci) + " dB" + (x.StretchNote.Length > 0 ? L.T("; Reichweite ") + x.StretchNote : "");
     if (FarDiagOn) FarDiag(x, bas, outp, bnd, lp);
     fused[ix] = outp;
     ctxCache[ix] = x;

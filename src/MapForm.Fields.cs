@@ -72,7 +72,7 @@ namespace UtcPropClock
         double[] rbnW, gWeight, sWeight, gMeanB, stRbnOff, stOffsetVal;
         double[][] hitRbn, hitRate;
         int[] hitN, hitNeg, gObsBins, stRbnSta, stRbnPairs, stFt8Pairs, stWsprPairs, stCellsFt8, stCellsWspr, stCellsSolar, stCellsAbs;
-        long[] holdMs; string[] holdModeS, holdConf, stRbnNote, stSpill, farHold, stOffset;
+        long[] holdMs; string[] holdModeS, holdConf, stRbnNote, stCorr, farHold, stOffset;
         Dictionary<string, double[]> regW; string regCur; bool regLoaded;
         int ownSecN; long lastSmoothMs;
 

@@ -188,7 +188,7 @@ namespace UtcPropClock {
         doc.H(L.T("Modellkorrektur durch Spots"));
         doc.P(L.T("Spots werden nicht als Farbe gemalt. Aus Messwert minus Vorhersage entsteht ein glattes Korrekturfeld in dB (gedämpft, ±10 dB, Spots verblassen nach 10–30 min); die Farbe kommt nur aus der korrigierten Vorhersage."));
         doc.P(L.T("Reichweite einer Messung: 6 dB / Feldgradient der Vorhersage, 400–3000 km (flaches Feld weit, steiles Feld kurz)."));
-        doc.KV(L.T("Korrektur"), stSpill[CurIdx] ?? "--", false);
+        doc.KV(L.T("Korrektur"), stCorr[CurIdx] ?? "--", false);
           if (farHold[band] != null)
             foreach (string row in farHold[band].Split('\n')) {
               int tb = row.IndexOf('\t');

@@ -99,7 +99,7 @@ namespace UtcPropClock {
           cntOld[5]++;
         }
       sb.AppendLine("  Fläche > 9000 km (3°-Raster, " + cntOld[5] + " Punkte, ungeglättet): alt grün/gelb " + cntOld[0] + "/" + cntOld[1] + ", neu " + cntNew[0] + "/" + cntNew[1] + "; alt durch Ähnlichkeit/Globalfeld/Einzelstation angehoben und farbig: " + cntOld[4] + " (davon 1-2 Stationen " + why[0] + ", Ähnlichkeit " + why[1] + ", Kalibrierung/Weltfeld " + why[2] + ", RBN " + why[3] + ", sonst " + why[4] + "); farbig schon durch Modell+Sonne: " + why[5]);
-      sb.AppendLine("  Glättungs-Überlauf > 9000 km (1°-Zellen ≥ gelb, vor→nach Begrenzung): " + stSpill[bnd + (lp ? 11 : 0)]);
+      sb.AppendLine("  Glättungs-Überlauf > 9000 km (1°-Zellen ≥ gelb, vor→nach Begrenzung): " + stCorr[bnd + (lp ? 11 : 0)]);
       // own signal: measured value vs. the map without own spots
       x.UseOwn = false;
       foreach (Ev ow in x.OwnList) {

@@ -55,7 +55,7 @@ public partial class MapForm : Form
         fused = new float[22][,]; fusedVer = new int[22]; ctxCache = new FCtx[22];
         stFt8Pairs = new int[22]; stWsprPairs = new int[22];
         stCellsFt8 = new int[22]; stCellsWspr = new int[22]; stCellsSolar = new int[22]; stCellsAbs = new int[22];
-        stSpill = new string[22]; farHold = new string[22]; stOffset = new string[22]; stOffsetVal = new double[22];
+        stCorr = new string[22]; farHold = new string[22]; stOffset = new string[22]; stOffsetVal = new double[22];
         gWeight = new double[] { 0.25, 0.25, 0.25, 0.25, 0.25, 0.25, 0.25, 0.25, 0.25, 0.25, 0 };
         sWeight = new double[] { 0.3, 0.3, 0.3, 0.3, 0.3, 0.3, 0.3, 0.3, 0.3, 0.3, 0 };
         hitRate = new double[11][]; hitN = new int[11]; hitNeg = new int[11]; holdMs = new long[11];
