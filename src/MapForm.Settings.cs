@@ -162,14 +162,14 @@ namespace UtcPropClock {
       // vorher-Snapshot
       double pLat = qLat, pLon = qLon, pPow = ownPower, pGain = ownGainDbi;
       string pCall = MyCall;
-      read((cc2, uc, lc, ul, p, g) => {
-        callFromDx = cc2; userCall = uc.ToUpperInvariant();
+      read((cc, uc, lc, ul, p, g) => {
+        callFromDx = cc; userCall = uc.ToUpperInvariant();
         locFromDx = lc; userLoc = ValidGrid(ul) ? NormGrid(ul) : "";
         ownPower = p; ownGainDbi = g;
       });
-      int pAcc = SettingsAcc;
-      bool accChg = pAcc > 0 && pAcc != AccStep;
-      if (pAcc > 0) AccStep = pAcc;
+      int newAcc = SettingsAcc;
+      bool accChg = newAcc > 0 && newAcc != AccStep;
+      if (newAcc > 0) AccStep = newAcc;
       if (SettingsCq > 0 && SettingsCq != CqMin) { CqMin = SettingsCq; canvas.Invalidate(); }
       if (SettingsLang != null && SettingsLang != L.Lang) { L.Switch(SettingsLang); if (ClockForm.Instance != null && !TestMode) ClockForm.Instance.SetLang(SettingsLang); RelabelAll(); }
       ReadQth();
