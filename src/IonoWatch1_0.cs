@@ -679,8 +679,8 @@ namespace UtcPropClock
                 tick.Interval = Math.Max(50, wait + 15);
                 return;
             }
-            double waitMin = (60000 - (u.Second * 1000 + u.Millisecond)) + 50;
-            tick.Interval = (int)Math.Max(200, Math.Min(60050, waitMin));
+            int waitMs = (60000 - (u.Second * 1000 + u.Millisecond)) + 50;
+            tick.Interval = Math.Max(200, Math.Min(60050, waitMs));
         }
 
         void OnTick(object sender, EventArgs e)
@@ -992,7 +992,7 @@ namespace UtcPropClock
             float pw = csz * 1.35f, ph = csz * 0.62f;
             int sw = TextRenderer.MeasureText(g, "☀", fGlyph, Size.Empty, fl).Width;
             int mw = TextRenderer.MeasureText(g, "☾", fGlyph, Size.Empty, fl).Width;
-            float gg1 = csz * 0.28f, gp = csz * 0.65f;
+            float glyphGap = csz * 0.28f, gap = csz * 0.65f;
             Dictionary<string, string> cond = this.cond;
             for (int i = 0; i < 4; i++)
             {
@@ -1001,17 +1001,17 @@ namespace UtcPropClock
                 cond.TryGetValue(bandKeys[i] + "|night", out dn);
                 string tag = bandShort[i] + "m";
                 int tw = TextRenderer.MeasureText(g, tag, fTiny, Size.Empty, fl).Width;
-                float groupW = tw + gp + sw + gg1 + pw + gp + mw + gg1 + pw;
+                float groupW = tw + gap + sw + glyphGap + pw + gap + mw + glyphGap + pw;
                 float x = i * cw + Math.Max(2, (cw - groupW) / 2);
                 float mid = y + h / 2f;
                 TextRenderer.DrawText(g, tag, fTiny, new Point((int)x, y), cLabel, fl);
-                x += tw + gp;
+                x += tw + gap;
                 TextRenderer.DrawText(g, "☀", fGlyph, new Point((int)x, y), cLabel, fl);
-                x += sw + gg1;
+                x += sw + glyphGap;
                 Pill(g, new RectangleF(x, mid - ph / 2f, pw, ph), PillColor(de));
-                x += pw + gp;
+                x += pw + gap;
                 TextRenderer.DrawText(g, "☾", fGlyph, new Point((int)x, y), cLabel, fl);
-                x += mw + gg1;
+                x += mw + glyphGap;
                 Pill(g, new RectangleF(x, mid - ph / 2f, pw, ph), PillColor(dn));
                 if (i > 0)
                     using (Pen sep = new Pen(cSep, 1))
