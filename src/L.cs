@@ -105,7 +105,7 @@ public static class L {
 
   public static string DefDateFmt { get { return Lang == "en" || Lang == "zh" || Lang == "ja" ? "ymd" : Lang == "es" ? "dsl" : "dmy"; } }
   public static string NativeName(string c) { return c == "de" ? "Deutsch" : c == "en" ? "English" : c == "es" ? "Español" : c == "zh" ? "中文" : c == "ja" ? "日本語" : c == "ru" ? "Русский" : c; }
-  // Weekday prefix for the clock. Japanese weekday names end in 曜日, so it wraps in ().
+  // Weekday prefix for the clock. The Japanese weekday is a single kanji, written in () as usual.
   public static string Weekday(DateTime d, string code) {
     if (code == "off") return "";
     string[] n = code == "en" ? new[]{"Sun","Mon","Tue","Wed","Thu","Fri","Sat"}
