@@ -78,7 +78,7 @@ namespace UtcPropClock {
         if (ft8 == null) doc.KV(L.T("Status"), L.T("aus"), false);
         else {
           doc.KV(L.T("Status"), ft8.State + ", " + ft8.Topics + L.T(" Themen"), !Ft8Fresh);
-          doc.KV(L.T("Bereich"), L.T("Locatorfelder bis ") + (400.0).ToString("0", ci) + L.T(" km um ") + qGrid + L.T(", senden und empfangen"), false);
+          doc.KV(L.T("Bereich"), L.T("Locatorfelder bis ") + Ft8Feed.NearKm.ToString("0", ci) + L.T(" km um ") + qGrid + L.T(", senden und empfangen"), false);
           doc.KV(L.T("Meldungen"), ft8.Messages.ToString("#,0", ci) + L.T(", letzte ") + Hm(ft8.LastMsg), false);
         }
         doc.KV(L.T("Puffer"), L.T("30 min, je Paar der Median der letzten Rapporte"), false);
