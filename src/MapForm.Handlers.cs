@@ -27,7 +27,7 @@ namespace UtcPropClock
         public static readonly int[] AccSteps = { 15, 10, 5, 3 };
         public static readonly string[] AccLabels = { "Schnell (15°, Standard)", "Normal (10°)", "Genau (5°)", "Maximal (3°, wie bisher)" };
 
-        /* Antenna gains in dB and transmit powers in watts */
+        /* Antenna gains in dBi and transmit powers in watts */
         public static readonly double[] AntGains = { -6.0, 0.0, 3.0, 5.0, 8.0 };
         public static readonly double[] Powers = { 5, 20, 100, 750, 1500 };
 
