@@ -78,7 +78,7 @@ namespace UtcPropClock {
         if (ft8 == null) doc.KV(L.T("Status"), L.T("aus"), false);
         else {
           doc.KV(L.T("Status"), ft8.State + ", " + ft8.Topics + L.T(" Themen"), !Ft8Fresh);
-          doc.KV(L.T("Bereich"), L.T("Locatorfelder bis ") + (400.0).ToString("0", ci) + L.T(" km um ") + qGrid + L.T(", senden und empfangen"), false);
+          doc.KV(L.T("Bereich"), L.T("Locatorfelder bis ") + Ft8Feed.NearKm.ToString("0", ci) + L.T(" km um ") + qGrid + L.T(", senden und empfangen"), false);
           doc.KV(L.T("Meldungen"), ft8.Messages.ToString("#,0", ci) + L.T(", letzte ") + Hm(ft8.LastMsg), false);
         }
         doc.KV(L.T("Puffer"), L.T("30 min, je Paar der Median der letzten Rapporte"), false);
@@ -188,7 +188,7 @@ namespace UtcPropClock {
         doc.H(L.T("Modellkorrektur durch Spots"));
         doc.P(L.T("Spots werden nicht als Farbe gemalt. Aus Messwert minus Vorhersage entsteht ein glattes Korrekturfeld in dB (gedämpft, ±10 dB, Spots verblassen nach 10–30 min); die Farbe kommt nur aus der korrigierten Vorhersage."));
         doc.P(L.T("Reichweite einer Messung: 6 dB / Feldgradient der Vorhersage, 400–3000 km (flaches Feld weit, steiles Feld kurz)."));
-        doc.KV(L.T("Korrektur"), stSpill[CurIdx] ?? "--", false);
+        doc.KV(L.T("Korrektur"), stCorr[CurIdx] ?? "--", false);
           if (farHold[band] != null)
             foreach (string row in farHold[band].Split('\n')) {
               int tb = row.IndexOf('\t');
