@@ -38,8 +38,8 @@ namespace UtcPropClock
             x.BiasReady = true;
         }
 
-        // --- live global simulation: independent evidence average over current individual
-        //     WSPR-pair MUFs ---
+        // --- live global field: independent evidence average over current individual
+        //     WSPR-pair SNRs ---
         void BuildGlobal(FCtx x, float[,] rs) {
             int bi = x.Bnd + (x.Lp ? 11 : 0);
             var S = new double[36, 72]; var ws = new double[36, 72];   // age-weighted rel sum / weight
@@ -51,7 +51,7 @@ namespace UtcPropClock
             var wb = live.WsprGlobal;
             if (wb != null && (DateTime.UtcNow - live.WsprGlobalTime).TotalMinutes < 25)
                 foreach (var pr in wb) {
-                    if ((int)pr[0] != x.Bnd) continue;          // only this tile band
+                    if ((int)pr[0] != x.Bnd) continue;          // only this band
                     if (Ft8Feed.Km(qLat, qLon, pr[1], pr[2]) < 1000 || Ft8Feed.Km(qLat, qLon, pr[3], pr[4]) < 1000)
                         continue;                                  // skip paths with an end near the home QTH
                     double ageMin = (x.Now - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddSeconds(pr[7])).TotalMinutes;
@@ -82,7 +82,7 @@ namespace UtcPropClock
                 if (ws[r, c] >= 2.0 && bc[r, c] > 0)   // two weighted fresh individual evidences
                     src.Add(new[] { r * 5 - 87.5, c * 5 - 177.5,
                                     S[r, c] / ws[r, c] - bs[r, c] / bc[r, c], ws[r, c] });
-            gObsBins[bi] = src.Count;                 // diagnostics for Now HUD
+            gObsBins[bi] = src.Count;                 // diagnostics for the info panel
             double sumB = 0, sw = 0;                  // weighted mean model bias
             foreach (var p0 in src) { sumB += p0[2] * p0[3]; sw += p0[3]; }
             gMeanB[bi] = sw > 0 ? sumB / sw : double.NaN;
@@ -102,7 +102,7 @@ namespace UtcPropClock
                         sn += wt * pr[2]; wsum += wt;
                     }
                     GB[r, c] = wsum >= 5.0 ? (float)(sn / wsum) : float.NaN;   // effective-evidence gate 5
-                    GC[r, c] = (float)Smooth(5.0, 40.0, wsum);                // evidence intensity, no fence
+                    GC[r, c] = (float)Smooth(5.0, 40.0, wsum);                // evidence intensity, no gate
                 }
             });
             x.GB = GB; x.GConf = GC;
@@ -172,7 +172,7 @@ namespace UtcPropClock
             FCtx x = null; var tests = new List<double[]>(); int negN = 0; string mode = "";
             foreach (int src in new[] { 2, 1 }) {   // time-split hold-out first, then spatial split
                 x = BuildCtx(bnd, false, true, src);
-                x.GB = full.GB; x.GConf = full.GConf;   // same global simulation as the map
+                x.GB = full.GB; x.GConf = full.GConf;   // same global field as the map
                 int st = 3; int HR = 181 / st + 1, HC = 360 / st + 1;
                 var rs = new float[HR, HC]; var obs = new float[HR, HC]; var stg = new byte[HR, HC];
                 var xc = x;
