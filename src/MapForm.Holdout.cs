@@ -13,8 +13,8 @@ namespace UtcPropClock
     public partial class MapForm : Form
     {
         void StratBias(FCtx x, float[,] rs, float[,] obs, byte[,] stg, int step) {
-            // Window-mean and per-stratum regional offset (observed minus predicted) over
-            // the grid; a stratum with too few distinct sites falls back to the window median.
+            // Band-wide median and per-stratum regional offset (observed minus predicted) over
+            // the grid; a stratum with too few distinct sites falls back to the band-wide median.
             if (x.Model == null) return;
             var vals = new List<double>[4]; var sites = new HashSet<int>[4];
             var all = new List<double>(); var allS = new HashSet<int>();
@@ -259,7 +259,7 @@ namespace UtcPropClock
             rbnW[bnd] = StepW(rbnW[bnd], targetR + (W3r[bestR] - targetR) * conf);
             x.RW = rbnW[bnd];
             farHold[bnd] = FarHoldText(x, tests);
-            RegimeStore(bnd);     // remember how this band is calibrated for the current solar flux/geomagnetics regime
+            RegimeStore(bnd);     // remember how this band is calibrated for the current sunspot/Kp regime
             } catch { }
         }
 
