@@ -69,7 +69,7 @@ namespace UtcPropClock {
           if (kv.Value < 30) continue;
           double la = kv.Key / 100 * 5 - 87.5, lo = kv.Key % 100 * 5 - 177.5;
           if (cond(Ft8Feed.Km(qLat, qLon, la, lo)) <= FarKm) continue;
-          x.Ft8.Query(la, lo, 500, cls); if (cls.Count > 0) continue;
+          x.Ft8.Query(la, lo, EvRadius, cls); if (cls.Count > 0) continue;
           x.FarFix = false; double old = Evaluate(x, la, lo, null, cls);
           x.FarFix = true; double nw = Evaluate(x, la, lo, null, cls);
           neg.Add(new double[] { 15, old, nw, RelAtFine(gs, la, lo), 0 });
