@@ -170,8 +170,8 @@ namespace UtcPropClock
             try {
             RegimeApply();   // resume the band's own store before tuning
             FCtx x = null; var tests = new List<double[]>(); int negN = 0; string mode = "";
-            foreach (int src in new[] { 2, 1 }) {   // time-split hold-out first, then spatial split
-                x = BuildCtx(bnd, false, true, src);
+            foreach (int hmode in new[] { 2, 1 }) {   // time-split hold-out first, then spatial split
+                x = BuildCtx(bnd, false, true, hmode);
                 x.GB = full.GB; x.GConf = full.GConf;   // same global field as the map
                 int st = 3; int HR = 181 / st + 1, HC = 360 / st + 1;
                 var rs = new float[HR, HC]; var obs = new float[HR, HC]; var stg = new byte[HR, HC];
@@ -208,7 +208,7 @@ namespace UtcPropClock
                     full.Ft8.Query(t[0], t[1], EvRadius, ng);     // any evidence nearby counts as open
                     if (ng.Count == 0 && Ft8Feed.Km(qLat, qLon, t[0], t[1]) > 1000) { tests.Add(new[] { t[0], t[1], 0.0 }); negN++; }
                 }
-                mode = src == 2 ? "zeitlich getrennt" : "räumlich";
+                mode = hmode == 2 ? "zeitlich getrennt" : "räumlich";
                 if (tests.Count >= 10) break;   // enough tests — else fall back to the spatial split
             }
             holdModeS[bnd] = mode;
