@@ -207,12 +207,12 @@ namespace UtcPropClock {
         ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12; // GitHub verlangt TLS 1.2 (.NET Framework)
         string[,] files = { { "ITURHFProp_x64.exe", "ITURHFProp.exe" }, { "P533_x64.dll", "P533.dll" }, { "P372_x64.dll", "P372.dll" } };
         for (int i = 0; i < 3; i++) {
-          string dll = Path.Combine(bin, files[i, 1]);
-          if (File.Exists(dll)) continue;
+          string target = Path.Combine(bin, files[i, 1]);
+          if (File.Exists(target)) continue;
           using (WebClient wc = new WebClient { Headers = { { "User-Agent", "IonoWatch/1.0" } } })
-            wc.DownloadFile("https://github.com/ITU-R-Study-Group-3/ITU-R-HF/releases/download/v14.3/" + files[i, 0], dll + ".tmp");
-          if (new FileInfo(dll + ".tmp").Length < 10000) { File.Delete(dll + ".tmp"); throw new Exception("ITU-R engine download failed: " + files[i, 0]); }
-          File.Move(dll + ".tmp", dll);
+            wc.DownloadFile("https://github.com/ITU-R-Study-Group-3/ITU-R-HF/releases/download/v14.3/" + files[i, 0], target + ".tmp");
+          if (new FileInfo(target + ".tmp").Length < 10000) { File.Delete(target + ".tmp"); throw new Exception("ITU-R engine download failed: " + files[i, 0]); }
+          File.Move(target + ".tmp", target);
         }
       }
     }
