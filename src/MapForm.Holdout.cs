@@ -212,7 +212,7 @@ namespace UtcPropClock
                 if (tests.Count >= 10) break;   // enough tests — else fall back to the spatial split
             }
             holdModeS[bnd] = mode;
-            // Reliability = independent test number.
+            // Confidence in the hold-out (holdConf) = number of independent tests.
             int N = tests.Count;
             holdConf[bnd] = N < 10 ? "keine (zu wenige Tests)" : N < 25 ? "niedrig" : N < 60 ? "mittel" : "hoch";
 
