@@ -13,8 +13,8 @@ namespace UtcPropClock
     public partial class MapForm : Form
     {
         void StratBias(FCtx x, float[,] rs, float[,] obs, byte[,] stg, int step) {
-            // Window-mean and per-stratum regional offset (observed minus predicted) over
-            // the grid; a stratum with too few distinct sites falls back to the window median.
+            // Band-wide median and per-stratum regional offset (observed minus predicted) over
+            // the grid; a stratum with too few distinct sites falls back to the band-wide median.
             if (x.Model == null) return;
             var vals = new List<double>[4]; var sites = new HashSet<int>[4];
             var all = new List<double>(); var allS = new HashSet<int>();
@@ -38,8 +38,8 @@ namespace UtcPropClock
             x.BiasReady = true;
         }
 
-        // --- live global simulation: independent evidence average over current individual
-        //     WSPR-pair MUFs ---
+        // --- live global field: independent evidence average over current individual
+        //     WSPR-pair SNRs ---
         void BuildGlobal(FCtx x, float[,] rs) {
             int bi = x.Bnd + (x.Lp ? 11 : 0);
             var S = new double[36, 72]; var ws = new double[36, 72];   // age-weighted rel sum / weight
@@ -51,7 +51,7 @@ namespace UtcPropClock
             var wb = live.WsprGlobal;
             if (wb != null && (DateTime.UtcNow - live.WsprGlobalTime).TotalMinutes < 25)
                 foreach (var pr in wb) {
-                    if ((int)pr[0] != x.Bnd) continue;          // only this tile band
+                    if ((int)pr[0] != x.Bnd) continue;          // only this band
                     if (Ft8Feed.Km(qLat, qLon, pr[1], pr[2]) < 1000 || Ft8Feed.Km(qLat, qLon, pr[3], pr[4]) < 1000)
                         continue;                                  // skip paths with an end near the home QTH
                     double ageMin = (x.Now - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddSeconds(pr[7])).TotalMinutes;
@@ -82,7 +82,7 @@ namespace UtcPropClock
                 if (ws[r, c] >= 2.0 && bc[r, c] > 0)   // two weighted fresh individual evidences
                     src.Add(new[] { r * 5 - 87.5, c * 5 - 177.5,
                                     S[r, c] / ws[r, c] - bs[r, c] / bc[r, c], ws[r, c] });
-            gObsBins[bi] = src.Count;                 // diagnostics for Now HUD
+            gObsBins[bi] = src.Count;                 // diagnostics for the info panel
             double sumB = 0, sw = 0;                  // weighted mean model bias
             foreach (var p0 in src) { sumB += p0[2] * p0[3]; sw += p0[3]; }
             gMeanB[bi] = sw > 0 ? sumB / sw : double.NaN;
@@ -102,7 +102,7 @@ namespace UtcPropClock
                         sn += wt * pr[2]; wsum += wt;
                     }
                     GB[r, c] = wsum >= 5.0 ? (float)(sn / wsum) : float.NaN;   // effective-evidence gate 5
-                    GC[r, c] = (float)Smooth(5.0, 40.0, wsum);                // evidence intensity, no fence
+                    GC[r, c] = (float)Smooth(5.0, 40.0, wsum);                // evidence intensity, no gate
                 }
             });
             x.GB = GB; x.GConf = GC;
@@ -170,9 +170,9 @@ namespace UtcPropClock
             try {
             RegimeApply();   // resume the band's own store before tuning
             FCtx x = null; var tests = new List<double[]>(); int negN = 0; string mode = "";
-            foreach (int src in new[] { 2, 1 }) {   // time-split hold-out first, then spatial split
-                x = BuildCtx(bnd, false, true, src);
-                x.GB = full.GB; x.GConf = full.GConf;   // same global simulation as the map
+            foreach (int hmode in new[] { 2, 1 }) {   // time-split hold-out first, then spatial split
+                x = BuildCtx(bnd, false, true, hmode);
+                x.GB = full.GB; x.GConf = full.GConf;   // same global field as the map
                 int st = 3; int HR = 181 / st + 1, HC = 360 / st + 1;
                 var rs = new float[HR, HC]; var obs = new float[HR, HC]; var stg = new byte[HR, HC];
                 var xc = x;
@@ -208,11 +208,11 @@ namespace UtcPropClock
                     full.Ft8.Query(t[0], t[1], EvRadius, ng);     // any evidence nearby counts as open
                     if (ng.Count == 0 && Ft8Feed.Km(qLat, qLon, t[0], t[1]) > 1000) { tests.Add(new[] { t[0], t[1], 0.0 }); negN++; }
                 }
-                mode = src == 2 ? "zeitlich getrennt" : "räumlich";
+                mode = hmode == 2 ? "zeitlich getrennt" : "räumlich";
                 if (tests.Count >= 10) break;   // enough tests — else fall back to the spatial split
             }
             holdModeS[bnd] = mode;
-            // Reliability = independent test number.
+            // Confidence in the hold-out (holdConf) = number of independent tests.
             int N = tests.Count;
             holdConf[bnd] = N < 10 ? "keine (zu wenige Tests)" : N < 25 ? "niedrig" : N < 60 ? "mittel" : "hoch";
 
@@ -259,7 +259,7 @@ namespace UtcPropClock
             rbnW[bnd] = StepW(rbnW[bnd], targetR + (W3r[bestR] - targetR) * conf);
             x.RW = rbnW[bnd];
             farHold[bnd] = FarHoldText(x, tests);
-            RegimeStore(bnd);     // remember how this band is calibrated for the current solar flux/geomagnetics regime
+            RegimeStore(bnd);     // remember how this band is calibrated for the current sunspot/Kp regime
             } catch { }
         }
 
