@@ -99,7 +99,7 @@ namespace UtcPropClock
             });
         }
         string sfi = "--", ssn = "--", kidx = "--", aidx = "--", kp = "--", hamUpd = "--", kpTime = "--", lastOk = "--";
-        bool fetching;
+        int fetching;   // 1 while FetchSolar runs (timer or menu thread)
         static readonly Color pGood = Color.FromArgb(0x1E, 0x9E, 0x3A);
         static readonly Color pFair = Color.FromArgb(0xE0, 0xA0, 0x00);
         static readonly Color pPoor = Color.FromArgb(0xC6, 0x28, 0x28);
@@ -842,8 +842,7 @@ namespace UtcPropClock
 
         void FetchSolar()
         {
-            if (fetching) return;
-            fetching = true;
+            if (Interlocked.Exchange(ref fetching, 1) == 1) return;
             bool any = false;
             try
             {
@@ -898,7 +897,7 @@ namespace UtcPropClock
                 }
             }
             catch { }
-            finally { fetching = false; }
+            finally { fetching = 0; }
             if (any) lastOk = DateTime.UtcNow.ToString("HH:mm", CultureInfo.InvariantCulture) + "Z";
             try
             {
