@@ -66,6 +66,7 @@ public static class L {
     Ci = CultureInfo.GetCultureInfo(code == "de" ? "de-DE" : code == "en" ? "en-GB" : code == "es" ? "es-ES" : code == "zh" ? "zh-CN" : code == "ja" ? "ja-JP" : "ru-RU");
     if (code == "zh") { UiFont = "Microsoft YaHei UI"; UiSemi = "Microsoft YaHei UI"; DateFont = "Microsoft YaHei UI"; } // Consolas has no CJK glyphs
     else if (code == "ja") { UiFont = "Yu Gothic UI"; UiSemi = "Yu Gothic UI Semibold"; DateFont = "Yu Gothic UI"; }
+    else { UiFont = "Segoe UI"; UiSemi = "Segoe UI Semibold"; DateFont = "Consolas"; }
     tab = null;
     if (code == "de") return; // German source text needs no translation.
     string file = Path.Combine(Path.Combine(exeDir, "lang"), code + ".txt");

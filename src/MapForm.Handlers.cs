@@ -303,6 +303,7 @@ namespace UtcPropClock
             int step = 0;
             t.Tick += (s, e) =>
             {
+                if (infoForm == null) { t.Stop(); return; }   // info window closed meanwhile
                 if (step == 0) { infoBox.Select(infoBox.Find("Sporadic E", 0, infoBox.TextLength, RichTextBoxFinds.None), 9); infoBox.ScrollToCaret(); }
                 else if (step == 1) { infoBox.Select(infoBox.Find("Ionosphäre", 0, infoBox.TextLength, RichTextBoxFinds.None), 10); infoBox.ScrollToCaret(); }
                 else { t.Stop(); infoForm.Close(); return; }
