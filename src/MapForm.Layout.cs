@@ -469,8 +469,8 @@ namespace UtcPropClock
                 {
                     int i = l.IndexOf('='); if (i < 0) continue;
                     string key = l.Substring(0, i).Trim(), v = l.Substring(i + 1).Trim();
-                    if (key == "PreloadDelaySec") int.TryParse(v, out PreloadDelaySec);
-                    else if (key == "PreloadRefreshMin") int.TryParse(v, out PreloadRefreshMin);
+                    if (key == "PreloadDelaySec") PreloadDelaySec = int.TryParse(v, out int n) ? n : PreloadDelaySec;
+                    else if (key == "PreloadRefreshMin") PreloadRefreshMin = int.TryParse(v, out int n) ? n : PreloadRefreshMin;
                     else if (key == "DataServer" && v.Length > 0) Net.UseServer(v);
                 }
             }

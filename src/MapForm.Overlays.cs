@@ -311,8 +311,8 @@ namespace UtcPropClock {
                     if (ln) {   // dashed line instead of a dot
                         using (Pen lp = new Pen(Color.FromArgb(140, Color.Black), 1.5f) {
                             DashPattern = new float[] { 4, 3 } }) {
-                            g.DrawLine(lp, lx0, ly0 + 11, lx0 + 24, ly0 + 11); lx0 += 28; } return; }
-                    using (SolidBrush sb = new SolidBrush(lc))
+                            g.DrawLine(lp, lx0, ly0 + 11, lx0 + 24, ly0 + 11); lx0 += 10; } }
+                    else using (SolidBrush sb = new SolidBrush(lc))
                         g.FillEllipse(sb, lx0, ly0 + 5, 13, 13);
                     g.DrawString(tt, fn, tb, lx0 + 18, ly0); lx0 += g.MeasureString(tt, fn).ToSize().Width + 36;
                 };

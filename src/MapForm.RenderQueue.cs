@@ -193,8 +193,8 @@ namespace UtcPropClock
             long t0 = lastInputMs;
             Func<bool> cancel = delegate
             {
-                return !IsDisposed && (zoomGen != gen || lastInputMs != t0
-                    || slot != CurSlot || bandKey[slot] == key);
+                return IsDisposed || zoomGen != gen || lastInputMs != t0
+                    || slot != CurSlot || bandKey[slot] == key;
             };
             Thread th = new Thread(delegate()
             {
