@@ -138,7 +138,9 @@ namespace UtcPropClock {
     public List<Ft8Pair> Snapshot() { var cut = DateTime.UtcNow.AddMinutes(-30); var r = new List<Ft8Pair>();
       bool l=false;
       try { Monitor.Enter(pairs,ref l);
-        var dead=new List<string>(); foreach(var kv in pairs) { if (kv.Value.T<cut) dead.Add(kv.Key); else r.Add(kv.Value); }
+        var dead=new List<string>(); foreach(var kv in pairs) { var p = kv.Value; if (p.T<cut) { dead.Add(kv.Key); continue; }
+          var c = new Ft8Pair { Band=p.Band, Remote=p.Remote, Near=p.Near, Loc=p.Loc, Lat=p.Lat, Lon=p.Lon, Incoming=p.Incoming, T=p.T, First=p.First };   // copy: the feed thread keeps adding to p
+          c.Snrs.AddRange(p.Snrs); c.SnrT.AddRange(p.SnrT); r.Add(c); }
         foreach(var k in dead) pairs.Remove(k); }
       finally { if(l)Monitor.Exit(pairs); } return r; }
     public int Count { get { bool l=false; try { Monitor.Enter(pairs,ref l); return pairs.Count; } finally { if(l)Monitor.Exit(pairs); } } }
@@ -179,7 +181,7 @@ namespace UtcPropClock {
     }
 
     void Run() { int backoff = 30;
-      while (!stop) { try { Session(); backoff = 30; } catch (Exception ex) { State = L.T("getrennt (") + ex.Message + ")"; }
+      while (!stop) { try { Session(); backoff = 30; } catch (Exception ex) { State = L.T("getrennt (") + ex.Message + ")"; try { tc.Close(); } catch { } }
         Connected = false; if (stop) break;
         for (int i = 0; i < backoff && !stop; i++) Thread.Sleep(1000);
         backoff = Math.Min(300, backoff * 2); }

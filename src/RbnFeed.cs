@@ -77,12 +77,12 @@ internal class RbnFeed {
     readonly List<DxSeen> recentDx=new List<DxSeen>();
     bool Busted(string dx,double k,DateTime when) {
         lock(recentDx) {
-            recentDx.RemoveAll(s=>(when-s.T).TotalMinutes>5||(s.T-when).TotalMinutes>5);
-            var self=recentDx.Find(s=>s.Call==dx&&Math.Abs(s.KHz-k)<=0.5);
+            recentDx.RemoveAll(s=>(when-s.T).TotalMinutes>5);   // nachgeladene alte Spots loeschen keine neueren
+            var self=recentDx.Find(s=>s.Call==dx&&Math.Abs(s.KHz-k)<=0.5&&Math.Abs((s.T-when).TotalMinutes)<=5);
             if(self==null) { self=new DxSeen{Call=dx,KHz=k,T=when}; recentDx.Add(self); if(recentDx.Count>5000) recentDx.RemoveRange(0,1000); }
             self.N++; if(when>self.T) self.T=when;
             if(string.Equals(dx,myCall,StringComparison.OrdinalIgnoreCase)) return false;
-            foreach(var s in recentDx) if(!ReferenceEquals(s,self)&&Math.Abs(s.KHz-k)<=0.3&&s.N>=2&&s.N>=2*self.N&&DiffersByOne(dx,s.Call)) return true;
+            foreach(var s in recentDx) if(!ReferenceEquals(s,self)&&Math.Abs((s.T-when).TotalMinutes)<=5&&Math.Abs(s.KHz-k)<=0.3&&s.N>=2&&s.N>=2*self.N&&DiffersByOne(dx,s.Call)) return true;
         }
         return false;
     }
@@ -98,6 +98,7 @@ internal class RbnFeed {
     bool biasLoaded; DateTime biasSaved=DateTime.UtcNow;
     public string OwnSeed="--";   // Status des letzten Nachladens der eigenen Spots
     string verH=""; // RBN-Pruefsumme fuer spots.php
+    DateTime seeded=DateTime.MinValue;   // Zeit des neuesten schon nachgeladenen eigenen Spots
 
     public RbnFeed(double lat,double lon,string call,string ctyPath) { qLat=lat;qLon=lon;myCall=call;this.ctyPath=ctyPath; }
     public bool Fresh { get { return (DateTime.UtcNow-LastLine).TotalMinutes<5; } }
@@ -223,7 +224,7 @@ internal class RbnFeed {
         var vm=Regex.Match(js,"\"ver_h\":\"(\\w+)\""); // bei "error" mit der gelieferten Pruefsumme erneut anfragen
         if(js.Contains("\"error\"")&&vm.Success) { verH=vm.Groups[1].Value; js=jg(baseUrl+"&h="+verH); }
         var db=cty; if(db==null) return;
-        int n=0;
+        int n=0; var seen=seeded;
         // Skimmer-Standorte gleich aus der Antwort uebernehmen (call_info)
         try { SkFromCallInfo(js); } catch {}
         foreach(Match m in Regex.Matches(js,"\\[\"([A-Z0-9/\\-#]+)\",\"([\\d.]+)\",\"([A-Z0-9/]+)\",(-?\\d+),\\d+,\"[^\"]*\",-?\\d+,\\d+,\\d+,(\\d+),(\\d+)\\]")) {
@@ -231,7 +232,7 @@ internal class RbnFeed {
             long ep=long.Parse(m.Groups[6].Value,System.Globalization.CultureInfo.InvariantCulture);
             var when=new DateTime(1970,1,1,0,0,0,DateTimeKind.Utc).AddSeconds(ep);  // RBN-Zeiten sind UTC
             var line="DX de "+m.Groups[1].Value+":  "+m.Groups[2].Value+"  "+m.Groups[3].Value+"  CW  "+m.Groups[4].Value+L.T(" dB");
-            OnLine(line,when); n++;
+            if(when>seen) OnLine(line,when); if(when>seeded) seeded=when; n++;   // alle 2 min kommt dieselbe Stunde: nur Neues verarbeiten
         }
         {
         // im Testmodus zusaetzliche Spots aus test-rbn-inject.txt einspielen
